@@ -1,0 +1,9 @@
+namespace MileDor.Bot.Command
+{
+	enum EFeatureType
+	{
+		Respond,
+		Whisper,
+		Timer
+	}
+}

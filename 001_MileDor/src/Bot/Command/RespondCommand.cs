@@ -1,0 +1,25 @@
+namespace MileDor.Bot.Command
+{
+	internal class RespondCommand : BotCommand
+	{
+		private string answer;
+		internal RespondCommand(string triggerKey, string answer) : base(triggerKey)
+		{
+			this.answer = answer;
+		}
+
+		internal override bool Execute()
+		{
+			Globals.m_xIrcBot.SendChatMessage(answer);
+			Globals.m_xBotLiveStatistics.m_iUsedCustomCommands++;
+			return true;
+		}
+
+		internal override bool OnCheck()
+		{
+			return true;
+		}
+
+		protected override void OnSetupParams(string[] parameters) { }
+	}
+}

@@ -1,0 +1,16 @@
+namespace MileDor.Bot.Twitch
+{
+	enum ETwitchAPIState
+	{
+		PENDING,
+		OK,
+		ERROR
+	}
+
+	enum RequestType
+	{
+		USER,
+		CHANNEL,
+		STREAM
+	}
+}

@@ -1,0 +1,9 @@
+namespace MileDor.Bot.Utils.FirstStart
+{
+	enum StartupControlStyles
+	{
+		Profil,
+		Config,
+		Standard
+	}
+}

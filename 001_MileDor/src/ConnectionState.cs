@@ -1,0 +1,6 @@
+internal enum ConnectionState
+{
+    Connected,
+    Disconnected,
+    Connecting
+}

@@ -1,0 +1,7 @@
+internal enum EUpdaterBranch
+{
+    ALPHA,
+    BETA,
+    CUTTING_EDGE,
+    STABLE
+}

@@ -1,0 +1,7 @@
+namespace MileDor.UserControls.KeyCounter
+{
+    public interface IKeyHandler
+    {
+        bool Handle();
+    }
+}

@@ -1,0 +1,8 @@
+namespace SyriNex.Network.Protocols
+{
+    public enum ProgressState
+    {
+        InProgress,
+        Finished
+    }
+}

@@ -1,0 +1,10 @@
+namespace SyriNex.Network
+{
+    public enum RequestState
+    {
+        Waiting,
+        Requested,
+        Successful,
+        Failed
+    }
+}

@@ -1,0 +1,7 @@
+namespace SyriNex.WPF
+{
+    public enum AboutWindowStyle {
+        Basic,
+        Custom,
+    }
+}

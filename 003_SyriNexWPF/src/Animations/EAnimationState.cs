@@ -1,0 +1,9 @@
+namespace SyriNex.WPF.Animations {
+    public enum EAnimationState {
+        WaitForStart,
+        Paused,
+        Started,
+        Stopped,
+        Finished
+    }
+}

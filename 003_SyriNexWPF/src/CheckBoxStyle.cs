@@ -1,0 +1,8 @@
+namespace SyriNex.WPF
+{
+    public enum CheckBoxStyle
+    {
+        Round,
+        Corners,
+    }
+}

@@ -1,0 +1,4 @@
+namespace SyriNex.WPF
+{
+    public delegate void IOClickEventHandler(FileExplorerTile.Item item, IOClickEventArgs e);
+}

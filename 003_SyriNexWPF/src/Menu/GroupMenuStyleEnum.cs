@@ -1,0 +1,8 @@
+namespace SyriNex.WPF.Menu
+{
+    public enum GroupMenuStyleEnum
+    {
+        LeftAligned,
+        Ribbon
+    }
+}

@@ -1,0 +1,9 @@
+namespace SyriNex.WPF.Menu
+{
+    public enum MenuItemStyle
+    {
+        DEFAULT,
+        COMPACT,
+        VERTICAL
+    };
+}

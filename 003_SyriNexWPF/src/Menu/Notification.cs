@@ -1,0 +1,4 @@
+namespace SyriNex.WPF.Menu {
+
+    public delegate void NotificationButtonClicked(Notification xNotification);
+}
