@@ -8,8 +8,7 @@
  * progress; m_bRun lets Stop end every loop, and failed pairs gather in m_lsFailedFiles for
  * RetryFailedFiles.
  */
-using SyriNex.Core.UI;
-using LibTools;
+using SyriNex.Core.LibTools;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

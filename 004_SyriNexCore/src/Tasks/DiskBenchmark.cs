@@ -99,7 +99,7 @@ namespace SyriNex.Core.Tasks
         /// </summary>
         /// <param name="Parameters">0: path to test</param>
         /// <returns></returns>
-        public (bool State, string Message) Start(params object[] Parameters)
+        public (bool Successful, string Error) Start(params object[] Parameters)
         {
             try
             {

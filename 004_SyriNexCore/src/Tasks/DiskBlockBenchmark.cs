@@ -83,7 +83,7 @@ namespace SyriNex.Core.Tasks
         /// </summary>
         /// <param name="Parameters">0: path to test, 1: lower block size limit, 2: higher block size limit</param>
         /// <returns></returns>
-        public (bool State, string Message) Start(params object[] Parameters)
+        public (bool Successful, string Error) Start(params object[] Parameters)
         {
             try
             {

@@ -8,7 +8,6 @@
  * zero or by the copy loop when it is zero. Configure must run before Start, because Start reads
  * ReportRate when it builds the timer.
  */
-using LibLog;
 using System.Collections.Generic;
 using System.Diagnostics.Tracing;
 using System.IO;
@@ -16,13 +15,12 @@ using System.Linq;
 using System.Threading.Tasks;
 namespace SyriNex.Core.Tasks;
 
-using LibTools;
+using SyriNex.Core.LibTools;
 
 using SyriNex.Core.Tasks;
 using System;
 using System.Collections.Concurrent;
 using System.Reflection.Metadata;
-using SyriNex.Core.Helper;
 using System.Timers;
 
 /// <summary>

@@ -8,7 +8,7 @@
  * second pass that copies each one to its recorded destination.
  */
 using System.Collections.Concurrent;
-using LibTools;
+using SyriNex.Core.LibTools;
 using System.Runtime.InteropServices;
 
 namespace SyriNex.Core.Tasks;
@@ -475,7 +475,7 @@ public class SimpleCopyTask : CopyTask
     /// <summary>
     /// Returns the same list instance that the copy methods add to, not a snapshot.
     /// </summary>
-    public override ConcurrentList<(string source, string destination)> GetFailedFiles()
+    public override ConcurrentList<(string, string)> GetFailedFiles()
     {
         return m_lsFailedFiles;
     }

@@ -236,20 +236,20 @@ namespace SyriNex.Core.Tasks
                                 try
                                 {
                                     action?.Invoke();
-                                    // The running entry is removed only after the action returns.
-                                    // wasMax is read before the removal, so the loop is signalled
-                                    // only when it may be waiting on a full set.
-                                    using (_runningTasksLock.EnterScope())
-                                    {
-                                        bool wasMax = _runningTasks.Count >= _maxTasks;
-                                        _runningTasks.TryRemove(itemID, out _);
-                                        if (wasMax)
-                                            _runningTasksEvent.Set();
-                                    }
                                 }
                                 catch (Exception e)
                                 {
                                     ExceptionCaught?.Invoke(this, e);
+                                }
+                                // The running entry is removed only after the action returns or
+                                // throws. wasMax is read before the removal, so the loop is
+                                // signalled only when it may be waiting on a full set.
+                                using (_runningTasksLock.EnterScope())
+                                {
+                                    bool wasMax = _runningTasks.Count >= _maxTasks;
+                                    _runningTasks.TryRemove(itemID, out _);
+                                    if (wasMax)
+                                        _runningTasksEvent.Set();
                                 }
                             }));
                             // The item is registered while the loop still holds the lock and

@@ -3,7 +3,7 @@
  * argument, stores the return value in Result and stores any exception in Error. A removal
  * callback runs once the task completes, and the owner is the one who starts the task.
  */
-using LibTools;
+using SyriNex.Core.LibTools;
 
 namespace SyriNex.Core.Tasks
 {

@@ -15,7 +15,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using LibTools;
+using SyriNex.Core.LibTools;
 
 namespace SyriNex.Core.Tasks
 {
@@ -96,7 +96,7 @@ namespace SyriNex.Core.Tasks
         /// Starts the copy without waiting and returns whether it was started, plus a message when
         /// a run is already in progress.
         /// </summary>
-        public override (bool blStarted, string info) Start(params object[] parameters)
+        public override (bool Successful, string Error) Start(params object[] parameters)
         {
             try
             {

@@ -1,0 +1,36 @@
+using SyriNex.Core.Tasks;
+using Xunit;
+
+namespace SyriNex.Core.Tests
+{
+    public class TaskPoolTests
+    {
+        [Fact]
+        public void RunsEveryAddedActionAndWaitsForThem()
+        {
+            TaskPool xPool = new TaskPool(2);
+            xPool.Start();
+            int iDone = 0;
+            for (int i = 0; i < 5; i++)
+                xPool.Add(() => { Thread.Sleep(20); Interlocked.Increment(ref iDone); });
+            xPool.WaitForAllTasksToFinish();
+            Assert.Equal(5, iDone);
+            xPool.Stop();
+            xPool.Add(() => iDone++);
+            Assert.Equal(5, iDone);
+        }
+
+        [Fact]
+        public void AThrowingActionIsReportedAndDoesNotBlockWaiting()
+        {
+            TaskPool xPool = new TaskPool(2);
+            Exception xCaught = null;
+            xPool.ExceptionCaught += (s, e) => xCaught = e;
+            xPool.Start();
+            xPool.Add(() => throw new InvalidOperationException("boom"));
+            Assert.True(Task.Run(xPool.WaitForAllTasksToFinish).Wait(5000));
+            Assert.IsType<InvalidOperationException>(xCaught);
+            xPool.Stop();
+        }
+    }
+}
