@@ -84,9 +84,8 @@ namespace SyriNex.Core.Tasks
 				if (axParameters.Length < 2)
 					throw new ArgumentOutOfRangeException("There needs to be at least 1 origin file and a destination folder.");
 
-				// Every parameter must be a non-blank string, so a bool in the third slot is
-				// rejected here.
-				if (axParameters.Any(s => !(s is string) || string.IsNullOrWhiteSpace(((string)s))))
+				// The source list and the destination folder must be non-blank strings.
+				if (axParameters.Take(2).Any(s => !(s is string) || string.IsNullOrWhiteSpace(((string)s))))
 					throw new ArgumentNullException("One of the given paths is null or empty.");
 
 				// split the source paths, so that multiple files can be copied at once

@@ -64,10 +64,10 @@ public class SimpleCopyTask : CopyTask
 
             m_bRun = true;
             // Parameter [0] is a '|'-separated list of source paths and [1] is the destination
-            // folder; every parameter must be a non-blank string.
+            // folder; both must be non-blank strings.
             if (axParameters.Count() < 2)
                 throw new ArgumentOutOfRangeException("There needs to be at least 1 origin file and a destination folder.");
-            if (axParameters.Any(s => !(s is string) || string.IsNullOrWhiteSpace((string)s)))
+            if (axParameters.Take(2).Any(s => !(s is string) || string.IsNullOrWhiteSpace((string)s)))
                 throw new ArgumentNullException("One of the given paths is null or empty.");
 
             // Empty entries are dropped, so "a||b|" yields two sources.

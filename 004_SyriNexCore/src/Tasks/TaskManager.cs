@@ -95,6 +95,7 @@ namespace SyriNex.Core.Tasks
         private void _InnerCallback(TaskProperties taskProp)
         {
             _tasks.Remove(taskProp);
+            Changed(nameof(TaskCount));
         }
     }
 }

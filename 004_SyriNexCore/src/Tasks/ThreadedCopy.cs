@@ -154,9 +154,9 @@ namespace SyriNex.Core.Tasks
                         "There needs to be at least 1 origin file and a destination folder.");
                 }
 
-                // Every parameter must be a non-blank string; anything else throws
-                // ArgumentNullException before any work starts.
-                if (parameters.Any(s => s is not string || string.IsNullOrWhiteSpace((string)s)))
+                // The source list and the destination folder must be non-blank strings; anything
+                // else throws ArgumentNullException before any work starts.
+                if (parameters.Take(2).Any(s => s is not string || string.IsNullOrWhiteSpace((string)s)))
                 {
                     throw new ArgumentNullException("One of the given paths is null or empty.");
                 }
