@@ -1,0 +1,23 @@
+using Xunit;
+
+namespace SyriNex.Core.Tests
+{
+    public class MemoryLogHandlerTests
+    {
+        public enum ELog { Chat, Error }
+
+        [Fact]
+        public void LogsEntriesUnderTheirRegisteredKey()
+        {
+            MemoryLogHandler<ELog> xLogs = new MemoryLogHandler<ELog> { LogTime = false };
+            xLogs.AddLog(ELog.Chat);
+            xLogs.Log(ELog.Chat, "hello");
+            xLogs.LogTime = true;
+            xLogs.Log(ELog.Chat, "world");
+            Assert.Equal("hello", xLogs.GetLog(ELog.Chat)[0]);
+            Assert.Matches(@"^\[\d{4}-\d\d-\d\d \d\d:\d\d:\d\d:\d{4}\] - world$", xLogs.GetLog(ELog.Chat)[1]);
+            Assert.False(xLogs.HasLog(ELog.Error));
+            Assert.Null(xLogs.GetLog(ELog.Error));
+        }
+    }
+}
