@@ -10,7 +10,7 @@ using System.Security.AccessControl;
 
 namespace SyriNex.WPF
 {
-    public class BaseViewModelDependencyObject : DependencyObject, INotifyPropertyChanged
+    public class CryBaseViewModel : DependencyObject, INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler? PropertyChanged;
         protected void Changed([CallerMemberName] string member = "")

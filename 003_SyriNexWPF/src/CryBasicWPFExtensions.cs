@@ -5,7 +5,6 @@
 using System.Windows;
 using System.Windows.Media.Animation;
 using System.Windows.Controls;
-using SyriNex.MVVM;
 
 namespace SyriNex.WPF;
 

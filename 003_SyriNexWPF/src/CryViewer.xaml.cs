@@ -49,7 +49,7 @@ namespace SyriNex.WPF
             (string namespaces, MessageboxButton result) = CryMessagebox.CreateTextBox("Enter folderpath...");
             // Returning here also skips the KeyDown subscription, so after a cancelled prompt the
             // arrow keys do nothing.
-            if (result != MessageboxButton.OK || !System.IO.Path.Exists(namespaces))
+            if (result != MessageboxButton.Ok || !System.IO.Path.Exists(namespaces))
                 return;
             filePaths = Directory.GetFiles(namespaces, "*.*", SearchOption.AllDirectories);
             // An empty folder only shows a message. The keys stay wired, and the loaders return

@@ -1,4 +1,3 @@
-using SyriNex.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,4 @@
 using SyriNex.WPF.Menu;
-using SyriNex.WPF.WindowFormat;
 using System;
 using System.IO;
 using System.Text;

@@ -17,7 +17,7 @@ namespace SyriNex.WPF
     /// <summary>
     /// Interaction logic for OldTextBox.xaml
     /// </summary>
-    public partial class OldTextBox : UserControl
+    public partial class TextBox : UserControl
     {
         /// <summary>
         /// Both events start with an empty handler, so raising them never needs a null check, even
@@ -41,14 +41,14 @@ namespace SyriNex.WPF
         /// nothing.
         /// </summary>
         public static DependencyProperty TextProperty =
-            DependencyProperty.Register("Text", typeof(string), typeof(OldTextBox), new PropertyMetadata("", (d, e) =>
+            DependencyProperty.Register("Text", typeof(string), typeof(TextBox), new PropertyMetadata("", (d, e) =>
             {
-                ((OldTextBox)d).TextChanged(((OldTextBox)d), EventArgs.Empty);
+                ((TextBox)d).TextChanged(((TextBox)d), EventArgs.Empty);
             }));
 
         /// <summary>
         /// Declared with the same name as the inherited Control property, so code typed as
-        /// OldTextBox uses this one while code typed as Control reaches the inherited one. The same
+        /// TextBox uses this one while code typed as Control reaches the inherited one. The same
         /// holds for Foreground, BorderThickness and BorderBrush below.
         /// </summary>
         public Brush Background
@@ -57,7 +57,7 @@ namespace SyriNex.WPF
             set { SetValue(BackgroundProperty, value); }
         }
         public static DependencyProperty BackgroundProperty =
-            DependencyProperty.Register("Background", typeof(Brush), typeof(OldTextBox), new PropertyMetadata(StaticValues.BackgroundDefaultColor));
+            DependencyProperty.Register("Background", typeof(Brush), typeof(TextBox), new PropertyMetadata(StaticValues.BackgroundDefaultColor));
 
         public Brush Foreground
         {
@@ -65,7 +65,7 @@ namespace SyriNex.WPF
             set { SetValue(ForegroundProperty, value); }
         }
         public static DependencyProperty ForegroundProperty =
-            DependencyProperty.Register("Foreground", typeof(Brush), typeof(OldTextBox), new PropertyMetadata(System.Windows.Media.Brushes.White));
+            DependencyProperty.Register("Foreground", typeof(Brush), typeof(TextBox), new PropertyMetadata(System.Windows.Media.Brushes.White));
 
         public Brush CaretBrush
         {
@@ -73,7 +73,7 @@ namespace SyriNex.WPF
             set { SetValue(CaretBrushProperty, value); }
         }
         public static DependencyProperty CaretBrushProperty =
-            DependencyProperty.Register("CaretBrush", typeof(Brush), typeof(OldTextBox), new PropertyMetadata(System.Windows.Media.Brushes.White));
+            DependencyProperty.Register("CaretBrush", typeof(Brush), typeof(TextBox), new PropertyMetadata(System.Windows.Media.Brushes.White));
 
         public int SelectionStart
         {
@@ -86,11 +86,11 @@ namespace SyriNex.WPF
         /// the callback does not run.
         /// </summary>
         public static DependencyProperty SelectionStartProperty =
-            DependencyProperty.Register("SelectionStart", typeof(int), typeof(OldTextBox), new PropertyMetadata(0, (d, e) =>
+            DependencyProperty.Register("SelectionStart", typeof(int), typeof(TextBox), new PropertyMetadata(0, (d, e) =>
             {
                 if (e.NewValue is not int value)
                     return;
-                ((OldTextBox)d).UITextBox.SelectionStart = value;
+                ((TextBox)d).UITextBox.SelectionStart = value;
             }));
 
         [System.ComponentModel.Description("ButtonText")]
@@ -101,7 +101,7 @@ namespace SyriNex.WPF
             set { SetValue(ButtonTextProperty, value); }
         }
         public static DependencyProperty ButtonTextProperty =
-            DependencyProperty.Register("ButtonText", typeof(string), typeof(OldTextBox), new PropertyMetadata(">>"));
+            DependencyProperty.Register("ButtonText", typeof(string), typeof(TextBox), new PropertyMetadata(">>"));
 
         [System.ComponentModel.Description("ButtonVisibility")]
         [System.ComponentModel.Category("Options")]
@@ -115,7 +115,7 @@ namespace SyriNex.WPF
         /// then takes the full width. Hidden keeps the button's space.
         /// </summary>
         public static DependencyProperty ButtonVisibilityProperty =
-            DependencyProperty.Register("ButtonVisibility", typeof(Visibility), typeof(OldTextBox), new PropertyMetadata(Visibility.Visible));
+            DependencyProperty.Register("ButtonVisibility", typeof(Visibility), typeof(TextBox), new PropertyMetadata(Visibility.Visible));
 
         [System.ComponentModel.Description("BorderThickness")]
         [System.ComponentModel.Category("Options")]
@@ -126,7 +126,7 @@ namespace SyriNex.WPF
         }
 
         public static DependencyProperty BorderThicknessProperty =
-         DependencyProperty.Register("BorderThickness", typeof(Thickness), typeof(OldTextBox), new PropertyMetadata(new Thickness(1.0)));
+         DependencyProperty.Register("BorderThickness", typeof(Thickness), typeof(TextBox), new PropertyMetadata(new Thickness(1.0)));
 
         [System.ComponentModel.Description("BorderBrush")]
         [System.ComponentModel.Category("Options")]
@@ -136,7 +136,7 @@ namespace SyriNex.WPF
             set { SetValue(BorderBrushProperty, value); }
         }
         public static DependencyProperty BorderBrushProperty =
-            DependencyProperty.Register("BorderBrush", typeof(Brush), typeof(OldTextBox), new PropertyMetadata(StaticValues.BorderDefaultColor));
+            DependencyProperty.Register("BorderBrush", typeof(Brush), typeof(TextBox), new PropertyMetadata(StaticValues.BorderDefaultColor));
 
         [System.ComponentModel.Description("Corner Radius")]
         [System.ComponentModel.Category("Options")]
@@ -146,7 +146,7 @@ namespace SyriNex.WPF
             set { SetValue(CornerRadiusProperty, value); }
         }
         public static DependencyProperty CornerRadiusProperty =
-            DependencyProperty.Register("CornerRadius", typeof(CornerRadius), typeof(OldTextBox), new PropertyMetadata(StaticValues.DefaultCornerRadius));
+            DependencyProperty.Register("CornerRadius", typeof(CornerRadius), typeof(TextBox), new PropertyMetadata(StaticValues.DefaultCornerRadius));
 
         [System.ComponentModel.Description("Button Corner Radius")]
         [System.ComponentModel.Category("Options")]
@@ -156,7 +156,7 @@ namespace SyriNex.WPF
             set { SetValue(ButtonCornerRadiusProperty, value); }
         }
         public static DependencyProperty ButtonCornerRadiusProperty =
-            DependencyProperty.Register("ButtonCornerRadius", typeof(CornerRadius), typeof(OldTextBox), new PropertyMetadata(StaticValues.DefaultCornerRadius));
+            DependencyProperty.Register("ButtonCornerRadius", typeof(CornerRadius), typeof(TextBox), new PropertyMetadata(StaticValues.DefaultCornerRadius));
 
         [System.ComponentModel.Description("IsReadOnly")]
         [System.ComponentModel.Category("Options")]
@@ -169,10 +169,10 @@ namespace SyriNex.WPF
         /// Only the inner TextBox reads this, so the side button stays clickable while it is true.
         /// </summary>
         public static DependencyProperty IsReadOnlyProperty =
-            DependencyProperty.Register("IsReadOnly", typeof(bool), typeof(OldTextBox), new PropertyMetadata(false));
+            DependencyProperty.Register("IsReadOnly", typeof(bool), typeof(TextBox), new PropertyMetadata(false));
 
 
-        public OldTextBox()
+        public TextBox()
         {
             InitializeComponent();
         }

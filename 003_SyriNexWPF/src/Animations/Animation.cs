@@ -2,14 +2,6 @@ using System;
 
 namespace SyriNex.WPF.Animations
 {
-    public enum EAnimationState
-    {
-        Started,
-        Paused,
-        Finished,
-        Stopped
-    }
-
     public abstract class Animation
     {
         private DateTime m_xEndTimeStamp;

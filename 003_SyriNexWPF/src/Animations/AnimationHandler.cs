@@ -9,7 +9,7 @@ namespace SyriNex.WPF.Animations
 
         private object AnimationLockObject = new object();
 
-        private Timer m_xTimer = new Timer(16) { Enabled = false };
+        private System.Timers.Timer m_xTimer = new System.Timers.Timer(16) { Enabled = false };
 
         internal object Tag { get; set; }
 

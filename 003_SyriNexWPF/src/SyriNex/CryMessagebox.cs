@@ -79,6 +79,19 @@ namespace SyriNex
         }
 
         /// <summary>
+        /// Create an Messagebox with a title that contains a Ok-Button
+        /// </summary>
+        /// <param name="sMsg">The Message Content</param>
+        /// <param name="sTitle">The title of the window</param>
+        public static void Create(string sMsg, string sTitle)
+        {
+            Application.Current.Dispatcher.Invoke(new Action(delegate
+            {
+                new CryMessagebox(sMsg, MessageboxStyle.Ok, 0) { Title = sTitle }.ShowDialog();
+            }), TimeSpan.FromSeconds(5));
+        }
+
+        /// <summary>
         /// Create a Messagebox with a textbox
         /// </summary>
         /// <param name="sMsg">The Message Content</param>
