@@ -94,7 +94,7 @@ namespace SyriNex.WPF
         /// <param name="axForegroundColors">The foreground color of the text in same order as the columns, one value per column, if you want the same color for all columns add 0 at the end or just 1 value to set all</param>
         /// <param name="sName">Give the entry a unique nickname over this function, can later be used to identify the entry no child found.(look at <see cref="GetEntry(string)"/>)</param>
         /// <param name="bHighlightOnClick">If you want that the the entry changes its color when clicked, then set this to true.</param>
-        public ListBoxEntry AddEntry(string[] asTexts, Brush[] axForegroundColors, string sName = "", bool bClickable = true, bool bHighlightOnClick = false, object Tag = null)
+        public ListBoxEntry AddEntry(string[] asTexts, Brush[] axForegroundColors = null, string sName = "", bool bClickable = true, bool bHighlightOnClick = false, object Tag = null)
         {
             try
             {
