@@ -103,8 +103,8 @@ namespace SyriNex.WPF
                         LogEntryStackPanel.Children.Insert(0, new CryLogEntry(sName, sDescription, eLogStatus, true, bLogDate) { VerticalAlignment = VerticalAlignment.Top, HorizontalAlignment = HorizontalAlignment.Stretch });
 
                         // Limitate it ?
-                        if (MaxEntryCount != 0 && LogEntryStackPanel.Children.Count >= MaxEntryCount)
-                            LogEntryStackPanel.Children.RemoveAt(MaxEntryCount - 1);
+                        if (MaxEntryCount != 0 && LogEntryStackPanel.Children.Count > MaxEntryCount)
+                            LogEntryStackPanel.Children.RemoveAt(MaxEntryCount);
                 }));
             }
             catch
@@ -143,8 +143,8 @@ namespace SyriNex.WPF
                         LogEntryStackPanel.Children.Insert(0, new CryLogEntry(sName, sDescription, eLogStatus, false, false) { VerticalAlignment = VerticalAlignment.Top, HorizontalAlignment = HorizontalAlignment.Stretch });
 
                         // Limitate it ?
-                        if (MaxEntryCount != 0 && LogEntryStackPanel.Children.Count >= MaxEntryCount)
-                            LogEntryStackPanel.Children.RemoveAt(MaxEntryCount - 1);
+                        if (MaxEntryCount != 0 && LogEntryStackPanel.Children.Count > MaxEntryCount)
+                            LogEntryStackPanel.Children.RemoveAt(MaxEntryCount);
                 }));
             }
             catch
@@ -167,8 +167,8 @@ namespace SyriNex.WPF
                             LogEntryStackPanel.Children.Insert(0, new CryLogEntry(xLogInfo.sName, xLogInfo.sDescription, xLogInfo.eStatus, false, false) { VerticalAlignment = VerticalAlignment.Top, HorizontalAlignment = HorizontalAlignment.Stretch });
 
                             // Limitate it ?
-                            if (MaxEntryCount != 0 && LogEntryStackPanel.Children.Count >= MaxEntryCount)
-                                LogEntryStackPanel.Children.RemoveAt(MaxEntryCount - 1);
+                            if (MaxEntryCount != 0 && LogEntryStackPanel.Children.Count > MaxEntryCount)
+                                LogEntryStackPanel.Children.RemoveAt(MaxEntryCount);
                     }));
                 }
             }

@@ -76,8 +76,8 @@ namespace SyriNex.WPF
                     LogBody.Children.Insert(0, new CryLogEntry(sInfo, sDescription, eLogStatus, true, false) { VerticalAlignment = VerticalAlignment.Top, HorizontalAlignment = HorizontalAlignment.Stretch });
 
                     // Limitate it ?
-                    if (MaxEntryCount != 0 && LogBody.Children.Count >= MaxEntryCount)
-                        LogBody.Children.RemoveAt(MaxEntryCount - 1);
+                    if (MaxEntryCount != 0 && LogBody.Children.Count > MaxEntryCount)
+                        LogBody.Children.RemoveAt(MaxEntryCount);
                 }));
             }
             catch
@@ -128,8 +128,8 @@ namespace SyriNex.WPF
                 LogBody.Children.Insert(0, xEntry);
 
                 // Limitate it ?
-                if (MaxEntryCount != 0 && LogBody.Children.Count >= MaxEntryCount)
-                    LogBody.Children.RemoveAt(MaxEntryCount - 1);
+                if (MaxEntryCount != 0 && LogBody.Children.Count > MaxEntryCount)
+                    LogBody.Children.RemoveAt(MaxEntryCount);
 
                 return xEntry;
             }

@@ -1,5 +1,5 @@
 using System.Windows.Controls;
-using SyriNex.Core;
+using SyriNex.Core.LibTools;
 using System.Windows;
 
 namespace SyriNex.WPF
@@ -9,19 +9,15 @@ namespace SyriNex.WPF
     /// </summary>
     public partial class ErrorDumpScreen : UserControl
     {
-        // Variables
-        private ExceptionManager m_xExceptionManager;
-
         /// <summary>
         /// Creates a new <see cref="ErrorDumpScreen"/>.
         /// </summary>
-        public ErrorDumpScreen(ExceptionManager xExceptionManager)
+        public ErrorDumpScreen()
         {
             InitializeComponent();
-            m_xExceptionManager = xExceptionManager;
-            m_xExceptionManager.ExceptionCaught += xExceptionManager_ExceptionCaught;
+            ExceptionManager.ExceptionCaught += xExceptionManager_ExceptionCaught;
 
-            foreach (ExceptionManager.ExceptionInfo xInfo in m_xExceptionManager.Exceptions)
+            foreach (ExceptionManager.ExceptionInfo xInfo in ExceptionManager.Exceptions)
             {
                 AddEntry(xInfo);
             }
