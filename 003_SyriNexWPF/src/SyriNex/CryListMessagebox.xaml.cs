@@ -59,13 +59,13 @@ namespace SyriNex
         }
 
         #region Buttons
-        private void YesButton_ButtonClicked(object sender, RoutedEventArgs e)
+        private void YesButton_ButtonClicked(object sender, EventArgs e)
         {
             _msgButton = MessageboxButton.Yes;
             this.Close();
         }
 
-        private void NoButton_ButtonClicked(object sender, RoutedEventArgs e)
+        private void NoButton_ButtonClicked(object sender, EventArgs e)
         {
             _msgButton = MessageboxButton.No;
             this.Close();
