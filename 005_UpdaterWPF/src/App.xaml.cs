@@ -12,7 +12,6 @@ using System.IO;
 using System.Windows;
 using System.Security.Cryptography.X509Certificates;
 using System.Linq;
-using Model;
 using System.Reflection;
 using System.Windows.Threading;
 using SyriNex.Core;
@@ -104,7 +103,7 @@ namespace UpdaterWPF
                         {
                             // Strips the enclosing brackets, e.g. a first line "[BETA]" yields
                             // "BETA".
-                            UpdaterProperties.m_sBranch = sLines[0].Trim().Substring(1, sLines[0].Length - 2);
+                            UpdaterProperties.m_sBranch = sLines[0].Trim().Substring(1, sLines[0].Trim().Length - 2);
                         }
                     }
                 }

@@ -297,7 +297,7 @@ namespace UpdaterWPF
                     {
                         try
                         {
-                            xEntry.InfoText = "Recieving Data";
+                            xEntry.TaskInfoText = "Recieving Data";
                             long lUpdateFileSize = 0;
                             int BufferSize = lFileSizeRecieved > 1500 ? 1500 : (int)lFileSizeRecieved;
                             byte[] FileData = new byte[BufferSize];
@@ -418,7 +418,7 @@ namespace UpdaterWPF
                 {
                     xEntry.Value += dRecieved;
 
-                    xEntry.InfoText = string.Format("{0}/{1} MB", xEntry.Value.ToString("0.00"), xEntry.Maximum.ToString("0.00"));
+                    xEntry.TaskInfoText = string.Format("{0}/{1} MB", xEntry.Value.ToString("0.00"), xEntry.Maximum.ToString("0.00"));
                 }));
             }
             catch (Exception e)

@@ -12,7 +12,7 @@ namespace UpdaterWPF
 
         public string Project = UpdaterProperties.m_sProject;
 
-        public List<File> Files = new List<File>();
+        public List<LocalFile> Files = new List<LocalFile>();
 
         internal void GetFiles()
         {
@@ -20,7 +20,7 @@ namespace UpdaterWPF
             {
                 foreach (string file in Directory.GetFiles(UpdaterProperties.m_sUpdaterPath, "*.*", SearchOption.AllDirectories))
                 {
-                    File _file = new File(file.Replace(UpdaterProperties.m_sUpdaterPath, ""));
+                    LocalFile _file = new LocalFile(file.Replace(UpdaterProperties.m_sUpdaterPath, ""));
                     Files.Add(_file);
                 }
             }
@@ -31,12 +31,12 @@ namespace UpdaterWPF
         }
     }
 
-    public class File
+    public class LocalFile
     {
         public string Rel_File_path;
         public byte[] Hash;
 
-        internal File(string sFilePath)
+        internal LocalFile(string sFilePath)
         {
             try
             {

@@ -208,9 +208,9 @@ namespace UpdaterWPF
         {
             try
             {
-                if ((iTransMitted - xFileData.Tag?.Value) >= 250000 || (iTransMitted >= xFileData.Size))
+                if ((iTransMitted - ((dynamic)xFileData.Tag)?.Value) >= 250000 || (iTransMitted >= xFileData.Size))
                 {
-                    xFileData.Tag.Value = iTransMitted;
+                    ((dynamic)xFileData.Tag).Value = iTransMitted;
                 }
             }
             catch (Exception ex)
@@ -229,7 +229,7 @@ namespace UpdaterWPF
                     {
                         Dispatcher.Invoke(() =>
                         {
-                            xFileData.Tag.Value = xFileData.Size;
+                            ((dynamic)xFileData.Tag).Value = xFileData.Size;
                         });
                     }
 
@@ -512,6 +512,7 @@ namespace UpdaterWPF
                                     //Send file meta to server
                                     string sValue = Newtonsoft.Json.JsonConvert.SerializeObject(m_xFileManager);
                                     File.AppendAllText(UpdaterProperties.m_sUpdaterPath + "UpdaterLog.txt", sValue + Environment.NewLine);
+                                    m_xBranchInfoSetEvent.Reset();
                                     m_xClient.Send("update%$%user data", sValue, "");
 
                                     if (!m_xBranchInfoSetEvent.WaitOne(15000))
@@ -519,7 +520,7 @@ namespace UpdaterWPF
                                 }
                                 else
                                 {
-                                    Application.Current.MainWindow.Close();
+                                    Dispatcher.Invoke(() => Application.Current.MainWindow.Close());
                                     return;
                                 }
                                 break;
@@ -566,7 +567,7 @@ namespace UpdaterWPF
 
                             if (xEntry.FullName != "Updater.exe" && xEntry.FullName.EndsWith("/") == false)
                                 xEntry.ExtractToFile(_GetExtractPath(UpdaterProperties.m_sUpdaterPath, xEntry.FullName), true);
-                            else
+                            else if (xEntry.FullName.EndsWith("/"))
                                 Directory.CreateDirectory(_GetExtractPath(UpdaterProperties.m_sUpdaterPath, xEntry.FullName));
 
                             this.m_xLog.AddEntry("Info", "Updated " + xEntry.Name);
@@ -639,7 +640,7 @@ namespace UpdaterWPF
                 {
                     string downLoadLink;
 
-                    switch (UpdaterProperties.m_sBranch)
+                    switch (m_xFileManager.Branch)
                     {
                         case "ALPHA":
                             downLoadLink = "https://www.googleapis.com/drive/v3/files/<ALPHA_FILE_ID>/?key=<GOOGLE_API_KEY>&alt=media"; //Alpha
@@ -778,7 +779,7 @@ namespace UpdaterWPF
                                 else
                                     newFile.ExtractToFile(_GetExtractPath(UpdaterProperties.m_sUpdaterPath, newFile.FullName), true);
                             }
-                            else
+                            else if (newFile.FullName.EndsWith("/"))
                             {
                                 Directory.CreateDirectory(_GetExtractPath(UpdaterProperties.m_sUpdaterPath, newFile.FullName));
                             }
