@@ -2,7 +2,7 @@ namespace SyriNex.Network
 {
     public enum RequestState
     {
-        Waiting,
+        NotSent,
         Requested,
         Successful,
         Failed

@@ -22,6 +22,12 @@ namespace SyriNex.Network.Protocols
         /// Added encryption ability.
         /// v1.0 + v1.1 + v2.0 - Both versions
         /// </summary>
-        V2_0 = 200
+        V2_0 = 200,
+
+        /// <summary>
+        /// The names the updater and the bot ask for: both speak v2.0.
+        /// </summary>
+        MD_TCP_STRING_BASE = V2_0,
+        DORDATOR = V2_0
     }
 }

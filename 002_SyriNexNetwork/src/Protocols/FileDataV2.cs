@@ -1,4 +1,3 @@
-using SyriNex.Core.Types.DataTypes;
 using Newtonsoft.Json;
 using System;
 
@@ -14,7 +13,7 @@ namespace SyriNex.Network.Protocols
 		public long Size { get; set; }
 
 		public string Reserved = "";
-		public object Tag;
+		public dynamic Tag;
 		#endregion
 
 		[JsonIgnore]

@@ -92,12 +92,15 @@ namespace SyriNex.Network.Protocols
         }
 
         public void SendFile(TcpClient xClient, FileDataV1 xFileData, string sFilePath)
+            => SendFile(xClient, xFileData, new FileStream(sFilePath, FileMode.Open, FileAccess.Read));
+
+        public void SendFile(TcpClient xClient, FileDataV1 xFileData, Stream xSource)
         {
             var iRecTimeout = xClient.ReceiveTimeout;
             var iSendTimeout = xClient.SendTimeout;
             var iTimeout = 60_000; //60sec
 
-            FileStream xFile;
+            Stream xFile;
             BinaryReader xReader;
 
             try
@@ -119,7 +122,7 @@ namespace SyriNex.Network.Protocols
                 int iBufferSize = xFileData.Size > 1_000_000 ? 1_000_000 : (int)xFileData.Size;
 
 
-                xFile = new FileStream(sFilePath, FileMode.Open, FileAccess.Read);
+                xFile = xSource;
                 xReader = new BinaryReader(xFile);
                 try
                 {

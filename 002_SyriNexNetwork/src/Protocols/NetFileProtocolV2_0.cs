@@ -1,5 +1,4 @@
 using SyriNex.Core.Cryptography;
-using SyriNex.Core.Exceptions;
 using Newtonsoft.Json;
 using System;
 using System.IO;

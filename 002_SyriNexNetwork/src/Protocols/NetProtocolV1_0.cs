@@ -430,6 +430,77 @@ namespace SyriNex.Network.Protocols
 		}
 
 		/// <summary>
+		/// Sends the files on the current connection: their count, then each header and its bytes, each answered with "ok".
+		/// The remote side takes them with ReceiveFiles.
+		/// </summary>
+		public void SendFiles(TcpClient xClient, (string, byte[])[] ascxFiles, string sReserved = "")
+		{
+			try
+			{
+				lock (xClient)
+				{
+					NetFileProtocolV1_0 xProtocol = new NetFileProtocolV1_0()
+					{
+						EncryptionKey = this.EncryptionKey,
+						Encrypt = this.Encrypt
+					};
+					xProtocol.Log += this.Log;
+					xProtocol.BytesTransmissioned += this.DataTransfer;
+					xProtocol.StartedFileTransmission += this.StartedFileTransmission;
+					xProtocol.FinishedFileTransmission += this.FinishedFileTransmission;
+					NetFileProtocolV1_0.Send(xClient.GetStream(), ascxFiles.Length);
+					foreach ((string sRelativePath, byte[] acBytes) in ascxFiles)
+					{
+						xProtocol.SendFile(xClient, new FileDataV1(Path.GetFileName(sRelativePath), sRelativePath, acBytes.Length, sReserved), new MemoryStream(acBytes));
+					}
+					xProtocol.StartedFileTransmission -= this.StartedFileTransmission;
+					xProtocol.FinishedFileTransmission -= this.FinishedFileTransmission;
+					xProtocol.BytesTransmissioned -= this.DataTransfer;
+					xProtocol.Log -= this.Log;
+				}
+			}
+			catch
+			{
+				throw;
+			}
+		}
+
+		/// <summary>
+		/// Receives the files that the remote side sends with SendFiles on the current connection into sDirectory.
+		/// </summary>
+		public void ReceiveFiles(TcpClient xClient, string sDirectory)
+		{
+			try
+			{
+				lock (xClient)
+				{
+					NetFileProtocolV1_0 xProtocol = new NetFileProtocolV1_0()
+					{
+						EncryptionKey = this.EncryptionKey,
+						Encrypt = this.Encrypt
+					};
+					xProtocol.Log += this.Log;
+					xProtocol.BytesTransmissioned += this.DataTransfer;
+					xProtocol.StartedFileTransmission += this.StartedFileTransmission;
+					xProtocol.FinishedFileTransmission += this.FinishedFileTransmission;
+					int iAmount = NetFileProtocolV1_0.ReceiveInt(xClient.GetStream(), 10_000);
+					for (int i = 0; i < iAmount; i++)
+					{
+						xProtocol.ReceiveFile(xClient, sDirectory);
+					}
+					xProtocol.StartedFileTransmission -= this.StartedFileTransmission;
+					xProtocol.FinishedFileTransmission -= this.FinishedFileTransmission;
+					xProtocol.BytesTransmissioned -= this.DataTransfer;
+					xProtocol.Log -= this.Log;
+				}
+			}
+			catch
+			{
+				throw;
+			}
+		}
+
+		/// <summary>
 		/// Loop that runs until receiving is false or indefinite configured Running boolean.
 		/// </summary>
 		/// <param name="xClient"></param>
