@@ -208,9 +208,9 @@ namespace UpdaterWPF
         {
             try
             {
-                if ((iTransMitted - ((dynamic)xFileData.Tag)?.Value) >= 250000 || (iTransMitted >= xFileData.Size))
+                if ((iTransMitted - xFileData.Tag?.Value) >= 250000 || (iTransMitted >= xFileData.Size))
                 {
-                    ((dynamic)xFileData.Tag).Value = iTransMitted;
+                    xFileData.Tag.Value = iTransMitted;
                 }
             }
             catch (Exception ex)
@@ -229,7 +229,7 @@ namespace UpdaterWPF
                     {
                         Dispatcher.Invoke(() =>
                         {
-                            ((dynamic)xFileData.Tag).Value = xFileData.Size;
+                            xFileData.Tag.Value = xFileData.Size;
                         });
                     }
 
