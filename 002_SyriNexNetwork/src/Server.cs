@@ -67,8 +67,8 @@ namespace SyriNex.Network
 
         #region Constructors
         /// <summary>
-        /// The two port numbers are used both as the ports to dial in Connect and as the ports to
-        /// bind in Listen.
+        /// The two port numbers are bound by Listen as its send and receive ports; Connect dials
+        /// them the other way round, so it receives on the listener's sender port.
         /// </summary>
         public Server (IPAddress xAddress, int RemoteSenderPort = 60101, int RemoteReceiverPort = 60100)
         {
@@ -110,10 +110,10 @@ namespace SyriNex.Network
                     try
                     {
                         SendRemoteClient = new TcpClient();
-                        SendRemoteClient.Connect(RemoteAddress, iRemoteSenderPort);
+                        SendRemoteClient.Connect(RemoteAddress, iRemoteReceiverPort);
 
                         ReceiveRemoteClient = new TcpClient();
-                        ReceiveRemoteClient.Connect(RemoteAddress, iRemoteReceiverPort);
+                        ReceiveRemoteClient.Connect(RemoteAddress, iRemoteSenderPort);
 
                         // IsConnected is true only when both sockets report Connected; if the
                         // first Connect throws, the second client is never created.
@@ -289,7 +289,7 @@ namespace SyriNex.Network
 
                 if (lxRequests?.Count > 0)
                 {
-                    lxRequests.RemoveRange(0, lxRequests.Count - 1);
+                    lxRequests.RemoveRange(0, lxRequests.Count);
                 }
 
                 Log.Invoke(this, "Server stopped");
@@ -377,6 +377,8 @@ namespace SyriNex.Network
                                 xRequest.State = RequestState.Requested;
                             }
                         }
+                        // Answers to incoming requests are sent once and then dropped.
+                        lxRequests.RemoveAll(x => !x.IsRequest);
                     }
                 }
             }
@@ -440,10 +442,11 @@ namespace SyriNex.Network
                                 else
                                 {
                                     // A message with an unknown ID is raised to handlers first and
-                                    // queued afterwards, so SendServer sends it on a later pass if
-                                    // its state is not Requested.
+                                    // queued afterwards as the answer, so SendServer sends it on a
+                                    // later pass and then drops it.
                                     xRequest.IsRequest = true;
                                     ReceivedRequest.Invoke(this, xRequest);
+                                    xRequest.IsRequest = false;
 
                                     lock (lxRequests)
                                     {

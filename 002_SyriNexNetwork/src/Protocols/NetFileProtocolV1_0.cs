@@ -302,7 +302,7 @@ namespace SyriNex.Network.Protocols
                             {
 
                                 acData = new byte[ReceiveInt(xNetworkStream, iTimeout)];
-                                iCurrentRead = xNetworkStream.Read(acData, 0, acData.Length);
+                                xNetworkStream.ReadExactly(acData, 0, acData.Length);
 
                                 iCurrentRead = iBufferSize;
 
@@ -374,7 +374,7 @@ namespace SyriNex.Network.Protocols
                     return;
                 }
                 //Does not end with a delimiter
-                sPath += @"\";
+                sPath += Path.DirectorySeparatorChar;
                 return;
             }
             catch

@@ -440,7 +440,7 @@ namespace SyriNex.Network.Protocols
 					return;
                 }
 
-				sPath += "\\";
+				sPath += Path.DirectorySeparatorChar;
 
 			}
 			catch

@@ -174,9 +174,12 @@ namespace SyriNex.Network.Protocols
 
 
 
+                Task<TcpClient> xListenerTask = null;
                 while (Running)
                 {
-                    var xListenerTask = xListener.AcceptTcpClientAsync();
+                    //A new accept only once the last one has a client, so a late client is still taken
+                    if (xListenerTask == null || xListenerTask.IsCompleted)
+                        xListenerTask = xListener.AcceptTcpClientAsync();
                     //Waiting for available port. if no connection was established during the timeout, retry
                     for (int i = 0; i < iTimeout; i++)
                     {
@@ -527,7 +530,7 @@ namespace SyriNex.Network.Protocols
         {
             try
             {
-                Disconnected(m_xRemoteAddress);
+                //Disconnected is raised once, by Receive, after the client is closed
             }
             catch
             {

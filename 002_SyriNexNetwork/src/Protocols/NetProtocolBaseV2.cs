@@ -199,9 +199,12 @@ namespace SyriNex.Network.Protocols
                 Running = true;
                 TcpListener xListener = new TcpListener(IPAddress.Any, m_xRemoteAddress.Port);
                 xListener.Start();
+                Task<TcpClient> xLoopAwaiter = null;
                 while (Running)
                 {
-                    Task<TcpClient> xLoopAwaiter = xListener.AcceptTcpClientAsync();
+                    //A new accept only once the last one has a client, so a late client is still taken
+                    if (xLoopAwaiter == null || xLoopAwaiter.IsCompleted)
+                        xLoopAwaiter = xListener.AcceptTcpClientAsync();
                     for (int i = 0; i < iTimeout; i++)
                     {
                         xLoopAwaiter.Wait(1000);
@@ -647,7 +650,7 @@ namespace SyriNex.Network.Protocols
         {
             try
             {
-                Disconnected(m_xRemoteAddress);
+                //Disconnected is raised once, by Receive, after the client is closed
             }
             catch
             {

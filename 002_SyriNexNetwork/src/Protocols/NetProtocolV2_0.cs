@@ -95,7 +95,8 @@ namespace SyriNex.Network.Protocols
             {
                 if (Data == null && !ProtocolSettings.AllowEmptySends) { return; }
 
-                DataV2_0 xData = new(sHeader, Data, xType.Name, sReserved);
+                string sType = xType == typeof(string) ? "string" : xType == typeof(long) ? "long" : xType == typeof(byte[]) ? "byte[]" : xType.Name;
+                DataV2_0 xData = new(sHeader, Data, sType, sReserved);
                 Send(xClient, xData);
             }
             catch { throw; }

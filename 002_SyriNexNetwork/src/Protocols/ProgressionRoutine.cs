@@ -68,14 +68,14 @@ namespace SyriNex.Network.Protocols
             try
             {
                 // Check wether it has to process.
-                if (axProgressionFuncs.Count() - 1 <= m_iProgress)
+                if (axProgressionFuncs.Count() <= m_iProgress)
                     return null;
                 // Process next step and return control.
                 object[] axResult = axProgressionFuncs[m_iProgress].Invoke(axParams);
                 // increment control flag.
                 m_iProgress++;
                 // Check finished state.
-                if (axProgressionFuncs.Count() - 1 == m_iProgress)
+                if (axProgressionFuncs.Count() == m_iProgress)
                     State = ProgressState.Finished;
                 // Return result of the current method.
                 return axResult;
