@@ -37,7 +37,7 @@ namespace MileDor
             {
                 Globals.m_xLogHandler.LogError(x.ToString());
                 Globals.m_xExceptionManager.AddException(System.Reflection.MethodBase.GetCurrentMethod(), x);
-                Log("Error", x.ToString(), SyriNex.WPF.ELogStatus.BAD);
+                Log("Error", x.ToString(), SyriNex.WPF.ELogStatus.ERROR);
             }
         }
         private void WebView_SourceChanged(object sender, Microsoft.Web.WebView2.Core.CoreWebView2SourceChangedEventArgs e)

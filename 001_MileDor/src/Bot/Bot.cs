@@ -44,7 +44,7 @@ namespace MileDor.Bot
             catch (Exception s)
             {
                 Globals.m_xExceptionManager.AddException(MethodInfo.GetCurrentMethod(), s);
-                Log("Shit", "Abort the ship, shits going down.\n" + s, ELogStatus.Critical);
+                Log("Shit", "Abort the ship, shits going down.\n" + s, ELogStatus.ERROR);
             }
 
             try 
@@ -127,7 +127,7 @@ namespace MileDor.Bot
                     ConnectionStateChanged(ConnectionState.Disconnected, m_xProfil);
                     Globals.m_xLogHandler.LogError(e.ToString());
                     Globals.m_xExceptionManager.AddException(MethodInfo.GetCurrentMethod(), e);
-                    Log("ERROR", e.Message, ELogStatus.Critical);
+                    Log("ERROR", e.Message, ELogStatus.ERROR);
                 }
 
                 IsBotRunning = false;
@@ -179,7 +179,7 @@ namespace MileDor.Bot
                         }
 
                         TwitchError _twitchError = data as TwitchError;
-                        Log?.Invoke("TwitchAPI Error", $"({_twitchError.eErrorCode}) - {_twitchError.sErrorMessage}, {_twitchError.sErrorType}", ELogStatus.Critical);
+                        Log?.Invoke("TwitchAPI Error", $"({_twitchError.eErrorCode}) - {_twitchError.sErrorMessage}, {_twitchError.sErrorType}", ELogStatus.ERROR);
                     });
 
                     // check if active commands were called
@@ -196,7 +196,7 @@ namespace MileDor.Bot
                             if (string.Equals(userCommand.sName, sMessage, StringComparison.OrdinalIgnoreCase))
                             {
                                 userCommand.Respond(sChatID);
-                                Log?.Invoke("Command", userCommand.sName + " was called.", ELogStatus.OK);
+                                Log?.Invoke("Command", userCommand.sName + " was called.", ELogStatus.DEFAULT);
                                 break;
                             }
                         }
@@ -291,7 +291,7 @@ namespace MileDor.Bot
             catch (Exception s)
             {
                 Globals.m_xExceptionManager.AddException(MethodInfo.GetCurrentMethod(), s);
-                Log?.Invoke("Warning", "Something went wrong\n" + s, ELogStatus.Warning);
+                Log?.Invoke("Warning", "Something went wrong\n" + s, ELogStatus.WARNING);
             }
         }
 
@@ -313,7 +313,7 @@ namespace MileDor.Bot
             catch (Exception e)
             {
                 Globals.m_xExceptionManager.AddException(MethodInfo.GetCurrentMethod(), e);
-                Log?.Invoke("Error", "Could not get the active commands.", ELogStatus.Warning);
+                Log?.Invoke("Error", "Could not get the active commands.", ELogStatus.WARNING);
                 throw new Exception(e.ToString());
             }
         }
@@ -388,7 +388,7 @@ namespace MileDor.Bot
             {
                 Globals.m_xLogHandler.LogError(e.ToString());
                 Globals.m_xExceptionManager.AddException(MethodInfo.GetCurrentMethod(), e);
-                Log?.Invoke("Error", "Could not switch profiles, please restart the bot!", ELogStatus.Critical);
+                Log?.Invoke("Error", "Could not switch profiles, please restart the bot!", ELogStatus.ERROR);
             }
         }
     }

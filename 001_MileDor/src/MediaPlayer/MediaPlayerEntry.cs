@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using MileDor.Bot.Utils.EventHandler;
+using static MileDor.Bot.Utils.EventHandler;
 
 namespace MileDor.MediaPlayer
 {

@@ -8,7 +8,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using MileDor.Bot.Utils.EventHandler;
 using SyriNex.WPF;
 using Image = System.Windows.Controls.Image;
 

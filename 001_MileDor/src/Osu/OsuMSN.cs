@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
-using MileDor.Bot.Utils.EventHandler;
+using static MileDor.Bot.Utils.EventHandler;
 using SyriNex.WPF;
 
 namespace MileDor.Osu
@@ -76,14 +76,14 @@ namespace MileDor.Osu
                 {
                     Globals.m_xLogHandler.LogError(ex.ToString());
                     if (Log != null && !(ex is System.IO.IOException))
-                        Log.Invoke("MSN Error", ex.ToString(), ELogStatus.FAILURE);
+                        Log.Invoke("MSN Error", ex.ToString(), ELogStatus.ERROR);
                 }
             }
             catch (Exception ex)
             {
                 Globals.m_xLogHandler.LogError(ex.ToString());
                 if (Log != null && !(ex is System.IO.IOException))
-                    Log.Invoke("MSN Error", ex.ToString(), ELogStatus.FAILURE);
+                    Log.Invoke("MSN Error", ex.ToString(), ELogStatus.ERROR);
             }
         }
 

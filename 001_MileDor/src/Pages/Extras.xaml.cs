@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 using MileDor.Bot.Utils;
-using MileDor.Bot.Utils.EventHandler;
 using MileDor.UserControls.KeyCounter;
 using SyriNex;
 using SyriNex.WPF;

@@ -11,7 +11,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using MileDor.Bot.Utils;
 using SyriNex;
-using SyriNex.Core.Logging;
 using SyriNex.Network.Protocols;
 using SyriNex.WPF;
 

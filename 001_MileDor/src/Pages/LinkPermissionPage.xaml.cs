@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Reflection;
 
-using MileDor.Server;
 using SyriNex.WPF.UserInfo;
 using SyriNex.WPF;
 

@@ -16,7 +16,7 @@ namespace MileDor.Pages
         #region Members
         private bool disposedValue;
 
-        internal Info m_xInfoWindow = new Info();
+        internal SubPages.Main.Info m_xInfoWindow = new SubPages.Main.Info();
         #endregion
 
 
@@ -96,7 +96,7 @@ namespace MileDor.Pages
         {
             try
             {
-                Globals.m_xConfigHandler.m_xConfig.m_bShowMapChangeInLog = ShowMapChangesCheckBox.CheckStatus == SyriNex.WPF.CheckState.CHECKED;
+                Globals.m_xConfigHandler.m_xConfig.m_bShowMapChangeInLog = ShowMapChangesCheckBox.CheckStatus == SyriNex.WPF.CheckState.Checked;
                 Globals.m_xConfigHandler.SaveSettings();
             }
             catch (Exception xException)

@@ -8,7 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
-using MileDor.Bot.Utils.EventHandler;
+using static MileDor.Bot.Utils.EventHandler;
 using SyriNex;
 using SyriNex.WPF;
 using static MileDor.Bot.Utils.Config.ConfigHandler;
@@ -54,8 +54,8 @@ namespace MileDor.Pages
             }
             catch (Exception e)
             {
-                Globals.m_xLogHandler.LogError(sData: e.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: e);
+                Globals.m_xLogHandler.LogError(e.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), e);
                 throw new Exception(message: e.Message);
             }
         }
@@ -81,9 +81,9 @@ namespace MileDor.Pages
             }
             catch (Exception e)
             {
-                Globals.m_xLogHandler.LogError(sData: e.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: e);
-                CryMessagebox.Create(message: "Something went wrong");
+                Globals.m_xLogHandler.LogError(e.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), e);
+                CryMessagebox.Create("Something went wrong");
             }
         }
 
@@ -96,9 +96,9 @@ namespace MileDor.Pages
             }
             catch (Exception e)
             {
-                Globals.m_xLogHandler.LogError(sData: e.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: e);
-                CryMessagebox.Create(message: "Something went wrong");
+                Globals.m_xLogHandler.LogError(e.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), e);
+                CryMessagebox.Create("Something went wrong");
             }
         }
 
@@ -136,9 +136,9 @@ namespace MileDor.Pages
             }
             catch (Exception e)
             {
-                Globals.m_xLogHandler.LogError(sData: e.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: e);
-                CryMessagebox.Create(message: "Something went wrong");
+                Globals.m_xLogHandler.LogError(e.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), e);
+                CryMessagebox.Create("Something went wrong");
             }
         }
         
@@ -159,7 +159,7 @@ namespace MileDor.Pages
                     {
                         if(!bSuppressMessages)
                         {
-                            CryMessagebox.Create(message: "Could not find the osu! settings!");
+                            CryMessagebox.Create("Could not find the osu! settings!");
                             return -1;
                         }
                     }
@@ -176,7 +176,7 @@ namespace MileDor.Pages
                         }
                         if (!bSuppressMessages)
                         {
-                            CryMessagebox.Create(message: $"Could not find the correct osu! settings for the current user!");
+                            CryMessagebox.Create($"Could not find the correct osu! settings for the current user!");
                         }
                         
                         return -1;
@@ -191,15 +191,15 @@ namespace MileDor.Pages
                 else
                 {
                     if(!bSuppressMessages)
-                        CryMessagebox.Create(message: "Could not find the Osu! config!");
+                        CryMessagebox.Create("Could not find the Osu! config!");
                 }
 
                 return -1;
             }
             catch (Exception e)
             {
-                Globals.m_xLogHandler.LogError(sData: e.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: e);
+                Globals.m_xLogHandler.LogError(e.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), e);
                 throw new Exception(message: e.ToString());
             }
         }
@@ -234,8 +234,8 @@ namespace MileDor.Pages
             }
             catch (Exception e)
             {
-                Globals.m_xLogHandler.LogError(sData: e.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: e);
+                Globals.m_xLogHandler.LogError(e.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), e);
                 throw new Exception(message: e.ToString());
             }
         }
@@ -258,9 +258,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
-                CryMessagebox.Create(message: "Something went wrong");
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                CryMessagebox.Create("Something went wrong");
             }
         }
 
@@ -282,9 +282,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
-                CryMessagebox.Create(message: "Something went wrong");
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                CryMessagebox.Create("Something went wrong");
             }
         }
 
@@ -301,9 +301,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
-                CryMessagebox.Create(message: "Something went wrong");
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                CryMessagebox.Create("Something went wrong");
             }
         }
 
@@ -320,9 +320,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
-                CryMessagebox.Create(message: "Something went wrong");
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                CryMessagebox.Create("Something went wrong");
             }
         }
 
@@ -339,9 +339,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
-                CryMessagebox.Create(message: "Something went wrong");
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                CryMessagebox.Create("Something went wrong");
             }
         }
 
@@ -358,9 +358,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
-                CryMessagebox.Create(message: "Something went wrong");
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                CryMessagebox.Create("Something went wrong");
             }
         }
 
@@ -377,9 +377,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
-                CryMessagebox.Create(message: "Something went wrong");
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                CryMessagebox.Create("Something went wrong");
             }
         }
 
@@ -396,9 +396,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
-                CryMessagebox.Create(message: "Something went wrong");
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                CryMessagebox.Create("Something went wrong");
             }
         }
 
@@ -415,9 +415,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
-                CryMessagebox.Create(message: "Something went wrong");
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                CryMessagebox.Create("Something went wrong");
             }
         }
 
@@ -434,9 +434,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
-                CryMessagebox.Create(message: "Something went wrong");
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                CryMessagebox.Create("Something went wrong");
             }
         }
 
@@ -453,9 +453,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
-                CryMessagebox.Create(message: "Something went wrong");
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                CryMessagebox.Create("Something went wrong");
             }
         }
 
@@ -472,9 +472,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
-                CryMessagebox.Create(message: "Something went wrong");
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                CryMessagebox.Create("Something went wrong");
             }
         }
 
@@ -491,9 +491,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
-                CryMessagebox.Create(message: "Something went wrong");
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                CryMessagebox.Create("Something went wrong");
             }
         }
 
@@ -512,16 +512,16 @@ namespace MileDor.Pages
                             : Path.GetFullPath(path: OsuDirectoryTextBox.Text + "\\");
                     
                     SaveSettings(sInfo: $"New Osu! Directory:\n{Globals.m_xConfigHandler.m_xConfig.m_sOsuSongsFolderPath}");
-                    _m_xLog.AddEntry(sSender: "Osu Path", sData: $"New directory set.\n{Globals.m_xConfigHandler.m_xConfig.m_sOsuSongsFolderPath}");
+                    _m_xLog.AddEntry("Osu Path", $"New directory set.\n{Globals.m_xConfigHandler.m_xConfig.m_sOsuSongsFolderPath}");
                 }
                 else
-                    CryMessagebox.Create(message: "This doesnt look right, are you sure this is a folder path?");
+                    CryMessagebox.Create("This doesnt look right, are you sure this is a folder path?");
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
-                CryMessagebox.Create(message: "Something went wrong");
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                CryMessagebox.Create("Something went wrong");
             }
         }
 
@@ -537,9 +537,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
-                CryMessagebox.Create(message: "Something went wrong");
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                CryMessagebox.Create("Something went wrong");
             }
             
         }
@@ -553,13 +553,13 @@ namespace MileDor.Pages
                 {
                     if (!pDialog.SelectedPath.Contains(value: "songs") && !pDialog.SelectedPath.Contains(value: "Songs"))
                     {
-                        var eResult = CryMessagebox.Create(message: $"Are you sure this is your 'Songs' folder?\n{pDialog.SelectedPath}", style: MessageboxStyle.YesNo);
+                        var eResult = CryMessagebox.Create($"Are you sure this is your 'Songs' folder?\n{pDialog.SelectedPath}", MessageboxStyle.YesNo);
                         if (eResult == MessageboxButton.Yes)
                         {
                             Globals.m_xConfigHandler.m_xConfig.m_sOsuSongsFolderPath = pDialog.SelectedPath + "\\";
                             OsuDirectoryTextBox.Text = Globals.m_xConfigHandler.m_xConfig.m_sOsuSongsFolderPath;
                             SaveSettings(sInfo: $"New Osu! Directory:\n{Globals.m_xConfigHandler.m_xConfig.m_sOsuSongsFolderPath}");
-                            _m_xLog.AddEntry(sSender: "Osu Path", sData: $"New directory set.\n{Globals.m_xConfigHandler.m_xConfig.m_sOsuSongsFolderPath}");
+                            _m_xLog.AddEntry("Osu Path", $"New directory set.\n{Globals.m_xConfigHandler.m_xConfig.m_sOsuSongsFolderPath}");
                         }
                         else if (eResult == MessageboxButton.No) return;
                     }
@@ -568,15 +568,15 @@ namespace MileDor.Pages
                         Globals.m_xConfigHandler.m_xConfig.m_sOsuSongsFolderPath = pDialog.SelectedPath + "\\";
                         OsuDirectoryTextBox.Text = Globals.m_xConfigHandler.m_xConfig.m_sOsuSongsFolderPath;
                         SaveSettings(sInfo: $"New Osu! Directory:\n{Globals.m_xConfigHandler.m_xConfig.m_sOsuSongsFolderPath}");
-                        _m_xLog.AddEntry(sSender: "Osu Path", sData: $"New directory set. \n{Globals.m_xConfigHandler.m_xConfig.m_sOsuSongsFolderPath}");
+                        _m_xLog.AddEntry("Osu Path", $"New directory set. \n{Globals.m_xConfigHandler.m_xConfig.m_sOsuSongsFolderPath}");
                     }
                 }
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
-                CryMessagebox.Create(message: "Something went wrong");
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                CryMessagebox.Create("Something went wrong");
             }
         }
 
@@ -585,7 +585,7 @@ namespace MileDor.Pages
             try
             {
                 Globals.m_xConfigHandler.m_xConfig.m_bMediaPlayer = MediaPlayerCheckbox.CheckStatus == CheckState.Checked;
-                eMediaPlayerStateChanged?.Invoke(state: Globals.m_xConfigHandler.m_xConfig.m_bMediaPlayer);
+                eMediaPlayerStateChanged?.Invoke(Globals.m_xConfigHandler.m_xConfig.m_bMediaPlayer);
                 SaveSettings();
             }
             catch (Exception ex)
@@ -608,18 +608,18 @@ namespace MileDor.Pages
                             : Path.GetFullPath(path: MediaDirectoryTextBox.Text + "\\");
                     
                     SaveSettings(sInfo: $"New Media Directory:\n{Globals.m_xConfigHandler.m_xConfig.m_sMediaPath}");
-                    _m_xLog.AddEntry(sSender: "Media Path", sData: $"New directory set.\n{Globals.m_xConfigHandler.m_xConfig.m_sMediaPath}");
+                    _m_xLog.AddEntry("Media Path", $"New directory set.\n{Globals.m_xConfigHandler.m_xConfig.m_sMediaPath}");
                     if (Globals.m_xConfigHandler.m_xConfig.m_bMediaPlayer)
                         eMediaPlayerSourceChanged?.Invoke();
                 }
                 else
-                    CryMessagebox.Create(message: "This doesnt look right, are you sure this is a folder path?");
+                    CryMessagebox.Create("This doesnt look right, are you sure this is a folder path?");
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
-                CryMessagebox.Create(message: "Something went wrong");
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                CryMessagebox.Create("Something went wrong");
             }
         }
 
@@ -635,20 +635,20 @@ namespace MileDor.Pages
                 {
                     if (iResult <= 0)
                     {
-                        CryMessagebox.Create(message: "The timeout can not be lower than 1");
+                        CryMessagebox.Create("The timeout can not be lower than 1");
                         return;
                     }
                     
                     Globals.m_xConfigHandler.m_xConfig.m_iTimeoutTime = iResult;
                     SaveSettings(sInfo: $"New timeout time: {Globals.m_xConfigHandler.m_xConfig.m_iTimeoutTime}s");
                 }
-                else CryMessagebox.Create(message: "Bro thats anything but a digit");
+                else CryMessagebox.Create("Bro thats anything but a digit");
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
-                CryMessagebox.Create(message: "Something went wrong");
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                CryMessagebox.Create("Something went wrong");
             }
         }
 
@@ -663,16 +663,16 @@ namespace MileDor.Pages
                 if (int.TryParse(s: QuoteCooldownTextBox.Text, result: out iResult))
                 {
                     Globals.m_xConfigHandler.m_xConfig.m_iQuoteAwaitTime = iResult;
-                    eCommandCDUpdate.Invoke(sCommand: "!quote", iCooldown: iResult);
+                    eCommandCDUpdate.Invoke("!quote", iResult);
                     SaveSettings(sInfo: $"New Quote cooldown: {Globals.m_xConfigHandler.m_xConfig.m_iQuoteAwaitTime}s");
                 }
-                else CryMessagebox.Create(message: "Bro thats anything but a digit");
+                else CryMessagebox.Create("Bro thats anything but a digit");
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
-                CryMessagebox.Create(message: "Something went wrong");
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                CryMessagebox.Create("Something went wrong");
             }
         }
 
@@ -687,16 +687,16 @@ namespace MileDor.Pages
                 if (int.TryParse(s: BotinfoCooldownTextBox.Text, result: out iResult))
                 {
                     Globals.m_xConfigHandler.m_xConfig.m_iBotInfoAwaitTime = iResult;
-                    eCommandCDUpdate.Invoke(sCommand: "!botinfo", iCooldown: iResult);
+                    eCommandCDUpdate.Invoke("!botinfo", iResult);
                     SaveSettings(sInfo: $"New Botinfo cooldown: {Globals.m_xConfigHandler.m_xConfig.m_iBotInfoAwaitTime}s");
                 }
-                else CryMessagebox.Create(message: "Bro thats anything but a digit");
+                else CryMessagebox.Create("Bro thats anything but a digit");
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
-                CryMessagebox.Create(message: "Something went wrong");
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                CryMessagebox.Create("Something went wrong");
             }
         }
 
@@ -711,16 +711,16 @@ namespace MileDor.Pages
                 if (int.TryParse(s: NpCooldownTextBox.Text, result: out iResult))
                 {
                     Globals.m_xConfigHandler.m_xConfig.m_iNpAwaitTime = iResult;
-                    eCommandCDUpdate.Invoke(sCommand: "!np", iCooldown: iResult);
+                    eCommandCDUpdate.Invoke("!np", iResult);
                     SaveSettings(sInfo: $"New !np cooldown: {Globals.m_xConfigHandler.m_xConfig.m_iNpAwaitTime}s");
                 }
-                else CryMessagebox.Create(message: "Bro thats anything but a digit");
+                else CryMessagebox.Create("Bro thats anything but a digit");
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
-                CryMessagebox.Create(message: "Something went wrong");
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                CryMessagebox.Create("Something went wrong");
             }
         }
 
@@ -735,16 +735,16 @@ namespace MileDor.Pages
                 if (int.TryParse(s: HelpCooldownTextBox.Text, result: out iResult))
                 {
                     Globals.m_xConfigHandler.m_xConfig.m_iHelpAwaitTime = iResult;
-                    eCommandCDUpdate.Invoke(sCommand: "!help", iCooldown: iResult);
+                    eCommandCDUpdate.Invoke("!help", iResult);
                     SaveSettings(sInfo: $"New !help cooldown: {Globals.m_xConfigHandler.m_xConfig.m_iHelpAwaitTime}s");
                 }
-                else CryMessagebox.Create(message: "Bro thats anything but a digit");
+                else CryMessagebox.Create("Bro thats anything but a digit");
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
-                CryMessagebox.Create(message: "Something went wrong");
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                CryMessagebox.Create("Something went wrong");
             }
         }
 
@@ -760,9 +760,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
-                CryMessagebox.Create(message: "Something went wrong");
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                CryMessagebox.Create("Something went wrong");
             }
         }
         
@@ -784,9 +784,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
-                CryMessagebox.Create(message: "Something went wrong");
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                CryMessagebox.Create("Something went wrong");
             }
         }
 
@@ -804,8 +804,8 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
             }
         }
 
@@ -832,7 +832,7 @@ namespace MileDor.Pages
                     Globals.m_xConfigHandler.SaveBranch();
                     _ShowNotification($"New Branch:\n{Globals.m_xBotInfo.GetBranch()}");
                     
-                    if (CryMessagebox.Create(message: "This requires an Bot update, either you do it now or the bot will tell you on the next start that there is an update. Do you want to update now?",
+                    if (CryMessagebox.Create("This requires an Bot update, either you do it now or the bot will tell you on the next start that there is an update. Do you want to update now?",
                             MessageboxStyle.YesNo) == MessageboxButton.Yes)
                     {
                         
@@ -842,9 +842,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
-                CryMessagebox.Create(message: "Something went wrong");
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                CryMessagebox.Create("Something went wrong");
             }
         }
 
@@ -863,8 +863,8 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
                 throw new Exception(message: ex.ToString());
             }
         }
@@ -876,15 +876,15 @@ namespace MileDor.Pages
                 if (!string.IsNullOrWhiteSpace(value: CustomTimeoutTextTextBox.Text))
                     Globals.m_xConfigHandler.m_xConfig.m_sTimeoutText = CustomTimeoutTextTextBox.Text;
                 else
-                    CryMessagebox.Create(message: "You should not let the custom text be empty, either let it be the default text or put something in that is understandable");
+                    CryMessagebox.Create("You should not let the custom text be empty, either let it be the default text or put something in that is understandable");
                 
                 SaveSettings(sInfo: "New timeout custom text");
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
-                CryMessagebox.Create(message: "Something went wrong");
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                CryMessagebox.Create("Something went wrong");
             }
         }
         
@@ -895,15 +895,15 @@ namespace MileDor.Pages
                 if (!string.IsNullOrWhiteSpace(value: CustomPermissionTextTextBox.Text))
                     Globals.m_xConfigHandler.m_xConfig.m_sPermissionText = CustomPermissionTextTextBox.Text;
                 else
-                    CryMessagebox.Create(message: "You should not let the custom text be empty, either let it be the default text or put something in that is understandable");
+                    CryMessagebox.Create("You should not let the custom text be empty, either let it be the default text or put something in that is understandable");
                 
                 SaveSettings(sInfo: "New permitted custom text");
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
-                CryMessagebox.Create(message: "Something went wrong");
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                CryMessagebox.Create("Something went wrong");
             }
         }
 
@@ -914,15 +914,15 @@ namespace MileDor.Pages
                 if (!string.IsNullOrWhiteSpace(value: CustomNotPermittedTextTextBox.Text))
                     Globals.m_xConfigHandler.m_xConfig.m_sNotPermittedText = CustomNotPermittedTextTextBox.Text;
                 else
-                    CryMessagebox.Create(message: "You should not let the custom text be empty, either let it be the default text or put something in that is understandable");
+                    CryMessagebox.Create("You should not let the custom text be empty, either let it be the default text or put something in that is understandable");
                 
                 SaveSettings(sInfo: "New not permitted custom text");
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
-                CryMessagebox.Create(message: "Something went wrong");
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                CryMessagebox.Create("Something went wrong");
             }
         }
         
@@ -933,15 +933,15 @@ namespace MileDor.Pages
                 if (!string.IsNullOrWhiteSpace(value: CustomNpTextTextBox.Text))
                     Globals.m_xConfigHandler.m_xConfig.m_sNpText = CustomNpTextTextBox.Text;
                 else
-                    CryMessagebox.Create(message: "You should not let the custom text be empty, either let it be the default text or put something in that is understandable");
+                    CryMessagebox.Create("You should not let the custom text be empty, either let it be the default text or put something in that is understandable");
                 
                 SaveSettings(sInfo: "New !np custom text");
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
-                CryMessagebox.Create(message: "Something went wrong");
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                CryMessagebox.Create("Something went wrong");
             }
         }
 
@@ -953,9 +953,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
-                CryMessagebox.Create(message: "Something went wrong");
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                CryMessagebox.Create("Something went wrong");
             }
         }
 
@@ -967,8 +967,8 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
             }
         }
         
@@ -1006,8 +1006,8 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
                 return -1;
             }
         }
@@ -1020,8 +1020,8 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(sData: ex.ToString());
-                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                Globals.m_xLogHandler.LogError(ex.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
             }
         }
 

@@ -14,7 +14,7 @@ namespace MileDor.Bot.Command {
         }
 
         internal override bool Execute() {
-            if (feature == EFeatureType.RESPOND) {
+            if (feature == EFeatureType.Respond) {
                 _Bot.RegisterCommand(new RespondCommand(triggerKey, featureParams[0]));
             }
             return true;

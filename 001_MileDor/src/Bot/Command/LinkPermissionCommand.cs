@@ -65,7 +65,7 @@ namespace MileDor.Bot.Command {
             return false;
         }
 
-        private void _Log(string sName, string sDescription, ELogStatus eLogStatus = ELogStatus.INFO) {
+        private void _Log(string sName, string sDescription, ELogStatus eLogStatus = ELogStatus.DEFAULT) {
             try {
                 m_xWindow.m_xMainPage.Log.AddEntry(sName, sDescription, eLogStatus);
             } catch {

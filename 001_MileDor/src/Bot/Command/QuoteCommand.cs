@@ -3,7 +3,6 @@ using System;
 using System.Linq;
 
 using SyriNex.WPF;
-using MileDor.Misc.Utils;
 
 namespace MileDor.Bot.Command
 {

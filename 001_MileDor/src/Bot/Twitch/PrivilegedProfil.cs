@@ -1,6 +1,3 @@
-using MileDor.Bot.Features;
-using SyriNex.Core.Networking;
-using SyriNex.Core.Taskmanager;
 
 namespace MileDor.Bot.Twitch
 {

@@ -371,7 +371,7 @@ namespace MileDor.Bot.Twitch
                     Task.Delay(1000).Wait();
                     lock (xRequest)
                     {
-                        if (xRequest.APIState != ETwitchAPIState.NONE) b = false;
+                        if (xRequest.APIState != ETwitchAPIState.PENDING) b = false;
 
                         if (Globals.m_xIrcBot == null)
                         {
@@ -462,7 +462,7 @@ namespace MileDor.Bot.Twitch
 
         #region Log
 
-        private void _Log(string sInfo, ELogStatus eLogStatus = ELogStatus.INFO)
+        private void _Log(string sInfo, ELogStatus eLogStatus = ELogStatus.DEFAULT)
         {
             try
             {

@@ -11,7 +11,7 @@ namespace MileDor.Bot.Twitch
         internal string RequestParameter { get; private set; } = null;
         internal RequestType RequestType { get; private set; }
         internal HttpStatusCode StatusCode = HttpStatusCode.Unused;
-        internal ETwitchAPIState APIState = ETwitchAPIState.NONE;
+        internal ETwitchAPIState APIState = ETwitchAPIState.PENDING;
 
         #endregion
 

@@ -1,6 +1,5 @@
 using System;
 using Newtonsoft.Json;
-using SyriNex.Extension;
 
 namespace MileDor.Bot.Twitch
 {

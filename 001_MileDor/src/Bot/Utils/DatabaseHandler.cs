@@ -109,7 +109,7 @@ namespace MileDor.Bot.Utils
                 lock (xMutex)
                 {
                     m_SQLConnection.Open();
-                    if (m_SQLConnection.State == ConnectionState.Open)
+                    if (m_SQLConnection.State == System.Data.ConnectionState.Open)
                     {
                         IsPrepaired = true;
                         return true;
@@ -226,7 +226,7 @@ namespace MileDor.Bot.Utils
             }
         }
 
-        private static void _Log(string sInfo, ELogStatus eLogStatus = ELogStatus.debug)
+        private static void _Log(string sInfo, ELogStatus eLogStatus = ELogStatus.DEFAULT)
         {
             Log("DB Info", sInfo, eLogStatus);
         }

@@ -18,7 +18,7 @@ namespace MileDor.Bot.Utils
 
         internal delegate void ListStringEvent(List<string> sInfo);
 
-        internal delegate void LogEvent(string sName, string sDescription, ELogStatus eLogStatus = ELogStatus.debug);
+        internal delegate void LogEvent(string sName, string sDescription, ELogStatus eLogStatus = ELogStatus.DEFAULT);
 
         internal delegate void MSNChangedEvent(string sMSNInfo, bool bPlaying);
 

@@ -7,7 +7,7 @@
  * Picking a game mode finds the game's .cfg file, reads that mode's bindings and raises
  * eSwitchLayout with their virtual key codes.
  */
-using MileDor.Bot.Utils.EventHandler;
+using static MileDor.Bot.Utils.EventHandler;
 using SyriNex;
 using SyriNex.Core;
 using System;

@@ -52,7 +52,7 @@ namespace MileDor.Bot.Utils.Config
             {
                 Globals.m_xLogHandler.LogError(e.ToString());
                 Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), e);
-                _LogMainWindow("Error", "Something went wrong while loading the bot", ELogStatus.Error);
+                _LogMainWindow("Error", "Something went wrong while loading the bot", ELogStatus.ERROR);
             }
         }
 
@@ -126,7 +126,7 @@ namespace MileDor.Bot.Utils.Config
             {
                 Globals.m_xLogHandler.LogError(e.ToString());
                 Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), e);
-                _LogMainWindow("Error", "Something went wrong while loading the bot", ELogStatus.Error);
+                _LogMainWindow("Error", "Something went wrong while loading the bot", ELogStatus.ERROR);
             }
         }
 
@@ -149,7 +149,7 @@ namespace MileDor.Bot.Utils.Config
             {
                 Globals.m_xLogHandler.LogError(e.ToString());
                 Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), e);
-                _LogMainWindow("Error", "Something went wrong while loading the bot", ELogStatus.Error);
+                _LogMainWindow("Error", "Something went wrong while loading the bot", ELogStatus.ERROR);
             }
         }
 
@@ -294,7 +294,7 @@ namespace MileDor.Bot.Utils.Config
             {
                 Globals.m_xLogHandler.LogError(e.ToString());
                 Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), e);
-                _LogMainWindow("Error", "Couldnt get the addon config", ELogStatus.Error);
+                _LogMainWindow("Error", "Couldnt get the addon config", ELogStatus.ERROR);
                 return m_xAddonConfigV1 = new();
             }
         }
@@ -316,7 +316,7 @@ namespace MileDor.Bot.Utils.Config
                     _LogEvent("Conversion failed reverting changes");
                     File.Copy(Globals.m_sBotPath + "Backup\\configs.cfg", Globals.m_sBotPath + "configs.cfg", true);
                     ShowMessageBox("The bot will close now please restart it and let the bot attempt a new the conversion, if that fails please delete your config and create a new one and save your old one somewhere else so that you can recover your commands", MessageboxStyle.Ok);
-                    Environment.Exit(0);
+                    System.Environment.Exit(0);
                 }
                 else
                 {
@@ -499,7 +499,7 @@ namespace MileDor.Bot.Utils.Config
                             }
                             else
                             {
-                                _LogMainWindow("MiniGame Database", "The database folder for the MiniGames databases doesnt exist anymore!", ELogStatus.Warning);
+                                _LogMainWindow("MiniGame Database", "The database folder for the MiniGames databases doesnt exist anymore!", ELogStatus.WARNING);
                             }
                         }
                     }
@@ -554,7 +554,7 @@ namespace MileDor.Bot.Utils.Config
                 {
                     if(!Directory.Exists(m_xConfig.m_sOsuSongsFolderPath))
                     {
-                        _LogMainWindow("Warning", "Could not find Osu! directory. Check if the location changed and assign the new location in the settings", ELogStatus.Warning);
+                        _LogMainWindow("Warning", "Could not find Osu! directory. Check if the location changed and assign the new location in the settings", ELogStatus.WARNING);
                     }
                 }
 
@@ -568,7 +568,7 @@ namespace MileDor.Bot.Utils.Config
             {
                 Globals.m_xLogHandler.LogError(e.ToString());
                 Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), e);
-                _LogMainWindow("Error", "Something went wrong while loading the bot. Your config might be invalid.", ELogStatus.Error);
+                _LogMainWindow("Error", "Something went wrong while loading the bot. Your config might be invalid.", ELogStatus.ERROR);
                 return false;
             }
         }
@@ -589,7 +589,7 @@ namespace MileDor.Bot.Utils.Config
             {
                 Globals.m_xLogHandler.LogError(ex.ToString());
                 Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
-                _LogMainWindow("Error", "Something went wrong while loading the bot", ELogStatus.Error);
+                _LogMainWindow("Error", "Something went wrong while loading the bot", ELogStatus.ERROR);
             }
         }
 
@@ -620,7 +620,7 @@ namespace MileDor.Bot.Utils.Config
             {
                 Globals.m_xLogHandler.LogError(ex.ToString());
                 Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
-                _LogMainWindow("Error", "Something went wrong while loading the bot", ELogStatus.Error);
+                _LogMainWindow("Error", "Something went wrong while loading the bot", ELogStatus.ERROR);
             }
         }
 
@@ -644,7 +644,7 @@ namespace MileDor.Bot.Utils.Config
             {
                 Globals.m_xLogHandler.LogError(ex.ToString());
                 Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
-                _LogMainWindow("Error", "Something went wrong while loading the bot", ELogStatus.Error);
+                _LogMainWindow("Error", "Something went wrong while loading the bot", ELogStatus.ERROR);
             }
         }
         #endregion
@@ -681,7 +681,7 @@ namespace MileDor.Bot.Utils.Config
                     }
                     else
                     {
-                        _LogMainWindow("Error", "The Osu! directory " + sContent + " does not exist anymore.", ELogStatus.Error);
+                        _LogMainWindow("Error", "The Osu! directory " + sContent + " does not exist anymore.", ELogStatus.ERROR);
                     }
                 }
                 else
@@ -697,7 +697,7 @@ namespace MileDor.Bot.Utils.Config
                     }
                     else
                     {
-                        _LogMainWindow("Warning", "Could not find Osu! directory.", ELogStatus.Warning);
+                        _LogMainWindow("Warning", "Could not find Osu! directory.", ELogStatus.WARNING);
                     }
                 }
             }
@@ -858,7 +858,7 @@ namespace MileDor.Bot.Utils.Config
             }
             catch (Exception e)
             {
-                _LogMainWindow("Error", e.ToString(), ELogStatus.Error);
+                _LogMainWindow("Error", e.ToString(), ELogStatus.ERROR);
                 Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), e);
             }
         }
@@ -874,7 +874,7 @@ namespace MileDor.Bot.Utils.Config
                     string sContent = sEntry.Substring(1);
                     if (!Directory.Exists(sContent))
                     {
-                        _LogMainWindow("Media Directory", "Media directory does not exist anymore!", ELogStatus.Ok);
+                        _LogMainWindow("Media Directory", "Media directory does not exist anymore!", ELogStatus.DEFAULT);
                     }
                     else
                     {
@@ -893,7 +893,7 @@ namespace MileDor.Bot.Utils.Config
                 }
                 else
                 {
-                    _LogMainWindow("Error", "Couldnt find media directory.", ELogStatus.Error);
+                    _LogMainWindow("Error", "Couldnt find media directory.", ELogStatus.ERROR);
                 }
             }
             catch(Exception e)
@@ -994,7 +994,7 @@ namespace MileDor.Bot.Utils.Config
             }
             catch (Exception e)
             {
-                _LogMainWindow("Error", "Could not check the saved settings.\n" + e.ToString(), ELogStatus.Error);
+                _LogMainWindow("Error", "Could not check the saved settings.\n" + e.ToString(), ELogStatus.ERROR);
                 Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), e);
             }
         }
@@ -1004,7 +1004,7 @@ namespace MileDor.Bot.Utils.Config
         {
             try
             {
-                MessageboxButton eButton = MessageboxButton.Error;
+                MessageboxButton eButton = MessageboxButton.Canceled;
                 m_xMainWindow.Dispatcher.Invoke(() =>
                 {
                     eButton = CryMessagebox.Create(sText, eStyle);
@@ -1013,7 +1013,7 @@ namespace MileDor.Bot.Utils.Config
             }
             catch (Exception e)
             {
-                _LogMainWindow("Error", "Could not check the saved settings.\n" + e.ToString(), ELogStatus.Error);
+                _LogMainWindow("Error", "Could not check the saved settings.\n" + e.ToString(), ELogStatus.ERROR);
                 Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), e);
                 throw;
             }
@@ -1023,7 +1023,7 @@ namespace MileDor.Bot.Utils.Config
         {
             try
             {
-                foreach (var sDirectory in Directory.GetDirectories(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)))
+                foreach (var sDirectory in Directory.GetDirectories(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData)))
                 {
                     if (sDirectory.EndsWith("osu!"))
                     {
@@ -1058,7 +1058,7 @@ namespace MileDor.Bot.Utils.Config
             }
         }
 
-        private void _LogMainWindow(string sName, string sDescription, ELogStatus eLogStatus = ELogStatus.Ok)
+        private void _LogMainWindow(string sName, string sDescription, ELogStatus eLogStatus = ELogStatus.DEFAULT)
         {
             try
             {
@@ -1068,7 +1068,7 @@ namespace MileDor.Bot.Utils.Config
             {
                 Globals.m_xLogHandler.LogError(e.ToString());
                 Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), e);
-                _LogMainWindow("Error", "Something went wrong while loading the bot", ELogStatus.Error);
+                _LogMainWindow("Error", "Something went wrong while loading the bot", ELogStatus.ERROR);
             }
         }
     }

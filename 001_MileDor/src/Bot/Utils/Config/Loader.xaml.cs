@@ -1,15 +1,7 @@
 using SyriNex;
 using SyriNex.Core;
-using SyriNex.Core.Config;
-using SyriNex.Core.Profiles;
-using SyriNex.Core.Settings;
-using SyriNex.Core.Taskmanager;
-using SyriNex.Navigation;
 using SyriNex.Network;
-using SyriNex.Util;
 using SyriNex.WPF;
-using SyriNex.WPF.StatusBar;
-using SyriNex.WPF.ToggleSlider;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -24,7 +16,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.IO;
 using MileDor.Update;
-using MileDor.ProfileManager;
 using MileDor.Bot.Utils.Info;
 using System.Net;
 using System.Reflection;
@@ -92,9 +83,9 @@ namespace MileDor.Bot.Utils.Config
             }
             catch(Exception e)
             {
-                CryMessagebox.Create("Welp something fuck the load up, please check CrashReport.txt for more infos.", MessageboxStyle.ERROR);
+                CryMessagebox.Create("Welp something fuck the load up, please check CrashReport.txt for more infos.", MessageboxStyle.Ok);
                 File.AppendAllText(Globals.m_sBotPath + "CrashReport.txt", e?.ToString() ?? "", Encoding.UTF8);
-                Environment.Exit(1);
+                System.Environment.Exit(1);
             }
         }
 

@@ -33,7 +33,7 @@ namespace MileDor.Bot.Utils.Environment
                         {
                             Name = "thread" + i.ToString(),
                             InfoText = "Thread " + i.ToString(),
-                            CheckStatusSilent = affinity[i] == '1' ? SyriNex.WPF.CheckState.UNCHECKED : SyriNex.WPF.CheckState.CHECKED
+                            CheckStatusSilent = affinity[i] == '1' ? SyriNex.WPF.CheckState.Unchecked : SyriNex.WPF.CheckState.Checked
                         };
 
                         this.ThreadWrapPanel.Children.Add(check_box);
@@ -58,7 +58,7 @@ namespace MileDor.Bot.Utils.Environment
                 foreach (System.Windows.Controls.Control control in this.ThreadWrapPanel.Children)
                 {
                     if (control is SyriNex.WPF.CheckBox)
-                        affinity += (((SyriNex.WPF.CheckBox)control).CheckStatus == SyriNex.WPF.CheckState.CHECKED ? 0 : 1).ToString();
+                        affinity += (((SyriNex.WPF.CheckBox)control).CheckStatus == SyriNex.WPF.CheckState.Checked ? 0 : 1).ToString();
                 }
 
                 if (Globals.m_xEnvironmentController.Validate(affinity, out char[] mask))

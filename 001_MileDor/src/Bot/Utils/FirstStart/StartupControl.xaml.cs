@@ -59,8 +59,8 @@ namespace MileDor.Bot.Utils.FirstStart
             OptionalSettings xOptionalSettings = (OptionalSettings)this.lxInteractionPages[2];
             ConfigV2 xConfig = new ConfigV2();
 
-            xConfig.m_bNpMSN = xBasicSettings.NpMSNCheckbox.CheckStatus == SyriNex.WPF.CheckState.checkedd;
-            xConfig.m_bNp = xBasicSettings.NpCheckbox.CheckStatus == SyriNex.WPF.CheckState.checkedd;
+            xConfig.m_bNpMSN = xBasicSettings.NpMSNCheckbox.CheckStatus == SyriNex.WPF.CheckState.Checked;
+            xConfig.m_bNp = xBasicSettings.NpCheckbox.CheckStatus == SyriNex.WPF.CheckState.Checked;
             if (xConfig.m_bNpMSN || xConfig.m_bNp)
             {
                 if (Directory.Exists(xOsuSettings.OsuDirectoryTextBox.Text))
@@ -77,20 +77,20 @@ namespace MileDor.Bot.Utils.FirstStart
                     this.FinishButton.IsEnabled = true;
                     return false;
                 }
-                xConfig.m_bNpAutoPost = xOsuSettings.NpAutopostCheckbox.CheckStatus == SyriNex.WPF.CheckState.checkedd;
-                xConfig.m_bNewOsuWebsite = xOsuSettings.NewOsuWebsiteCheckbox.CheckStatus == SyriNex.WPF.CheckState.checkedd;
-                xConfig.m_bPostCS = xOsuSettings.NpCSCheckbox.CheckStatus == SyriNex.WPF.CheckState.checkedd;
-                xConfig.m_bPostOD = xOsuSettings.NpODCheckbox.CheckStatus == SyriNex.WPF.CheckState.checkedd;
-                xConfig.m_bPostHP = xOsuSettings.NpHPCheckbox.CheckStatus == SyriNex.WPF.CheckState.checkedd;
-                xConfig.m_bPostAR = xOsuSettings.NpARCheckbox.CheckStatus == SyriNex.WPF.CheckState.checkedd;
-                xConfig.m_bShowCS = xOsuSettings.CSCheckbox.CheckStatus == SyriNex.WPF.CheckState.checkedd;
-                xConfig.m_bShowOD = xOsuSettings.ODCheckbox.CheckStatus == SyriNex.WPF.CheckState.checkedd;
-                xConfig.m_bShowHP = xOsuSettings.HPCheckbox.CheckStatus == SyriNex.WPF.CheckState.checkedd;
-                xConfig.m_bShowAR = xOsuSettings.ARCheckbox.CheckStatus == SyriNex.WPF.CheckState.checkedd;
+                xConfig.m_bNpAutoPost = xOsuSettings.NpAutopostCheckbox.CheckStatus == SyriNex.WPF.CheckState.Checked;
+                xConfig.m_bNewOsuWebsite = xOsuSettings.NewOsuWebsiteCheckbox.CheckStatus == SyriNex.WPF.CheckState.Checked;
+                xConfig.m_bPostCS = xOsuSettings.NpCSCheckbox.CheckStatus == SyriNex.WPF.CheckState.Checked;
+                xConfig.m_bPostOD = xOsuSettings.NpODCheckbox.CheckStatus == SyriNex.WPF.CheckState.Checked;
+                xConfig.m_bPostHP = xOsuSettings.NpHPCheckbox.CheckStatus == SyriNex.WPF.CheckState.Checked;
+                xConfig.m_bPostAR = xOsuSettings.NpARCheckbox.CheckStatus == SyriNex.WPF.CheckState.Checked;
+                xConfig.m_bShowCS = xOsuSettings.CSCheckbox.CheckStatus == SyriNex.WPF.CheckState.Checked;
+                xConfig.m_bShowOD = xOsuSettings.ODCheckbox.CheckStatus == SyriNex.WPF.CheckState.Checked;
+                xConfig.m_bShowHP = xOsuSettings.HPCheckbox.CheckStatus == SyriNex.WPF.CheckState.Checked;
+                xConfig.m_bShowAR = xOsuSettings.ARCheckbox.CheckStatus == SyriNex.WPF.CheckState.Checked;
             }
 
-            xConfig.m_bDisableHardwareAcceleration = xOptionalSettings.HardwareAccelerationCheckbox.CheckStatus != SyriNex.WPF.CheckState.checkedd;
-            xConfig.m_bQuote = xOptionalSettings.QuoteCheckbox.CheckStatus == SyriNex.WPF.CheckState.checkedd;
+            xConfig.m_bDisableHardwareAcceleration = xOptionalSettings.HardwareAccelerationCheckbox.CheckStatus != SyriNex.WPF.CheckState.Checked;
+            xConfig.m_bQuote = xOptionalSettings.QuoteCheckbox.CheckStatus == SyriNex.WPF.CheckState.Checked;
 
             File.WriteAllLines(Globals.m_sBotPath + "configs.cfg", new string[] { $"[{Globals.m_xBotInfo.GetBranch()}]", "Ver.2", Newtonsoft.Json.JsonConvert.SerializeObject(xConfig) });
             return true;
@@ -100,7 +100,7 @@ namespace MileDor.Bot.Utils.FirstStart
         {
             BasicSettings xBasicSettings = (BasicSettings)this.lxInteractionPages[0];
             Profil xProfil;
-            if (xBasicSettings.PrebuildCheckbox.CheckStatus == SyriNex.WPF.CheckState.checkedd)
+            if (xBasicSettings.PrebuildCheckbox.CheckStatus == SyriNex.WPF.CheckState.Checked)
             {
                 if (string.IsNullOrEmpty(xBasicSettings.PrebuildChannelTextbox.Text))
                 {
@@ -152,7 +152,7 @@ namespace MileDor.Bot.Utils.FirstStart
                 {
                     Directory.CreateDirectory(Globals.m_sBotPath + "profiles");
                 }
-                if (xBasicSettings.PrebuildCheckbox.CheckStatus == SyriNex.WPF.CheckState.checkedd)
+                if (xBasicSettings.PrebuildCheckbox.CheckStatus == SyriNex.WPF.CheckState.Checked)
                 {
                     File.WriteAllLines(Globals.m_sBotPath + @"profiles\default.prf", new string[] { ";" + xProfil.sChannelName });
                 }
@@ -168,6 +168,40 @@ namespace MileDor.Bot.Utils.FirstStart
             return true;
         }
 
+        /// <summary>
+        /// Reads a profile back as _CreateProfil writes it: the ';ip', ';port', ';bot', ';oauth' and ';chan'
+        /// lines, or only ';chan' for the prebuilt account.
+        /// </summary>
+        internal static Profil ReadProfil(string sPath)
+        {
+            string[] asValues = File.ReadAllLines(sPath).Where(sLine => sLine.StartsWith(";")).Select(sLine => sLine.Substring(1).Trim()).ToArray();
+            if (asValues.Length == 1)
+            {
+                return new Profil()
+                {
+                    sProfilName = Path.GetFileNameWithoutExtension(sPath),
+                    sIP = "irc.twitch.tv",
+                    iPort = 6667,
+                    sBotName = "demo_chat_account",
+                    sOAuth = "oauth:<TWITCH_OAUTH_TOKEN>",
+                    sChannelName = asValues[0]
+                };
+            }
+            if (asValues.Length != 5 || !int.TryParse(asValues[1], out int iPort))
+            {
+                throw new Exception("Not a valid profile: " + sPath);
+            }
+            return new Profil()
+            {
+                sProfilName = Path.GetFileNameWithoutExtension(sPath),
+                sIP = asValues[0],
+                iPort = iPort,
+                sBotName = asValues[2],
+                sOAuth = asValues[3],
+                sChannelName = asValues[4]
+            };
+        }
+
         private void BackButton_PreviewMouseLeftButtonUp(object sender, EventArgs e)
         {
             try
@@ -178,8 +212,8 @@ namespace MileDor.Bot.Utils.FirstStart
                         if (lxInteractionPages[i].Name == ((Page)InteractionFrame.Content).Name)
                         {
                             if ((lxInteractionPages[i - 1].Name == "osu") &&
-                                ((BasicSettings)lxInteractionPages[0]).NpCheckbox.CheckStatus == SyriNex.WPF.CheckState.@unchecked &&
-                                ((BasicSettings)lxInteractionPages[0]).NpMSNCheckbox.CheckStatus == SyriNex.WPF.CheckState.@unchecked)
+                                ((BasicSettings)lxInteractionPages[0]).NpCheckbox.CheckStatus == SyriNex.WPF.CheckState.Unchecked &&
+                                ((BasicSettings)lxInteractionPages[0]).NpMSNCheckbox.CheckStatus == SyriNex.WPF.CheckState.Unchecked)
                             {
                                 InteractionFrame.Content = lxInteractionPages[i - 2];
                                 break;
@@ -206,8 +240,8 @@ namespace MileDor.Bot.Utils.FirstStart
                         if (lxInteractionPages[i].Name == ((Page)InteractionFrame.Content).Name)
                         {
                             if ((lxInteractionPages[i + 1].Name == "osu") &&
-                                ((BasicSettings)lxInteractionPages[0]).NpCheckbox.CheckStatus == SyriNex.WPF.CheckState.@unchecked &&
-                                ((BasicSettings)lxInteractionPages[0]).NpMSNCheckbox.CheckStatus == SyriNex.WPF.CheckState.@unchecked)
+                                ((BasicSettings)lxInteractionPages[0]).NpCheckbox.CheckStatus == SyriNex.WPF.CheckState.Unchecked &&
+                                ((BasicSettings)lxInteractionPages[0]).NpMSNCheckbox.CheckStatus == SyriNex.WPF.CheckState.Unchecked)
                             {
                                 InteractionFrame.Content = lxInteractionPages[i + 2];
                                 break;

@@ -28,14 +28,14 @@ namespace MileDor.Bot.Utils.FirstStart.SubPages
 
         private void NpMSNCheckbox_CheckBoxItemClicked(object sender, EventArgs e)
         {
-            if (this.NpMSNCheckbox.CheckStatus == CheckState.checkedd)
-                NpCheckbox.CheckStatus = CheckState.@unchecked;
+            if (this.NpMSNCheckbox.CheckStatus == CheckState.Checked)
+                NpCheckbox.CheckStatus = CheckState.Unchecked;
         }
 
         private void NpCheckbox_CheckBoxItemClicked(object sender, EventArgs e)
         {
-            if (this.NpCheckbox.CheckStatus == CheckState.checkedd)
-                this.NpMSNCheckbox.CheckStatus = CheckState.@unchecked;
+            if (this.NpCheckbox.CheckStatus == CheckState.Checked)
+                this.NpMSNCheckbox.CheckStatus = CheckState.Unchecked;
         }
 
         private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)
@@ -48,14 +48,14 @@ namespace MileDor.Bot.Utils.FirstStart.SubPages
 
         private void CustomCheckbox_CheckBoxItemClicked(object sender, EventArgs e)
         {
-            this.PrebuildCheckbox.CheckStatusSilent = CheckState.@unchecked;
+            this.PrebuildCheckbox.CheckStatusSilent = CheckState.Unchecked;
             PrebuildGrid.Visibility = System.Windows.Visibility.Collapsed;
             CustomGrid.Visibility = System.Windows.Visibility.Visible;
         }
 
         private void PrebuildCheckbox_CheckBoxItemClicked(object sender, EventArgs e)
         {
-            this.CustomCheckbox.CheckStatusSilent = CheckState.@unchecked;
+            this.CustomCheckbox.CheckStatusSilent = CheckState.Unchecked;
             CustomGrid.Visibility = System.Windows.Visibility.Collapsed;
             PrebuildGrid.Visibility = System.Windows.Visibility.Visible;
         }
@@ -70,7 +70,7 @@ namespace MileDor.Bot.Utils.FirstStart.SubPages
             try
             {
                 Profil xProfil;
-                if (PrebuildCheckbox.CheckStatus == CheckState.checkedd)
+                if (PrebuildCheckbox.CheckStatus == CheckState.Checked)
                 {
                     string sChannelName = "";
                     if (this.PrebuildChannelTextbox.Dispatcher.Invoke(() => string.IsNullOrEmpty(sChannelName = this.PrebuildChannelTextbox.Text)))

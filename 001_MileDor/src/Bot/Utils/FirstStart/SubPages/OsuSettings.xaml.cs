@@ -35,7 +35,7 @@ namespace MileDor.Bot.Utils.FirstStart.SubPages
         {
             try
             {
-                string[] asFolders = Directory.GetDirectories(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
+                string[] asFolders = Directory.GetDirectories(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData));
 
                 foreach (string sFolder in asFolders)
                 {
@@ -69,11 +69,11 @@ namespace MileDor.Bot.Utils.FirstStart.SubPages
                     if (!xFolderBrowserDialog.SelectedPath.Contains("songs") && !xFolderBrowserDialog.SelectedPath.Contains("Songs"))
                     {
                         var mbRes = SyriNex.CryMessagebox.Create("Are you sure this is your 'Songs' folder?\n" + xFolderBrowserDialog.SelectedPath, SyriNex.MessageboxStyle.YesNo);
-                        if (mbRes == SyriNex.MessageboxButton.Button1)
+                        if (mbRes == SyriNex.MessageboxButton.Yes)
                         {
                             OsuDirectoryTextBox.Text = xFolderBrowserDialog.SelectedPath + "\\";
                         }
-                        else if (mbRes == SyriNex.MessageboxButton.Button2)
+                        else if (mbRes == SyriNex.MessageboxButton.No)
                         {
                             return;
                         }
