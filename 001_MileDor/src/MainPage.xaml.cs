@@ -7,6 +7,7 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Windows;
+using System.Windows.Interop;
 using System.Windows.Media;
 using MileDor.Bot.Utils.Info;
 using MileDor.MediaPlayer;
