@@ -44,6 +44,7 @@ namespace MileDor
                 m_xSettingsPage = new SettingsPage();
                 m_xLinkPermissionPage = new LinkPermissionPage();
 
+                m_xSettingsPage._m_xLog = m_xMainPage.Log;
                 m_xSettingsPage.eMediaPlayerStateChanged += MediaPlayerStateChanged;
                 m_xSettingsPage.eMediaPlayerSourceChanged += AddMediaplayer;
 
