@@ -168,40 +168,6 @@ namespace MileDor.Bot.Utils.FirstStart
             return true;
         }
 
-        /// <summary>
-        /// Reads a profile back as _CreateProfil writes it: the ';ip', ';port', ';bot', ';oauth' and ';chan'
-        /// lines, or only ';chan' for the prebuilt account.
-        /// </summary>
-        internal static Profil ReadProfil(string sPath)
-        {
-            string[] asValues = File.ReadAllLines(sPath).Where(sLine => sLine.StartsWith(";")).Select(sLine => sLine.Substring(1).Trim()).ToArray();
-            if (asValues.Length == 1)
-            {
-                return new Profil()
-                {
-                    sProfilName = Path.GetFileNameWithoutExtension(sPath),
-                    sIP = "irc.twitch.tv",
-                    iPort = 6667,
-                    sBotName = "demo_chat_account",
-                    sOAuth = "oauth:<TWITCH_OAUTH_TOKEN>",
-                    sChannelName = asValues[0]
-                };
-            }
-            if (asValues.Length != 5 || !int.TryParse(asValues[1], out int iPort))
-            {
-                throw new Exception("Not a valid profile: " + sPath);
-            }
-            return new Profil()
-            {
-                sProfilName = Path.GetFileNameWithoutExtension(sPath),
-                sIP = asValues[0],
-                iPort = iPort,
-                sBotName = asValues[2],
-                sOAuth = asValues[3],
-                sChannelName = asValues[4]
-            };
-        }
-
         private void BackButton_PreviewMouseLeftButtonUp(object sender, EventArgs e)
         {
             try
