@@ -196,6 +196,8 @@ namespace SyriNex.Network.Tests
 				Assert.Equal(acData, File.ReadAllBytes(Path.Combine(sName is "one.bin" or "two.txt" ? sServerDir : sClientDir, sName)));
 			xClient.Dispose();
 			xServer.Dispose();
+			foreach (string sDir in new[] { sServerDir, sClientDir, sSource })
+				Directory.Delete(sDir, true);
 		}
 
 		[Theory(Timeout = 30000)]
@@ -299,6 +301,8 @@ namespace SyriNex.Network.Tests
 				Assert.Equal(aacData[i], File.ReadAllBytes(Path.Combine(sTarget, asRelative[i])));
 			xClient.Dispose();
 			xServer.Dispose();
+			Directory.Delete(sSource, true);
+			Directory.Delete(Path.GetDirectoryName(sTarget), true);
 		}
 
 		[Fact(Timeout = 30000)]
