@@ -276,7 +276,7 @@ namespace MileDor.Bot.Utils.Config
 
 
                     this.xUpdateControl.Dispatcher.Invoke(new Func<Visibility>(() => { return xUpdateControl.Visibility = Visibility.Visible; }));
-                    while(xUpdateControl.Visibility == Visibility.Visible)
+                    while(xUpdateControl.Dispatcher.Invoke(() => xUpdateControl.Visibility) == Visibility.Visible)
                     {
                         await Task.Delay(200);
                     }
