@@ -1,7 +1,8 @@
 /*
  * The main window: hosts the program's pages in one frame and switches between them with the side
  * menu. Main, the settings and the link permissions live as long as the window; the other pages
- * are made when they are first opened, since they need the loaded config or the network.
+ * are made when they are first opened, since they need the loaded config or the network. The
+ * connection page shows the profile the bot last reported, with its channel's Twitch data.
  */
 using System;
 using System.IO;
@@ -9,6 +10,7 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
+using MileDor.Bot.Twitch;
 using MileDor.Bot.Utils.Info;
 using MileDor.MediaPlayer;
 using MileDor.Pages;
@@ -145,6 +147,11 @@ namespace MileDor
             {
                 if (!Dispatcher.CheckAccess())
                 {
+                    // the bot reports the connection from its own thread, which may wait for the channel's Twitch data
+                    if (eState == ConnectionState.Connected && Globals.m_xRestClient != null)
+                    {
+                        xProfil.xUserData = Globals.m_xRestClient.RequestUserData(xProfil.sChannelName).Item2 as TwitchUser;
+                    }
                     Dispatcher.Invoke(() => ConnectionStateChanged(eState, xProfil));
                     return;
                 }
@@ -173,7 +180,15 @@ namespace MileDor
                         PageFrame.Content = m_xMainPage;
                         break;
                     case "Commands":
-                        PageFrame.Content = m_xCommandsPage ??= new Commands();
+                        if (m_xCommandsPage == null)
+                        {
+                            m_xCommandsPage = new Commands();
+                            foreach (var xCommand in Globals.m_xConfigHandler.m_xConfig.m_lxCommands)
+                            {
+                                m_xCommandsPage.CommandsViewerControl.AddEntry(xCommand);
+                            }
+                        }
+                        PageFrame.Content = m_xCommandsPage;
                         break;
                     case "Info":
                         m_xInfoPage ??= new Info();

@@ -102,6 +102,7 @@ namespace MileDor.Bot.Commands.Usercontrols
             try
             {
             AddEntry(xCommand);
+            if (xCommand.eFeature == EFeatureType.Timer) xCommand.StartTimer();
             lock (Globals.m_xConfigHandler.m_xConfig.m_lxCommands)
             {
             Globals.m_xConfigHandler.m_xConfig.m_lxCommands.Add(xCommand);
@@ -150,6 +151,7 @@ namespace MileDor.Bot.Commands.Usercontrols
             return;
             }
 
+            m_xCommandsToRemove.First().Dispose();
             lock (Globals.m_xConfigHandler.m_xConfig.m_lxCommands) {
             Globals.m_xConfigHandler.m_xConfig.m_lxCommands.Remove(m_xCommandsToRemove.First());
             }
