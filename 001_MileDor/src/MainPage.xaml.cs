@@ -7,6 +7,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
@@ -147,11 +148,6 @@ namespace MileDor
             {
                 if (!Dispatcher.CheckAccess())
                 {
-                    // the bot reports the connection from its own thread, which may wait for the channel's Twitch data
-                    if (eState == ConnectionState.Connected && Globals.m_xRestClient != null)
-                    {
-                        xProfil.xUserData = Globals.m_xRestClient.RequestUserData(xProfil.sChannelName).Item2 as TwitchUser;
-                    }
                     Dispatcher.Invoke(() => ConnectionStateChanged(eState, xProfil));
                     return;
                 }
@@ -161,7 +157,25 @@ namespace MileDor
                 if (eState == ConnectionState.Connected)
                 {
                     _ = m_xMainPage.ChangeTwitchSourceAsync(xProfil.sChannelName);
+                    _ = _SetChannelDataAsync(xProfil);
                 }
+            }
+            catch (Exception e)
+            {
+                Globals.m_xLogHandler.LogError(e.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), e);
+            }
+        }
+
+        /// <summary>
+        /// Asks for the channel's Twitch data off the UI thread and the bot's read loop, and shows it on the connection page.
+        /// </summary>
+        private async Task _SetChannelDataAsync(Profil xProfil)
+        {
+            try
+            {
+                xProfil.xUserData = await Task.Run(() => Globals.m_xRestClient.RequestUserData(xProfil.sChannelName).Item2 as TwitchUser);
+                m_xConnectionInfoPage = new ConnectionInfo(xProfil);
             }
             catch (Exception e)
             {
