@@ -39,15 +39,15 @@ namespace MileDor
         {
             try
             {
-                // 1. the logs and the shared state (the path, the exception manager and the statistics are set in Globals)
+                // the logs and the shared state (the path, the exception manager and the statistics are set in Globals)
                 Globals.m_xLogHandler = new LogHandler(Globals.m_sBotPath + "NetLog.txt", Globals.m_sBotPath + "TwitchAPILog.txt", Globals.m_sBotPath + "ErrorLog.txt");
                 Globals.m_sMsnSong = "-";
                 Globals.m_sMsnDiff = "";
 
-                // the start's windows close one after the other; from step 5 on the main window ends the program
+                // the start's windows close one after the other; once the main window is shown, closing it ends the program
                 ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
-                // 2. the loader: its update check waits on async code, so it runs on a worker thread
+                // the loader: its update check waits on async code, so it runs on a worker thread
                 Loader xLoader = new Loader();
                 Window xLoaderWindow = new Window { Content = xLoader, Title = "DordaTor", Width = 400, Height = 300, WindowStartupLocation = WindowStartupLocation.CenterScreen };
                 xLoaderWindow.Show();
@@ -57,7 +57,7 @@ namespace MileDor
                     xLoader.StartBotPreperations();
                 });
 
-                // 3. the first start: the wizard writes what is missing of the config and the profile
+                // the first start: the wizard writes what is missing of the config and the profile
                 bool bConfig = File.Exists(Globals.m_sBotPath + "configs.cfg");
                 bool bProfil = File.Exists(Globals.m_sBotPath + @"profiles\default.prf");
                 if (!bConfig || !bProfil)
@@ -78,7 +78,7 @@ namespace MileDor
                     }
                 }
 
-                // 4. the main window, the config and the profile; the branch is shown before the config handler exists, so it asks for no update
+                // the main window, the config and the profile; the branch is shown before the config handler exists, so it asks for no update
                 MainPage xMainPage = new MainPage();
                 xMainPage.m_xSettingsPage.UpdateBranchCombobox.SelectedItem = Globals.m_xBotInfo.GetBranch().ToString();
                 Globals.m_xConfigHandler = new ConfigHandler(xMainPage);
@@ -94,7 +94,7 @@ namespace MileDor
 
                 Bot.Utils.EventHandler.LogEvent xLog = (sName, sDescription, eLogStatus) => xMainPage.m_xMainPage.Log.AddEntry(sName, sDescription, eLogStatus);
 
-                // 5. Twitch sign-in (AuthLogin ends the program when it is closed without a token), the REST client and the environment
+                // Twitch sign-in (AuthLogin ends the program when it is closed without a token), the REST client and the environment
                 AuthLogin xAuthLogin = new AuthLogin();
                 xAuthLogin.Log += xLog.Invoke;
                 xAuthLogin.ShowDialog();
@@ -122,7 +122,7 @@ namespace MileDor
                 ShutdownMode = ShutdownMode.OnMainWindowClose;
                 xMainPage.Show();
 
-                // 6. the bot: connect and join, the chatters' table, the read loop, the commands, osu! MSN and the timer commands
+                // the bot: connect and join, the chatters' table, the read loop, the commands, osu! MSN and the timer commands
                 m_xBot = new Bot.Bot();
                 m_xBot.Log += xLog;
                 m_xBot.ConnectionStateChanged += xMainPage.ConnectionStateChanged;
@@ -181,7 +181,7 @@ namespace MileDor
             }
         }
 
-        // 8. the statistics are kept, the bot and osu! MSN stopped and the collected errors reported
+        // the statistics are kept, the bot and osu! MSN stopped and the collected errors reported
         private void Application_Exit(object sender, ExitEventArgs e)
         {
             try
