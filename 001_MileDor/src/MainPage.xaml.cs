@@ -1,14 +1,17 @@
 /*
  * The main window: hosts the program's pages in one frame and switches between them with the side
  * menu. Main, the settings and the link permissions live as long as the window; the other pages
- * are made when they are first opened, since they need the loaded config or the network.
+ * are made when they are first opened, since they need the loaded config or the network. The
+ * connection page shows the profile the bot last reported, with its channel's Twitch data.
  */
 using System;
 using System.IO;
 using System.Reflection;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
+using MileDor.Bot.Twitch;
 using MileDor.Bot.Utils.Info;
 using MileDor.MediaPlayer;
 using MileDor.Pages;
@@ -154,7 +157,25 @@ namespace MileDor
                 if (eState == ConnectionState.Connected)
                 {
                     _ = m_xMainPage.ChangeTwitchSourceAsync(xProfil.sChannelName);
+                    _ = _SetChannelDataAsync(xProfil);
                 }
+            }
+            catch (Exception e)
+            {
+                Globals.m_xLogHandler.LogError(e.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), e);
+            }
+        }
+
+        /// <summary>
+        /// Asks for the channel's Twitch data off the UI thread and the bot's read loop, and shows it on the connection page.
+        /// </summary>
+        private async Task _SetChannelDataAsync(Profil xProfil)
+        {
+            try
+            {
+                xProfil.xUserData = await Task.Run(() => Globals.m_xRestClient.RequestUserData(xProfil.sChannelName).Item2 as TwitchUser);
+                m_xConnectionInfoPage = new ConnectionInfo(xProfil);
             }
             catch (Exception e)
             {
@@ -173,7 +194,15 @@ namespace MileDor
                         PageFrame.Content = m_xMainPage;
                         break;
                     case "Commands":
-                        PageFrame.Content = m_xCommandsPage ??= new Commands();
+                        if (m_xCommandsPage == null)
+                        {
+                            m_xCommandsPage = new Commands();
+                            foreach (var xCommand in Globals.m_xConfigHandler.m_xConfig.m_lxCommands)
+                            {
+                                m_xCommandsPage.CommandsViewerControl.AddEntry(xCommand);
+                            }
+                        }
+                        PageFrame.Content = m_xCommandsPage;
                         break;
                     case "Info":
                         m_xInfoPage ??= new Info();
