@@ -4,8 +4,9 @@
  * them from bytes. Assembly resolution is hooked first, so dependencies the runtime cannot find on
  * disk are served from this executable's embedded resources. The branch is settled in order of
  * precedence: the value already in UpdaterProperties, then the config file's first line (only
- * while that value is STABLE), then BRANCH= and PROJECT= start arguments. Failures are appended to
- * UpdaterLog.txt, and the window opens only after every step succeeded.
+ * while that value is STABLE), then BRANCH= and PROJECT= start arguments; SERVER= names the update
+ * server's host. Failures are appended to UpdaterLog.txt, and the window opens only after every
+ * step succeeded.
  */
 using System;
 using System.IO;
@@ -134,6 +135,11 @@ namespace UpdaterWPF
                                 // is also stored.
                                 UpdaterProperties.m_sProject = sArg[1];
                             }
+                        }
+                        else if (sStartupArg.StartsWith("SERVER="))
+                        {
+                            // e.g. SERVER=127.0.0.1 for the stand-in in stubs/
+                            UpdaterProperties.m_sServer = sStartupArg.Split(new string[] { "=" }, 2, StringSplitOptions.None)[1];
                         }
                     }
                 }

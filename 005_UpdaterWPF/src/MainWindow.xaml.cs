@@ -38,7 +38,7 @@ namespace UpdaterWPF
 
         object m_xLogLockObject = new object();
 
-        const string sDefaultDNS = "updates.example";
+        string sDefaultDNS = UpdaterProperties.m_sServer;
         const int iDefaultPort = 61321;
 
         ManualResetEvent m_xBranchInfoSetEvent = new ManualResetEvent(false);
