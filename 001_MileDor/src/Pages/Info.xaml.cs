@@ -123,7 +123,7 @@ namespace MileDor.Pages
             try
             {
                 IPAddress lxAddr = null;
-                foreach (var xIP in Dns.GetHostEntry("changelog.example").AddressList)
+                foreach (var xIP in Dns.GetHostEntry(Globals.m_xConfigHandler.m_xConfig.m_sChangelogHost).AddressList)
                 {
                     if (xIP.AddressFamily == AddressFamily.InterNetwork)
                     {

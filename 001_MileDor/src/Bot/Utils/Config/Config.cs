@@ -175,6 +175,10 @@ namespace MileDor.Bot.Utils.Config
         internal KeyCounterDesignSettings m_xKeyCounterDesignSettings = new KeyCounterDesignSettings();
         [JsonProperty(PropertyName = "ErrorCollection")]
         internal bool m_bErrorCollection = true;
+        [JsonProperty(PropertyName = "ChangelogHost")]
+        internal string m_sChangelogHost = "changelog.example";
+        [JsonProperty(PropertyName = "UpdateUrl")]
+        internal string m_sUpdateUrl = "https://updates.example/updater/";
         [JsonProperty(PropertyName = "LinkPermittedUser")]
         internal List<PermanentUserInfo> m_lxLinkPermittedUser = new List<PermanentUserInfo>();
         internal List<UserInfo> m_lxTempLinkPermittedUser = new List<UserInfo>();

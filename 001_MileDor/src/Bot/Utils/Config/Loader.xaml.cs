@@ -4,6 +4,7 @@ using SyriNex.Network;
 using SyriNex.WPF;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Data;
 using System.Text;
 using System.Windows;
@@ -22,6 +23,7 @@ using System.Reflection;
 using Microsoft.Win32;
 using System.Drawing.Imaging;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using System.Diagnostics;
 using System.IO.Compression;
 
@@ -143,7 +145,7 @@ namespace MileDor.Bot.Utils.Config
                 var sCurrentVersion = !File.Exists(Globals.m_sBotPath + "Updater.exe") ? "1.0.0.0" : FileVersionInfo.GetVersionInfo(Globals.m_sBotPath + "Updater.exe").FileVersion;
 
                 //Download new version
-                var uri = new Uri(@"https://updates.example/updater/version.cfg");
+                var uri = new Uri(_GetUpdateUrl() + "version.cfg");
                 wc.DownloadFileAsync(uri, Globals.m_sBotPath + "UpdaterVer.cfg");
                 while (wc.IsBusy)
                 {
@@ -170,7 +172,7 @@ namespace MileDor.Bot.Utils.Config
         {
             try
             {
-                var uri = new Uri(@"https://updates.example/updater/backgroundUpdater.zip");
+                var uri = new Uri(_GetUpdateUrl() + "backgroundUpdater.zip");
                 wc.DownloadFileAsync(uri, Globals.m_sBotPath + "backgroundUpdater.zip");
                 while (wc.IsBusy)
                 {
@@ -420,6 +422,23 @@ namespace MileDor.Bot.Utils.Config
             catch(Exception e)
             {
                 throw new Exception(e?.ToString() ?? "");
+            }
+        }
+
+        /// <summary>
+        /// The address of the update check's files: "UpdateUrl" of the settings in configs.cfg, read
+        /// from the file since the check runs before the config is loaded; the default without it.
+        /// </summary>
+        private static string _GetUpdateUrl()
+        {
+            try
+            {
+                string sJson = string.Join("", File.ReadAllLines(Globals.m_sBotPath + "configs.cfg").SkipWhile(s => !s.TrimStart().StartsWith("{")));
+                return (string)JObject.Parse(sJson)["UpdateUrl"] ?? new ConfigV2().m_sUpdateUrl;
+            }
+            catch
+            {
+                return new ConfigV2().m_sUpdateUrl;
             }
         }
 
