@@ -33,7 +33,10 @@ namespace MileDor.Bot.Command
         #endregion //Global Attributes
 
         #region --- Constructor ---
-        private Command()
+        private Command() { }
+
+        [System.Runtime.Serialization.OnDeserialized]
+        private void _OnDeserialized(System.Runtime.Serialization.StreamingContext xContext)
         {
             if(this.eFeature == EFeatureType.Timer)
             {
