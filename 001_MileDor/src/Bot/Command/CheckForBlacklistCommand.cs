@@ -4,7 +4,7 @@ namespace MileDor.Bot.Command {
         string[] words;
         
         internal CheckForBlacklistCommand() 
-            :base("") { }
+            :base("", 0, true) { }
         
         internal override bool Execute() {
             foreach (var word in words)
