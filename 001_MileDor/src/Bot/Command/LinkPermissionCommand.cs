@@ -17,8 +17,8 @@ namespace MileDor.Bot.Command {
         internal override bool Execute() {
             for (int i = 0; i < words.Length; i++) {
                 if (!checkForUrl(words[i])) continue;
-                string sMessage = !string.IsNullOrEmpty(Globals.m_xConfigHandler.m_xConfig.m_sPermissionText) ? 
-                                    Globals.m_xConfigHandler.m_xConfig.m_sPermissionText 
+                string sMessage = !string.IsNullOrEmpty(Globals.m_xConfigHandler.m_xConfig.m_sNotPermittedText) ? 
+                                    Globals.m_xConfigHandler.m_xConfig.m_sNotPermittedText 
                                     : "You ({user}) are not permitted to use links, you will be timeouted for {secs}, ask a mod or the streamer for permission first please.";
                 if (sMessage.Contains("{user}")) {
                     sMessage = sMessage.Replace("{user}", m_sUserId);
