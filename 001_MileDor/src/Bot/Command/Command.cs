@@ -113,8 +113,7 @@ namespace MileDor.Bot.Command
                     }
                 case EFeatureType.Whisper:
                     {
-                        // Sends the text with a "/w " prefix.
-                        Globals.m_xIrcBot.SendChatMessage("/w " + sMessage);
+                        Globals.m_xIrcBot.SendChatMessage("/w " + sChatID + " " + sMessage);
                         break;
                     }
             }
