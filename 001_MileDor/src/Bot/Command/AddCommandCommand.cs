@@ -15,7 +15,7 @@ namespace MileDor.Bot.Command {
 
         internal override bool Execute() {
             if (feature == EFeatureType.RESPOND) {
-                _Bot.RegisterCommand(new RespondCommand(triggerKey, featureParams[0]));
+                _Bot.RegisterCommand(new RespondCommand(triggerKey, string.Join(" ", featureParams)));
             }
             return true;
         }
