@@ -71,14 +71,14 @@ namespace MileDor.Bot.Command
 
         #region --- OnTimer ---
         /// <summary>
-        /// The interval is in milliseconds and must be positive, or the timer throws. Elapsed fires
+        /// The interval is in seconds and must be positive, or the timer throws. Elapsed fires
         /// on a thread-pool thread.
         /// </summary>
         internal void StartTimer()
         {
             this.timer = new System.Timers.Timer
             {
-                Interval = this.iTimerInterval
+                Interval = this.iTimerInterval * 1000
             };
 
             this.timer.Elapsed += Timer_Elapsed;
