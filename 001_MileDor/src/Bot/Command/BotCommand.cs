@@ -22,12 +22,9 @@ namespace MileDor.Bot.Command {
                     m_iCD = value;
                     if (m_xEnableTimer == null) {
                         m_xEnableTimer = new Timer { Enabled = false };
+                        m_xEnableTimer.Elapsed += M_xEnableTimer_Elapsed;
                     }
-                    if (m_xEnableTimer.Enabled) {
-                        m_xEnableTimer.Stop();
-
-                        m_xEnableTimer.Interval = value * 1000;
-                    }
+                    m_xEnableTimer.Interval = value * 1000;
                 }
                 catch (Exception e) {
                     Globals.m_xLogHandler.LogError(e.ToString());
