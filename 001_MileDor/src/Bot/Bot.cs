@@ -218,7 +218,7 @@ namespace MileDor.Bot
                         {
                             Uri uriProfilePicture = default;
                             var (statusCode, data) = Globals.m_xRestClient.RequestUserData(asMessageParts[1]);
-                            if (statusCode == HttpStatusCode.OK)
+                            if (statusCode == HttpStatusCode.OK && data is TwitchUser)
                             {
                                 TwitchUser user = (TwitchUser)data;
                                 uriProfilePicture = new Uri(user.sProfileImageLink, UriKind.Absolute);
