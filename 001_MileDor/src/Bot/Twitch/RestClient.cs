@@ -214,19 +214,20 @@ namespace MileDor.Bot.Twitch
                 xHttpRequest.ContentType = "application/vnd.twitchtv.v5+json";
 
 
-                using (var xHttpResponse = (HttpWebResponse)xHttpRequest.GetResponse())
+                using (var xHttpResponse = _GetResponse(xHttpRequest))
                 {
 
                     if (xHttpResponse.StatusCode != HttpStatusCode.OK)
                     {
 
                         xResponseStream = new StreamReader(xHttpResponse.GetResponseStream());
+                        TwitchError xError = JsonConvert.DeserializeObject<TwitchError>(xResponseStream.ReadToEnd(), m_JsonSettings);
                         this._LogToFile("Could not get data for " + sRequestURL);
                         lxRequests.ForEach(xRequest =>
                         {
                             lock (xRequest)
                             {
-                                xRequest.Result = JsonConvert.DeserializeObject<TwitchError>(xResponseStream.ReadToEnd(), m_JsonSettings);
+                                xRequest.Result = xError;
                                 xRequest.StatusCode = xHttpResponse.StatusCode;
                                 xRequest.APIState = ETwitchAPIState.ERROR;
                             }
@@ -282,6 +283,21 @@ namespace MileDor.Bot.Twitch
                     m_lxRequests.Remove(xRequest);
                 }
                 throw;
+            }
+        }
+
+        /// <summary>
+        /// GetResponse throws on 4xx/5xx; the error response is handed on so that the requests get their state.
+        /// </summary>
+        private static HttpWebResponse _GetResponse(HttpWebRequest xHttpRequest)
+        {
+            try
+            {
+                return (HttpWebResponse)xHttpRequest.GetResponse();
+            }
+            catch (WebException ex) when (ex.Response is HttpWebResponse xResponse)
+            {
+                return xResponse;
             }
         }
 
