@@ -63,17 +63,17 @@ namespace MileDor.Bot.Utils
                 {
                     File.Delete(sDatabasePath);
                 }
-                else
+                else if (File.Exists(sDatabasePath))
                 {
                     return;
                 }
 
                 SQLiteConnection.CreateFile(sDatabasePath);
-                SQLiteConnection xConnection = new SQLiteConnection("Server=localhost;Integrated security=SSPI");
+                SQLiteConnection xConnection = new SQLiteConnection("Data Source=" + sDatabasePath);
                 xConnection.Open();
                 try
                 {
-                    new SQLiteCommand("create database \"" + sDatabaseName.Replace("\"", "\"\"") + "\"", xConnection).ExecuteNonQuery();
+                    new SQLiteCommand("create table \"" + sDatabaseName.Replace("\"", "\"\"") + "\" (name varchar(28), twitchid integer, updated text, score )", xConnection).ExecuteNonQuery();
                     _Log("Created " + sDatabaseName + " database in " + Path.GetFileName(sDatabasePath));
                 }
                 catch
