@@ -1068,7 +1068,6 @@ namespace MileDor.Bot.Utils.Config
             {
                 Globals.m_xLogHandler.LogError(e.ToString());
                 Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), e);
-                _LogMainWindow("Error", "Something went wrong while loading the bot", ELogStatus.Error);
             }
         }
     }
