@@ -119,7 +119,8 @@ namespace MileDor.Bot.Utils.Config
             {
                 m_xMainWindow.Dispatcher.Invoke(() =>
                 {
-                    File.WriteAllLines(Globals.m_sBotPath + "configs.cfg", new string[] { "[" + Globals.m_xBotInfo.GetBranch().ToString() + "]", "Ver.2", JsonConvert.SerializeObject(m_xConfig) }, System.Text.Encoding.UTF8);
+                    string sEnvState = File.Exists(Globals.m_sBotPath + "configs.cfg") ? File.ReadLines(Globals.m_sBotPath + "configs.cfg").FirstOrDefault(sLine => sLine.StartsWith("envState:")) : null;
+                    File.WriteAllLines(Globals.m_sBotPath + "configs.cfg", new string[] { "[" + Globals.m_xBotInfo.GetBranch().ToString() + "]", "Ver.2", sEnvState, JsonConvert.SerializeObject(m_xConfig) }.Where(sLine => sLine != null), System.Text.Encoding.UTF8);
                 });
             }
             catch(Exception e)
