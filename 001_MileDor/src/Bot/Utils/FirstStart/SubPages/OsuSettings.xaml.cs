@@ -21,7 +21,7 @@ namespace MileDor.Bot.Utils.FirstStart.SubPages
 
         private void OsuSettings_IsVisibleChanged(object sender, System.Windows.DependencyPropertyChangedEventArgs e)
         {
-            if (!string.IsNullOrEmpty(OsuDirectoryTextBox.Text))
+            if (string.IsNullOrEmpty(OsuDirectoryTextBox.Text))
             {
                 string sFolder = _SearchForOsuDirectory();
                 if (!string.IsNullOrEmpty(sFolder))
