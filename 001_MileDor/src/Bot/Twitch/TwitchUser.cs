@@ -13,7 +13,7 @@ namespace MileDor.Bot.Twitch
         internal string sLoginName = "";
         [JsonProperty("id")]
         internal int ID = 0;
-        [JsonProperty("displayname")]
+        [JsonProperty("display_name")]
         internal string sDisplayName = "";
         [JsonProperty("type")]
         internal string sType = "";
