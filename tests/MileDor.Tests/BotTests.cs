@@ -1,0 +1,240 @@
+/*
+ * The bot's jobs, run in a plain net10.0 process on loopback: the IRC client against a TcpListener that
+ * stands in for Twitch chat, chat commands through Bot, the chatters' table in SQLite, the REST client's
+ * user lookup against an HttpListener that stands in for the Helix API, and the V1 config conversion.
+ * Classes whose constructors touch WPF types (ConfigHandler, ConfigV2, RestClient's request loop) are
+ * created without their constructors (RuntimeHelpers.GetUninitializedObject) and given the fields used.
+ */
+using System.Collections.ObjectModel;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Text;
+using MileDor.Bot;
+using MileDor.Bot.Command;
+using MileDor.Bot.Twitch;
+using MileDor.Bot.Utils;
+using MileDor.Bot.Utils.Config;
+using MileDor.Bot.Utils.Info;
+using Newtonsoft.Json;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MileDor.Tests
+{
+    public class BotTests : IDisposable
+    {
+        private const BindingFlags eHidden = BindingFlags.NonPublic | BindingFlags.Instance;
+        private static readonly string s_sDir = Directory.CreateTempSubdirectory("miledor-tests").FullName + Path.DirectorySeparatorChar;
+
+        private readonly TcpListener m_xChatServer = new TcpListener(IPAddress.Loopback, 0);
+        private readonly TcpClient m_xChatConnection;
+        private readonly StreamReader m_xChatIn;
+        private readonly List<string> m_lsLogin = new List<string>();
+        private readonly Bot.Bot m_xBot = new Bot.Bot();
+        private readonly ConfigV2 m_xConfig = (ConfigV2)RuntimeHelpers.GetUninitializedObject(typeof(ConfigV2));
+
+        static BotTests()
+        {
+            Globals.m_sBotPath = s_sDir;
+            Globals.m_xLogHandler = new LogHandler(s_sDir + "NetLog.txt", s_sDir + "TwitchAPILog.txt", s_sDir + "ErrorLog.txt");
+        }
+
+        public BotTests()
+        {
+            m_xConfig.m_lsBlacklist = new List<string> { "badword" };
+            m_xConfig.m_lsWhiteList = new List<string> { "mod" };
+            m_xConfig.m_lsQuote = new List<string> { "carpe diem" };
+            m_xConfig.m_lxCommands = new ObservableCollection<Command>();
+            m_xConfig.m_sTimeoutText = "/w {user} timeout for {secs}s";
+            m_xConfig.m_iTimeoutTime = 5;
+            Globals.m_xConfigHandler = (ConfigHandler)RuntimeHelpers.GetUninitializedObject(typeof(ConfigHandler));
+            Globals.m_xConfigHandler.m_xConfig = m_xConfig;
+
+            // the bot connects as it does when its profile changes
+            m_xChatServer.Start();
+            m_xBot.ProfilChanged(new Profil { sIP = "127.0.0.1", iPort = ((IPEndPoint)m_xChatServer.LocalEndpoint).Port, sBotName = "dordabot", sOAuth = "oauth:token", sChannelName = "chan" });
+            Task<TcpClient> tAccept = m_xChatServer.AcceptTcpClientAsync();
+            Assert.True(tAccept.Wait(5000));
+            m_xChatConnection = tAccept.Result;
+            m_xChatConnection.ReceiveTimeout = 5000;
+            m_xChatIn = new StreamReader(m_xChatConnection.GetStream());
+            for (int i = 0; i < 4; i++)
+                m_lsLogin.Add(m_xChatIn.ReadLine());
+        }
+
+        public void Dispose()
+        {
+            Globals.m_xIrcBot.Release();
+            m_xChatConnection.Dispose();
+            m_xChatServer.Stop();
+        }
+
+        /// <summary>A chat line of sUser as Bot hands it to its active commands.</summary>
+        private void _Say(string sUser, string sMessage)
+        {
+            typeof(Bot.Bot).GetMethod("_CheckActiveCommands", eHidden).Invoke(m_xBot, new object[] { new object[] { sUser, sMessage } });
+        }
+
+        /// <summary>The text of the next chat line the bot sent.</summary>
+        private string _Chat()
+        {
+            string sLine = m_xChatIn.ReadLine();
+            Assert.StartsWith(":dordabot!dordabot@dordabot.tmi.twitch.tv PRIVMSG #chan :", sLine);
+            return sLine.Substring(sLine.IndexOf(" :") + 2);
+        }
+
+        /// <summary>Sends a marker line, so the next _Chat shows that nothing was sent before it.</summary>
+        private void _AssertNothingSent()
+        {
+            Globals.m_xIrcBot.SendChatMessage("-mark-");
+            Assert.Equal("-mark-", _Chat());
+        }
+
+        [Fact]
+        public void IrcClientLogsInJoinsAndReads()
+        {
+            Assert.Equal(new[] { "Pass oauth:token", "NICK dordabot", "USER dordabot", "JOIN #chan" }, m_lsLogin);
+            StreamWriter xOut = new StreamWriter(m_xChatConnection.GetStream()) { AutoFlush = true };
+            xOut.WriteLine(":tmi.twitch.tv 001 dordabot :Welcome, GLHF!");
+            Assert.Equal(":tmi.twitch.tv 001 dordabot :Welcome, GLHF!", Globals.m_xIrcBot.ReadMessage());
+            Assert.Equal("chan", Globals.m_xIrcBot.GetChannel());
+        }
+
+        [Fact]
+        public void ChatLineReachesACommandsReply()
+        {
+            m_xBot.RegisterCommand(new CheckForBlacklistCommand());
+            m_xBot.RegisterCommand(new AddCommandCommand(m_xBot));
+            _Say("viewer", "!addcommand !nope Respond no");
+            _Say("Mod", "!addcommand !hi Respond hello there friend");
+            _Say("viewer", "!hi");
+            Assert.Equal("hello there friend", _Chat());
+            _Say("viewer", "!nope");
+            _AssertNothingSent();
+        }
+
+        [Fact]
+        public void BlacklistWhisperAndRuntimeCooldownWork()
+        {
+            m_xBot.RegisterCommand(new CheckForBlacklistCommand());
+            m_xBot.RegisterCommand(new QuoteCommand());
+            _Say("viewer", "what a badword");
+            Assert.Equal("/timeout viewer 5", _Chat());
+            Assert.Equal("/w viewer timeout for 5s", _Chat());
+
+            new Command(EFeatureType.Whisper, "!secret", "psst {user}").Respond("viewer");
+            Assert.Equal("/w viewer psst viewer", _Chat());
+
+            m_xBot.UpdateCommandCooldown("!quote", 1);
+            _Say("viewer", "!quote");
+            Assert.Equal("Quote: carpe diem", _Chat());
+            _Say("viewer", "!quote");
+            _AssertNothingSent();
+            Thread.Sleep(1500);
+            _Say("viewer", "!quote");
+            Assert.Equal("Quote: carpe diem", _Chat());
+        }
+
+        [Fact]
+        public void LoadedTimerCommandPostsEverySecondsInterval()
+        {
+            using Command xTimer = JsonConvert.DeserializeObject<Command>("{\"Type\":\"Timer\",\"Name\":\"!ad\",\"Description\":\"follow the stream\",\"Interval\":1}");
+            Thread.Sleep(400);
+            _AssertNothingSent();
+            Assert.Equal("follow the stream", _Chat());
+        }
+
+        [Fact]
+        public void ChattersTableIsCreatedAndFilled()
+        {
+            using DatabaseHandler xDB = new DatabaseHandler(s_sDir + Guid.NewGuid() + ".sqlite", true);
+            Assert.True(xDB.IsPrepaired);
+            string sCount = "select count(name) as count from chan where name='bob'";
+            Assert.Equal(0, xDB.GetCount(sCount));
+            xDB.ExecuteCommandQuery("insert into chan (name, twitchid, updated) values ('bob', 42, '1/2/2025')").Dispose();
+            Assert.Equal(1, xDB.GetCount(sCount));
+            Assert.Equal(new List<string> { "bob", "42" }, xDB.ReadReader(xDB.SelectInSelectedTable("select * from chan"), new[] { "name", "twitchid" }));
+        }
+
+        [Fact]
+        public void RestClientLooksUpUsersAndReportsRefusals()
+        {
+            // a loopback stand-in for the Helix users endpoint
+            TcpListener xFree = new TcpListener(IPAddress.Loopback, 0);
+            xFree.Start();
+            string sBase = "http://127.0.0.1:" + ((IPEndPoint)xFree.LocalEndpoint).Port + "/";
+            xFree.Stop();
+            using HttpListener xHelix = new HttpListener();
+            xHelix.Prefixes.Add(sBase);
+            xHelix.Start();
+            List<string> lsAsked = new List<string>();
+            Task.Run(() =>
+            {
+                while (xHelix.IsListening)
+                {
+                    HttpListenerContext xContext = xHelix.GetContext();
+                    string[] asLogins = xContext.Request.QueryString.GetValues("login");
+                    lock (lsAsked) lsAsked.Add(xContext.Request.Url.AbsolutePath + " " + string.Join(",", asLogins.Order()) + " " + xContext.Request.Headers["Client-ID"] + " " + xContext.Request.Headers["Authorization"]);
+                    string sBody = asLogins.Contains("bob")
+                        ? "{\"data\":[{\"id\":\"42\",\"login\":\"bob\",\"display_name\":\"Bob\",\"type\":\"\",\"broadcaster_type\":\"\",\"profile_image_url\":\"https://images.example/bob.png\",\"view_count\":7}]}"
+                        : "{\"error\":\"Unauthorized\",\"status\":401,\"message\":\"Invalid OAuth token\"}";
+                    xContext.Response.StatusCode = asLogins.Contains("bob") ? 200 : 401;
+                    byte[] abBody = Encoding.UTF8.GetBytes(sBody);
+                    xContext.Response.OutputStream.Write(abBody);
+                    xContext.Response.Close();
+                }
+            });
+
+            Globals.m_sOAuth = "token";
+            RestClient xRest = (RestClient)RuntimeHelpers.GetUninitializedObject(typeof(RestClient));
+            typeof(RestClient).GetField("m_lxRequests", eHidden).SetValue(xRest, new List<TwitchAPIRequest>());
+            typeof(RestClient).GetField("m_JsonSettings", eHidden).SetValue(xRest, new JsonSerializerSettings { MissingMemberHandling = MissingMemberHandling.Ignore, NullValueHandling = NullValueHandling.Ignore });
+            typeof(RestClient).GetField("sAppID", eHidden).SetValue(xRest, "app");
+            xRest.Log = (sName, sDescription, eLogStatus) => { };
+            xRest.RequestBase = sBase;
+
+            // one pass of the request loop, which the constructor runs every 2 s on its own thread
+            (HttpStatusCode, dynamic)[] _Lookup(params string[] asUsers)
+            {
+                Task<(HttpStatusCode, dynamic)>[] atLookups = asUsers.Select(sUser => Task.Run(() => xRest.RequestUserData(sUser))).ToArray();
+                Thread.Sleep(200);
+                typeof(RestClient).GetMethod("_RequestUsers", eHidden).Invoke(xRest, null);
+                Assert.True(Task.WaitAll(atLookups, 10000));
+                return atLookups.Select(t => t.Result).ToArray();
+            }
+
+            var axFound = _Lookup("Bob", "nobody");
+            Assert.Equal(HttpStatusCode.OK, axFound[0].Item1);
+            TwitchUser xBob = (TwitchUser)(object)axFound[0].Item2;
+            Assert.Equal((42, "bob", "Bob"), (xBob.ID, xBob.sLoginName, xBob.sDisplayName));
+            Assert.Equal(HttpStatusCode.OK, axFound[1].Item1);
+            Assert.Null((object)axFound[1].Item2);
+            Assert.Equal("/helix/users bob,nobody app Bearer token", lsAsked.Single());
+
+            var axRefused = _Lookup("denied");
+            Assert.Equal(HttpStatusCode.Unauthorized, axRefused[0].Item1);
+            TwitchError xError = (TwitchError)(object)axRefused[0].Item2;
+            Assert.Equal("Invalid OAuth token", xError.sErrorMessage);
+        }
+
+        [Fact]
+        public void V1ConfigIsConvertedToV2()
+        {
+            string[] asV1 =
+            {
+                "commands", "{", "!!hi;hello there", "![/Timer\\][60]!ad;follow the stream", "}",
+                "cco", "{", "!np:Checked", "!timeoutTime:7", "!linkPermissionCustomText:no links, {user}", "}",
+            };
+            ConfigV1 xV1 = (ConfigV1)typeof(ConfigHandler).GetMethod("CheckConfigV1", eHidden).Invoke(Globals.m_xConfigHandler, new object[] { asV1 });
+            ConfigV2 xV2 = (ConfigV2)RuntimeHelpers.GetUninitializedObject(typeof(ConfigV2));
+            Assert.True(xV1.ConvertConfig(xV1, ref xV2));
+            Assert.True(xV2.m_bNp);
+            Assert.Equal(7, xV2.m_iTimeoutTime);
+            Assert.Equal("no links, {user}", xV2.m_sNotPermittedText);
+            Assert.Equal(new[] { "!hi/Respond/hello there/0", "!ad/Timer/follow the stream/60" }, xV2.m_lxCommands.Select(x => x.sName + "/" + x.eFeature + "/" + x.sDescription + "/" + x.iTimerInterval));
+        }
+    }
+}
