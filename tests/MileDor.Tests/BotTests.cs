@@ -1,9 +1,12 @@
 /*
  * The bot's jobs, run in a plain net10.0 process on loopback: the IRC client against a TcpListener that
  * stands in for Twitch chat, chat commands through Bot, the chatters' table in SQLite, the REST client's
- * user lookup against an HttpListener that stands in for the Helix API, and the V1 config conversion.
- * Classes whose constructors touch WPF types (ConfigHandler, ConfigV2, RestClient's request loop) are
- * created without their constructors (RuntimeHelpers.GetUninitializedObject) and given the fields used.
+ * user lookup against an HttpListener that stands in for the Helix API, and the V1 config conversion;
+ * with them the slips mended in those jobs. A method that names a WPF type (MainPage, CryMessagebox,
+ * MessageBox, brushes) fails to compile here when it is first called, so: chat lines enter Bot at
+ * _CheckActiveCommands (its _ReadIRC and _CheckMessage name them), one pass of RestClient's request loop
+ * is run by the test (its loop names MessageBox), and ConfigHandler, ConfigV2 and RestClient are made
+ * without their constructors (RuntimeHelpers.GetUninitializedObject) and given the fields that are used.
  */
 using System.Collections.ObjectModel;
 using System.Net;
@@ -120,7 +123,8 @@ namespace MileDor.Tests
         public void BlacklistWhisperAndRuntimeCooldownWork()
         {
             m_xBot.RegisterCommand(new CheckForBlacklistCommand());
-            m_xBot.RegisterCommand(new QuoteCommand());
+            QuoteCommand xQuote = new QuoteCommand();
+            m_xBot.RegisterCommand(xQuote);
             _Say("viewer", "what a badword");
             Assert.Equal("/timeout viewer 5", _Chat());
             Assert.Equal("/w viewer timeout for 5s", _Chat());
@@ -133,7 +137,7 @@ namespace MileDor.Tests
             Assert.Equal("Quote: carpe diem", _Chat());
             _Say("viewer", "!quote");
             _AssertNothingSent();
-            Thread.Sleep(1500);
+            Assert.True(SpinWait.SpinUntil(() => xQuote.bEnabled, 5000));
             _Say("viewer", "!quote");
             Assert.Equal("Quote: carpe diem", _Chat());
         }
@@ -190,7 +194,8 @@ namespace MileDor.Tests
 
             Globals.m_sOAuth = "token";
             RestClient xRest = (RestClient)RuntimeHelpers.GetUninitializedObject(typeof(RestClient));
-            typeof(RestClient).GetField("m_lxRequests", eHidden).SetValue(xRest, new List<TwitchAPIRequest>());
+            List<TwitchAPIRequest> lxQueue = new List<TwitchAPIRequest>();
+            typeof(RestClient).GetField("m_lxRequests", eHidden).SetValue(xRest, lxQueue);
             typeof(RestClient).GetField("m_JsonSettings", eHidden).SetValue(xRest, new JsonSerializerSettings { MissingMemberHandling = MissingMemberHandling.Ignore, NullValueHandling = NullValueHandling.Ignore });
             typeof(RestClient).GetField("sAppID", eHidden).SetValue(xRest, "app");
             xRest.Log = (sName, sDescription, eLogStatus) => { };
@@ -200,7 +205,7 @@ namespace MileDor.Tests
             (HttpStatusCode, dynamic)[] _Lookup(params string[] asUsers)
             {
                 Task<(HttpStatusCode, dynamic)>[] atLookups = asUsers.Select(sUser => Task.Run(() => xRest.RequestUserData(sUser))).ToArray();
-                Thread.Sleep(200);
+                Assert.True(SpinWait.SpinUntil(() => { lock (lxQueue) return lxQueue.Count == asUsers.Length; }, 5000));
                 typeof(RestClient).GetMethod("_RequestUsers", eHidden).Invoke(xRest, null);
                 Assert.True(Task.WaitAll(atLookups, 10000));
                 return atLookups.Select(t => t.Result).ToArray();
