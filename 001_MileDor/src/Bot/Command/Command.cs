@@ -33,7 +33,10 @@ namespace MileDor.Bot.Command
         #endregion //Global Attributes
 
         #region --- Constructor ---
-        private Command()
+        private Command() { }
+
+        [System.Runtime.Serialization.OnDeserialized]
+        private void _OnDeserialized(System.Runtime.Serialization.StreamingContext xContext)
         {
             if(this.eFeature == EFeatureType.Timer)
             {
@@ -68,14 +71,14 @@ namespace MileDor.Bot.Command
 
         #region --- OnTimer ---
         /// <summary>
-        /// The interval is in milliseconds and must be positive, or the timer throws. Elapsed fires
+        /// The interval is in seconds and must be positive, or the timer throws. Elapsed fires
         /// on a thread-pool thread.
         /// </summary>
         internal void StartTimer()
         {
             this.timer = new System.Timers.Timer
             {
-                Interval = this.iTimerInterval
+                Interval = this.iTimerInterval * 1000
             };
 
             this.timer.Elapsed += Timer_Elapsed;
@@ -110,8 +113,7 @@ namespace MileDor.Bot.Command
                     }
                 case EFeatureType.Whisper:
                     {
-                        // Sends the text with a "/w " prefix.
-                        Globals.m_xIrcBot.SendChatMessage("/w " + sMessage);
+                        Globals.m_xIrcBot.SendChatMessage("/w " + sChatID + " " + sMessage);
                         break;
                     }
             }
