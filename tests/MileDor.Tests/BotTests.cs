@@ -112,7 +112,9 @@ namespace MileDor.Tests
             m_xBot.RegisterCommand(new CheckForBlacklistCommand());
             m_xBot.RegisterCommand(new AddCommandCommand(m_xBot));
             _Say("viewer", "!addcommand !nope Respond no");
+            Globals.m_xExceptionManager = new ExceptionManager();
             _Say("Mod", "!addcommand !hi Respond hello there friend");
+            Assert.False(Globals.m_xExceptionManager.HasException());
             _Say("viewer", "!hi");
             Assert.Equal("hello there friend", _Chat());
             _Say("viewer", "!nope");
@@ -156,6 +158,7 @@ namespace MileDor.Tests
         {
             using DatabaseHandler xDB = new DatabaseHandler(s_sDir + Guid.NewGuid() + ".sqlite", true);
             Assert.True(xDB.IsPrepaired);
+            xDB.CreateTable("chan");
             string sCount = "select count(name) as count from chan where name='bob'";
             Assert.Equal(0, xDB.GetCount(sCount));
             xDB.ExecuteCommandQuery("insert into chan (name, twitchid, updated) values ('bob', 42, '1/2/2025')").Dispose();

@@ -273,7 +273,7 @@ namespace MileDor.Bot
 
                 string[] sParams = sMessage.Split();
 
-                foreach (BotCommand command in m_lxActiveCommands)
+                foreach (BotCommand command in m_lxActiveCommands.ToArray())
                 {
                     if (!sMessage.StartsWith(command.sCommandName + " ") && !sMessage.Equals(command.sCommandName) && !command.bAlwaysRun)
                     {

@@ -63,17 +63,17 @@ namespace MileDor.Bot.Utils
                 {
                     File.Delete(sDatabasePath);
                 }
-                else if (File.Exists(sDatabasePath))
+                else
                 {
                     return;
                 }
 
                 SQLiteConnection.CreateFile(sDatabasePath);
-                SQLiteConnection xConnection = new SQLiteConnection("Data Source=" + sDatabasePath);
+                SQLiteConnection xConnection = new SQLiteConnection("Server=localhost;Integrated security=SSPI");
                 xConnection.Open();
                 try
                 {
-                    new SQLiteCommand("create table \"" + sDatabaseName.Replace("\"", "\"\"") + "\" (name varchar(28), twitchid integer, updated text, score )", xConnection).ExecuteNonQuery();
+                    new SQLiteCommand("create database \"" + sDatabaseName.Replace("\"", "\"\"") + "\"", xConnection).ExecuteNonQuery();
                     _Log("Created " + sDatabaseName + " database in " + Path.GetFileName(sDatabasePath));
                 }
                 catch
