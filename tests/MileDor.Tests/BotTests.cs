@@ -229,6 +229,17 @@ namespace MileDor.Tests
         }
 
         [Fact]
+        public void ProfileIsReadBackAsTheWizardWritesIt()
+        {
+            File.WriteAllLines(s_sDir + "own.prf", new[] { ";127.0.0.1", ";6667", ";bot", ";oauth:x", ";chan" });
+            Profil xProfil = Bot.Utils.FirstStart.ProfilReader.Read(s_sDir + "own.prf");
+            Assert.Equal(("127.0.0.1", 6667, "bot", "oauth:x", "chan"), (xProfil.sIP, xProfil.iPort, xProfil.sBotName, xProfil.sOAuth, xProfil.sChannelName));
+            File.WriteAllLines(s_sDir + "prebuilt.prf", new[] { ";chan" });
+            xProfil = Bot.Utils.FirstStart.ProfilReader.Read(s_sDir + "prebuilt.prf");
+            Assert.Equal(("irc.twitch.tv", "chan"), (xProfil.sIP, xProfil.sChannelName));
+        }
+
+        [Fact]
         public void V1ConfigIsConvertedToV2()
         {
             string[] asV1 =
