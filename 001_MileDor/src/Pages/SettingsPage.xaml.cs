@@ -848,7 +848,7 @@ namespace MileDor.Pages
             }
         }
 
-        private void StartUpdate()
+        internal static void StartUpdate()
         {
             try
             {

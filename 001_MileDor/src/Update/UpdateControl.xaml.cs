@@ -3,8 +3,6 @@
  * the changelog, and either starts the updater or lets the bot go on with the old version.
  */
 using System;
-using System.Diagnostics;
-using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Windows;
@@ -75,11 +73,7 @@ namespace MileDor.Update
         {
             try
             {
-                Process xOwnProcess = Process.GetCurrentProcess();
-                Process.GetProcessesByName(xOwnProcess.ProcessName).Where(xProcess => xProcess.Id != xOwnProcess.Id).ToList().ForEach(xProcess => xProcess.Kill());
-
-                Process.Start(Globals.m_sBotPath + "Updater.exe");
-                xOwnProcess.Kill();
+                SettingsPage.StartUpdate();
             }
             catch (Exception ex)
             {
