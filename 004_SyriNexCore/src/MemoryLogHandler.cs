@@ -124,6 +124,7 @@ namespace SyriNex.Core
                     // text", using local time and four fractional-second digits after a colon.
                     dicLogs[LogID].Add(_LogTime ? "[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:ffff") + "] - " + sToLog : sToLog);
                 }
+                LogChanged?.Invoke(this, LogID.ToString());
             }
             catch (Exception ex)
             {

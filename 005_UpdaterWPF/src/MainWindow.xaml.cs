@@ -751,7 +751,7 @@ namespace UpdaterWPF
                             text = newFile.FullName;
                             for (int i = 0; i <= asLocalFiles.Length - 1; i++)
                             {
-                                if (asLocalFiles[i].Contains(text) && !(text.Contains("Updater.exe")))
+                                if (Path.GetFileName(asLocalFiles[i]) == text && !(text.Contains("Updater.exe")))
                                 {
                                     string sSourceFileName = Path.GetFileName(asLocalFiles[i]);
 
@@ -774,6 +774,10 @@ namespace UpdaterWPF
 
                             if (newFile.FullName != "Updater.exe" && !newFile.FullName.EndsWith("/"))
                             {
+                                string sM = newFile.FullName.Replace(newFile.Name, "");
+                                if (!string.IsNullOrWhiteSpace(sM))
+                                    Directory.CreateDirectory(_GetExtractPath(UpdaterProperties.m_sUpdaterPath + (string.IsNullOrEmpty(sExtraPath) ? "" : sExtraPath + "\\"), sM));
+
                                 if (!string.IsNullOrEmpty(sExtraPath))
                                     newFile.ExtractToFile(_GetExtractPath(UpdaterProperties.m_sUpdaterPath + sExtraPath + "\\", newFile.FullName), true);
                                 else

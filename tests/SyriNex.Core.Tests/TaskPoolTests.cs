@@ -17,7 +17,11 @@ namespace SyriNex.Core.Tests
             Assert.Equal(5, iDone);
             xPool.Stop();
             xPool.Add(() => iDone++);
+            // a stopped pool drops the action: it does not run once the pool starts again
+            xPool.Start();
+            xPool.WaitForAllTasksToFinish();
             Assert.Equal(5, iDone);
+            xPool.Stop();
         }
 
         [Fact]
