@@ -233,6 +233,7 @@ namespace MileDor
                         }
                         break;
                     case m_sMediaPlayerEntry:
+                        m_xMediaPlayer.Visibility = Visibility.Visible;
                         PageFrame.Content = m_xMediaPlayer;
                         break;
                 }

@@ -88,7 +88,10 @@ namespace MileDor.Pages
                             _RemoveUser(Globals.m_xConfigHandler.m_xConfig.m_lxTempLinkPermittedUser.Find(xUser => xUser.sName == xUserInfo.sName).sName);
 
                         Globals.m_xConfigHandler.m_xConfig.m_lxTempLinkPermittedUser.Add(xUserInfo);
-                        Globals.m_xIrcBot.SendChatMessage(string.Format("@{0} You are now permitted to post links for {1} seconds in channel {2}", xUserInfo.sName, xUserInfo.iTime, Globals.m_xIrcBot.GetChannel()));
+                        if (!string.IsNullOrEmpty(Globals.m_xConfigHandler.m_xConfig.m_sPermissionText))
+                            Globals.m_xIrcBot.SendChatMessage(Globals.m_xConfigHandler.m_xConfig.m_sPermissionText.Replace("{user}", xUserInfo.sName).Replace("{secs}", xUserInfo.iTime.ToString()));
+                        else
+                            Globals.m_xIrcBot.SendChatMessage(string.Format("@{0} You are now permitted to post links for {1} seconds in channel {2}", xUserInfo.sName, xUserInfo.iTime, Globals.m_xIrcBot.GetChannel()));
                     }
                 }
 
@@ -165,6 +168,12 @@ namespace MileDor.Pages
         {
             try
             {
+                if (!UserInfosStackpanel.Dispatcher.CheckAccess())
+                {
+                    UserInfosStackpanel.Dispatcher.BeginInvoke(new MileDor.Bot.Utils.EventHandler.StringEvent(_RemoveFromUI), System.Windows.Threading.DispatcherPriority.Background, sName);
+                    return;
+                }
+
                 for (int i = UserInfosStackpanel.Children.Count - 1; i >= 0; i--)
                     if ((UserInfosStackpanel.Children[i] as UserInfoUI).Name == sName)
                     {

@@ -118,6 +118,7 @@ namespace MileDor.Pages
                 NpCheckbox.CheckStatusSilent = Globals.m_xConfigHandler.m_xConfig.m_bNp ? CheckState.Checked : CheckState.Unchecked;
                 NpMSNCheckbox.CheckStatusSilent = Globals.m_xConfigHandler.m_xConfig.m_bNpMSN ? CheckState.Checked : CheckState.Unchecked;
                 NpAutopostCheckbox.CheckStatusSilent = Globals.m_xConfigHandler.m_xConfig.m_bNpAutoPost ? CheckState.Checked : CheckState.Unchecked;
+                NewOsuWebsiteCheckbox.CheckStatusSilent = Globals.m_xConfigHandler.m_xConfig.m_bNewOsuWebsite ? CheckState.Checked : CheckState.Unchecked;
                 QuoteCheckbox.CheckStatusSilent = Globals.m_xConfigHandler.m_xConfig.m_bQuote ? CheckState.Checked : CheckState.Unchecked;
                 NpHPCheckbox.CheckStatusSilent = Globals.m_xConfigHandler.m_xConfig.m_bPostHP ? CheckState.Checked : CheckState.Unchecked;
                 NpCSCheckbox.CheckStatusSilent = Globals.m_xConfigHandler.m_xConfig.m_bPostCS ? CheckState.Checked : CheckState.Unchecked;
@@ -858,7 +859,7 @@ namespace MileDor.Pages
                     .Where(predicate: t => t.Id != runningProcesses.Id).ToList()
                     .ForEach(action: t => t.Kill());
 
-                System.Diagnostics.Process.Start($"{Globals.m_sBotPath}Updater.exe");
+                System.Diagnostics.Process.Start($"{Globals.m_sBotPath}Updater.exe", $"SERVER={new Uri(MileDor.Bot.Utils.Config.Loader._GetUpdateUrl()).Host}");
                 runningProcesses.Kill();
             }
             catch (Exception ex)
@@ -1001,7 +1002,7 @@ namespace MileDor.Pages
                         ? OsuDirectoryTextBox.Text
                         : Path.GetFullPath(path: OsuDirectoryTextBox.Text + "\\"));
                     
-                SaveSettings(sInfo: $"New Osu! Directory:\n{Globals.m_xConfigHandler.m_xConfig.m_sOsuSongsFolderPath}");
+                Dispatcher.Invoke(() => SaveSettings(sInfo: $"New Osu! Directory:\n{Globals.m_xConfigHandler.m_xConfig.m_sOsuSongsFolderPath}"));
                 return 1;
             }
             catch (Exception ex)

@@ -111,6 +111,8 @@ namespace MileDor.Bot.Commands.Usercontrols
             CryMessagebox.Create("Check your interval textbox, seems like there is an issue. You know you should only use digits for an interval right? Something like E-9^10 doesnt work.");
             return;
             }
+            xCommand.Dispose();
+            if (xCommand.eFeature == EFeatureType.Timer) xCommand.StartTimer();
             }
             Globals.m_xConfigHandler.SaveSettings();
             SaveEvent?.Invoke(CommandNameTextBlock.Text);

@@ -428,8 +428,9 @@ namespace MileDor.Bot.Utils.Config
         /// <summary>
         /// The address of the update check's files: "UpdateUrl" of the settings in configs.cfg, read
         /// from the file since the check runs before the config is loaded; the default without it.
+        /// SettingsPage.StartUpdate hands its host to the updater.
         /// </summary>
-        private static string _GetUpdateUrl()
+        internal static string _GetUpdateUrl()
         {
             try
             {
