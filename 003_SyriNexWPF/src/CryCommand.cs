@@ -1,7 +1,6 @@
 /*
  * The library's ICommand: Execute hands its parameter to the action, CanExecute asks the
- * predicate (the command parameter is not passed to it). CryCommandEmpty is the same for an
- * action that takes no parameter.
+ * predicate (the command parameter is not passed to it).
  */
 using System.Windows.Input;
 
@@ -33,10 +32,5 @@ namespace SyriNex.WPF
         {
             m_xExecute(parameter);
         }
-    }
-
-    public class CryCommandEmpty : CryCommand
-    {
-        public CryCommandEmpty(Action xExecute, Func<bool> xCanExecute) : base(_ => xExecute(), xCanExecute) { }
     }
 }

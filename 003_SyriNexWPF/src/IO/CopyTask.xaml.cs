@@ -12,7 +12,7 @@ namespace SyriNex.WPF.IO
     /// </summary>
     public partial class CopyTask : UserControl
     {
-        private SyriNex.WPF.Tasks.CopyTask m_xCopyTask;
+        private SyriNex.Core.Tasks.CopyTask m_xCopyTask;
         public event EventHandler CopyTaskBegins = (d, e) => { };
         public event EventHandler CopyTaskFinished = (d, e) => { };
         private DirectoryInfo m_xDestinationDirInfo;
@@ -21,7 +21,7 @@ namespace SyriNex.WPF.IO
         public CopyTask()
         {
             InitializeComponent();
-            m_xCopyTask = new SyriNex.WPF.Tasks.CopyTask();
+            m_xCopyTask = new SyriNex.Core.Tasks.SimpleCopyTask();
             m_xCopyTask.ProgressChanged += CopyTask_ProgressChanged;
             m_xCopyTask.TaskBegins += CopyTask_TaskBegins;
             m_xCopyTask.TaskFinished += CopyTask_TaskFinished;
