@@ -50,6 +50,7 @@ namespace MileDor.Tests
             m_xConfig.m_lsBlacklist = new List<string> { "badword" };
             m_xConfig.m_lsWhiteList = new List<string> { "mod" };
             m_xConfig.m_lsQuote = new List<string> { "carpe diem" };
+            m_xConfig.m_bQuote = true;
             m_xConfig.m_lxCommands = new ObservableCollection<Command>();
             m_xConfig.m_sTimeoutText = "/w {user} timeout for {secs}s";
             m_xConfig.m_iTimeoutTime = 5;
@@ -127,6 +128,7 @@ namespace MileDor.Tests
             m_xBot.RegisterCommand(new CheckForBlacklistCommand());
             QuoteCommand xQuote = new QuoteCommand();
             m_xBot.RegisterCommand(xQuote);
+            m_xBot.RegisterCommand(new HelpCommand());
             _Say("viewer", "what a badword");
             Assert.Equal("/timeout viewer 5", _Chat());
             Assert.Equal("/w viewer timeout for 5s", _Chat());
@@ -135,6 +137,11 @@ namespace MileDor.Tests
             Assert.Equal("/w viewer psst viewer", _Chat());
 
             m_xBot.UpdateCommandCooldown("!quote", 1);
+            m_xBot.UpdateCommandCooldown("!help", 60);
+            _Say("viewer", "!help");
+            Assert.Equal("@viewer these are the available commands: !np, !help, !quote, !botlink, !botinfo", _Chat());
+            _Say("viewer", "!help");
+            _AssertNothingSent();
             _Say("viewer", "!quote");
             Assert.Equal("Quote: carpe diem", _Chat());
             _Say("viewer", "!quote");
@@ -142,6 +149,10 @@ namespace MileDor.Tests
             Assert.True(SpinWait.SpinUntil(() => xQuote.bEnabled, 5000));
             _Say("viewer", "!quote");
             Assert.Equal("Quote: carpe diem", _Chat());
+            m_xConfig.m_bQuote = false;
+            Assert.True(SpinWait.SpinUntil(() => xQuote.bEnabled, 5000));
+            _Say("viewer", "!quote");
+            _AssertNothingSent();
         }
 
         [Fact]
@@ -183,12 +194,14 @@ namespace MileDor.Tests
                 while (xHelix.IsListening)
                 {
                     HttpListenerContext xContext = xHelix.GetContext();
-                    string[] asLogins = xContext.Request.QueryString.GetValues("login");
+                    string[] asLogins = xContext.Request.QueryString.GetValues("login") ?? xContext.Request.QueryString.GetValues("query");
                     lock (lsAsked) lsAsked.Add(xContext.Request.Url.AbsolutePath + " " + string.Join(",", asLogins.Order()) + " " + xContext.Request.Headers["Client-ID"] + " " + xContext.Request.Headers["Authorization"]);
                     string sBody = asLogins.Contains("bob")
                         ? "{\"data\":[{\"id\":\"42\",\"login\":\"bob\",\"display_name\":\"Bob\",\"type\":\"\",\"broadcaster_type\":\"\",\"profile_image_url\":\"https://images.example/bob.png\",\"view_count\":7}]}"
+                        : asLogins.Contains("chan") ? "{\"data\":[{\"broadcaster_login\":\"chan\",\"display_name\":\"Chan\"}]}"
+                        : asLogins.Contains("broken") ? "<html>502 Bad Gateway</html>"
                         : "{\"error\":\"Unauthorized\",\"status\":401,\"message\":\"Invalid OAuth token\"}";
-                    xContext.Response.StatusCode = asLogins.Contains("bob") ? 200 : 401;
+                    xContext.Response.StatusCode = asLogins.Contains("broken") ? 502 : sBody.StartsWith("{\"data") ? 200 : 401;
                     byte[] abBody = Encoding.UTF8.GetBytes(sBody);
                     xContext.Response.OutputStream.Write(abBody);
                     xContext.Response.Close();
@@ -204,17 +217,18 @@ namespace MileDor.Tests
             xRest.Log = (sName, sDescription, eLogStatus) => { };
             xRest.RequestBase = sBase;
 
-            // one pass of the request loop, which the constructor runs every 2 s on its own thread
-            (HttpStatusCode, dynamic)[] _Lookup(params string[] asUsers)
+            // one pass of the request loop, which the constructor runs every 2 s on its own thread; its catch counts a failed pass
+            (HttpStatusCode, dynamic)[] _Lookup(Func<string, (HttpStatusCode, dynamic)> fRequest, params string[] asUsers)
             {
-                Task<(HttpStatusCode, dynamic)>[] atLookups = asUsers.Select(sUser => Task.Run(() => xRest.RequestUserData(sUser))).ToArray();
+                Task<(HttpStatusCode, dynamic)>[] atLookups = asUsers.Select(sUser => Task.Run(() => fRequest(sUser))).ToArray();
                 Assert.True(SpinWait.SpinUntil(() => { lock (lxQueue) return lxQueue.Count == asUsers.Length; }, 5000));
-                typeof(RestClient).GetMethod("_RequestUsers", eHidden).Invoke(xRest, null);
+                try { foreach (string sPass in new[] { "_RequestUsers", "_RequestChannel", "_RequestStream" }) typeof(RestClient).GetMethod(sPass, eHidden).Invoke(xRest, null); }
+                catch (TargetInvocationException) { }
                 Assert.True(Task.WaitAll(atLookups, 10000));
                 return atLookups.Select(t => t.Result).ToArray();
             }
 
-            var axFound = _Lookup("Bob", "nobody");
+            var axFound = _Lookup(xRest.RequestUserData, "Bob", "nobody");
             Assert.Equal(HttpStatusCode.OK, axFound[0].Item1);
             TwitchUser xBob = (TwitchUser)(object)axFound[0].Item2;
             Assert.Equal((42, "bob", "Bob"), (xBob.ID, xBob.sLoginName, xBob.sDisplayName));
@@ -222,10 +236,13 @@ namespace MileDor.Tests
             Assert.Null((object)axFound[1].Item2);
             Assert.Equal("/helix/users bob,nobody app Bearer token", lsAsked.Single());
 
-            var axRefused = _Lookup("denied");
+            var axRefused = _Lookup(xRest.RequestUserData, "denied");
             Assert.Equal(HttpStatusCode.Unauthorized, axRefused[0].Item1);
             TwitchError xError = (TwitchError)(object)axRefused[0].Item2;
             Assert.Equal("Invalid OAuth token", xError.sErrorMessage);
+
+            Assert.NotEqual(HttpStatusCode.OK, _Lookup(xRest.RequestUserData, "broken")[0].Item1);
+            Assert.Equal("chan", ((TwitchChannel)(object)_Lookup(xRest.RequestChannelData, "chan")[0].Item2).sName);
         }
 
         [Fact]
@@ -245,7 +262,8 @@ namespace MileDor.Tests
             string[] asV1 =
             {
                 "commands", "{", "!!hi;hello there", "![/Timer\\][60]!ad;follow the stream", "}",
-                "cco", "{", "!np:Checked", "!timeoutTime:7", "!linkPermissionCustomText:no links, {user}", "}",
+                "WhiteList", "{", "!Mod", "}",
+                "cco", "{", "!np:Checked", "!timeoutTime:7", "!linkPermissionCustomText:no links, {user}", "!showHPCheckBox:Unchecked", "!showCSCheckBox:Unchecked", "!showODCheckBox:Unchecked", "!showARCheckBox:Unchecked", "}",
             };
             ConfigV1 xV1 = (ConfigV1)typeof(ConfigHandler).GetMethod("CheckConfigV1", eHidden).Invoke(Globals.m_xConfigHandler, new object[] { asV1 });
             ConfigV2 xV2 = (ConfigV2)RuntimeHelpers.GetUninitializedObject(typeof(ConfigV2));
@@ -253,6 +271,8 @@ namespace MileDor.Tests
             Assert.True(xV2.m_bNp);
             Assert.Equal(7, xV2.m_iTimeoutTime);
             Assert.Equal("no links, {user}", xV2.m_sNotPermittedText);
+            Assert.Equal(new[] { "mod" }, xV2.m_lsWhiteList);
+            Assert.False(xV2.m_bShowHP || xV2.m_bShowCS || xV2.m_bShowOD || xV2.m_bShowAR);
             Assert.Equal(new[] { "!hi/Respond/hello there/0", "!ad/Timer/follow the stream/60" }, xV2.m_lxCommands.Select(x => x.sName + "/" + x.eFeature + "/" + x.sDescription + "/" + x.iTimerInterval));
         }
     }

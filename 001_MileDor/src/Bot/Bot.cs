@@ -231,7 +231,7 @@ namespace MileDor.Bot
 
 
                             dynamic _listViewItem;
-                            if (asMessageParts.Length == 4)
+                            if (asMessageParts.Length == 4 && asMessageParts[3] != "false")
                             {
                                 if (asMessageParts[3] != "true")
                                 {

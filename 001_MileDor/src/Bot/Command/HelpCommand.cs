@@ -20,6 +20,10 @@ namespace MileDor.Bot.Command {
                 }
                 sCommands = sCommands.Substring(0, sCommands.Length - 2);
                 Globals.m_xIrcBot.SendChatMessage("@" + m_sUserId + " these are the available commands: " + sCommands);
+                if (m_xEnableTimer != null) {
+                    bEnabled = false;
+                    m_xEnableTimer.Start();
+                }
                 return true;
             }
             catch (Exception e) {
@@ -30,7 +34,7 @@ namespace MileDor.Bot.Command {
         }
         
         internal override bool OnCheck() {
-            return true;
+            return bEnabled;
         }
 
         protected override void OnSetupParams(string[] parameters) { }

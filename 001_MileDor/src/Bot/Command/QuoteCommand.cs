@@ -35,7 +35,7 @@ namespace MileDor.Bot.Command
 
 		internal override bool OnCheck()
 		{
-			return bEnabled;
+			return Globals.m_xConfigHandler.m_xConfig.m_bQuote && bEnabled;
 		}
 
 		protected override void OnSetupParams(string[] parameters) { }

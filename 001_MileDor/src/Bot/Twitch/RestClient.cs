@@ -281,6 +281,7 @@ namespace MileDor.Bot.Twitch
                 foreach (TwitchAPIRequest xRequest in lxRequests)
                 {
                     m_lxRequests.Remove(xRequest);
+                    xRequest.APIState = ETwitchAPIState.ERROR;
                 }
                 throw;
             }

@@ -13,7 +13,7 @@ namespace MileDor.Bot.Twitch {
         [JsonProperty("game")]        internal string sGame = "";
         [JsonProperty("language")]        internal string sLanguage = "";
         [JsonProperty("_id")]        internal int ID;
-        [JsonProperty("name")]        internal string sName = "";
+        [JsonProperty("broadcaster_login")]        internal string sName = "";
         [JsonProperty("created_at")]        internal DateTime? xCreatedAt;
         [JsonProperty("updated_at")]        internal DateTime? xUpdatedAt;
         [JsonProperty("logo")]        internal string sLogoLink = "";

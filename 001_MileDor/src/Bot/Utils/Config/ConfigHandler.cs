@@ -657,7 +657,7 @@ namespace MileDor.Bot.Utils.Config
             {
                 for(int i = 0; i < configsContent.Count; ++i)
                 {
-                    xConfig.m_lsWhiteList.Add(configsContent[i].ToLower());
+                    xConfig.m_lsWhiteList.Add(configsContent[i].Substring(1).ToLower());
                 }
             }
             catch(Exception e)
@@ -783,31 +783,19 @@ namespace MileDor.Bot.Utils.Config
                     }
                     else if (asSplitLine[0] == "showHPCheckBox")
                     {
-                        if (asSplitLine[1] == "Checked")
-                        {
-                            xConfig.m_bShowHP = true;
-                        }
+                        xConfig.m_bShowHP = asSplitLine[1] == "Checked";
                     }
                     else if (asSplitLine[0] == "showCSCheckBox")
                     {
-                        if (asSplitLine[1] == "Checked")
-                        {
-                            xConfig.m_bShowCS = true;
-                        }
+                        xConfig.m_bShowCS = asSplitLine[1] == "Checked";
                     }
                     else if (asSplitLine[0] == "showODCheckBox")
                     {
-                        if (asSplitLine[1] == "Checked")
-                        {
-                            xConfig.m_bShowOD = true;
-                        }
+                        xConfig.m_bShowOD = asSplitLine[1] == "Checked";
                     }
                     else if (asSplitLine[0] == "showARCheckBox")
                     {
-                        if (asSplitLine[1] == "Checked")
-                        {
-                            xConfig.m_bShowAR = true;
-                        }
+                        xConfig.m_bShowAR = asSplitLine[1] == "Checked";
                     }
                     else if (asSplitLine[0] == "autopostMapLinkCheckBox")
                     {
