@@ -54,8 +54,8 @@ namespace MileDor.Pages
             }
             catch (Exception e)
             {
-                Globals.m_xLogHandler.LogError(e.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), e);
+                Globals.m_xLogHandler.LogError(sData: e.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: e);
                 throw new Exception(message: e.Message);
             }
         }
@@ -81,9 +81,9 @@ namespace MileDor.Pages
             }
             catch (Exception e)
             {
-                Globals.m_xLogHandler.LogError(e.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), e);
-                CryMessagebox.Create("Something went wrong");
+                Globals.m_xLogHandler.LogError(sData: e.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: e);
+                CryMessagebox.Create(message: "Something went wrong");
             }
         }
 
@@ -96,9 +96,9 @@ namespace MileDor.Pages
             }
             catch (Exception e)
             {
-                Globals.m_xLogHandler.LogError(e.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), e);
-                CryMessagebox.Create("Something went wrong");
+                Globals.m_xLogHandler.LogError(sData: e.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: e);
+                CryMessagebox.Create(message: "Something went wrong");
             }
         }
 
@@ -137,9 +137,9 @@ namespace MileDor.Pages
             }
             catch (Exception e)
             {
-                Globals.m_xLogHandler.LogError(e.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), e);
-                CryMessagebox.Create("Something went wrong");
+                Globals.m_xLogHandler.LogError(sData: e.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: e);
+                CryMessagebox.Create(message: "Something went wrong");
             }
         }
         
@@ -160,7 +160,7 @@ namespace MileDor.Pages
                     {
                         if(!bSuppressMessages)
                         {
-                            CryMessagebox.Create("Could not find the osu! settings!");
+                            CryMessagebox.Create(message: "Could not find the osu! settings!");
                             return -1;
                         }
                     }
@@ -177,7 +177,7 @@ namespace MileDor.Pages
                         }
                         if (!bSuppressMessages)
                         {
-                            CryMessagebox.Create($"Could not find the correct osu! settings for the current user!");
+                            CryMessagebox.Create(message: $"Could not find the correct osu! settings for the current user!");
                         }
                         
                         return -1;
@@ -192,15 +192,15 @@ namespace MileDor.Pages
                 else
                 {
                     if(!bSuppressMessages)
-                        CryMessagebox.Create("Could not find the Osu! config!");
+                        CryMessagebox.Create(message: "Could not find the Osu! config!");
                 }
 
                 return -1;
             }
             catch (Exception e)
             {
-                Globals.m_xLogHandler.LogError(e.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), e);
+                Globals.m_xLogHandler.LogError(sData: e.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: e);
                 throw new Exception(message: e.ToString());
             }
         }
@@ -235,8 +235,8 @@ namespace MileDor.Pages
             }
             catch (Exception e)
             {
-                Globals.m_xLogHandler.LogError(e.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), e);
+                Globals.m_xLogHandler.LogError(sData: e.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: e);
                 throw new Exception(message: e.ToString());
             }
         }
@@ -259,9 +259,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
-                CryMessagebox.Create("Something went wrong");
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                CryMessagebox.Create(message: "Something went wrong");
             }
         }
 
@@ -283,9 +283,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
-                CryMessagebox.Create("Something went wrong");
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                CryMessagebox.Create(message: "Something went wrong");
             }
         }
 
@@ -302,9 +302,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
-                CryMessagebox.Create("Something went wrong");
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                CryMessagebox.Create(message: "Something went wrong");
             }
         }
 
@@ -321,9 +321,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
-                CryMessagebox.Create("Something went wrong");
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                CryMessagebox.Create(message: "Something went wrong");
             }
         }
 
@@ -340,9 +340,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
-                CryMessagebox.Create("Something went wrong");
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                CryMessagebox.Create(message: "Something went wrong");
             }
         }
 
@@ -359,9 +359,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
-                CryMessagebox.Create("Something went wrong");
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                CryMessagebox.Create(message: "Something went wrong");
             }
         }
 
@@ -378,9 +378,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
-                CryMessagebox.Create("Something went wrong");
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                CryMessagebox.Create(message: "Something went wrong");
             }
         }
 
@@ -397,9 +397,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
-                CryMessagebox.Create("Something went wrong");
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                CryMessagebox.Create(message: "Something went wrong");
             }
         }
 
@@ -416,9 +416,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
-                CryMessagebox.Create("Something went wrong");
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                CryMessagebox.Create(message: "Something went wrong");
             }
         }
 
@@ -435,9 +435,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
-                CryMessagebox.Create("Something went wrong");
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                CryMessagebox.Create(message: "Something went wrong");
             }
         }
 
@@ -454,9 +454,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
-                CryMessagebox.Create("Something went wrong");
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                CryMessagebox.Create(message: "Something went wrong");
             }
         }
 
@@ -473,9 +473,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
-                CryMessagebox.Create("Something went wrong");
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                CryMessagebox.Create(message: "Something went wrong");
             }
         }
 
@@ -492,9 +492,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
-                CryMessagebox.Create("Something went wrong");
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                CryMessagebox.Create(message: "Something went wrong");
             }
         }
 
@@ -516,13 +516,13 @@ namespace MileDor.Pages
                     _m_xLog.AddEntry("Osu Path", $"New directory set.\n{Globals.m_xConfigHandler.m_xConfig.m_sOsuSongsFolderPath}");
                 }
                 else
-                    CryMessagebox.Create("This doesnt look right, are you sure this is a folder path?");
+                    CryMessagebox.Create(message: "This doesnt look right, are you sure this is a folder path?");
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
-                CryMessagebox.Create("Something went wrong");
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                CryMessagebox.Create(message: "Something went wrong");
             }
         }
 
@@ -538,9 +538,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
-                CryMessagebox.Create("Something went wrong");
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                CryMessagebox.Create(message: "Something went wrong");
             }
             
         }
@@ -554,7 +554,7 @@ namespace MileDor.Pages
                 {
                     if (!pDialog.SelectedPath.Contains(value: "songs") && !pDialog.SelectedPath.Contains(value: "Songs"))
                     {
-                        var eResult = CryMessagebox.Create($"Are you sure this is your 'Songs' folder?\n{pDialog.SelectedPath}", MessageboxStyle.YesNo);
+                        var eResult = CryMessagebox.Create(message: $"Are you sure this is your 'Songs' folder?\n{pDialog.SelectedPath}", style: MessageboxStyle.YesNo);
                         if (eResult == MessageboxButton.Yes)
                         {
                             Globals.m_xConfigHandler.m_xConfig.m_sOsuSongsFolderPath = pDialog.SelectedPath + "\\";
@@ -575,9 +575,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
-                CryMessagebox.Create("Something went wrong");
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                CryMessagebox.Create(message: "Something went wrong");
             }
         }
 
@@ -614,13 +614,13 @@ namespace MileDor.Pages
                         eMediaPlayerSourceChanged?.Invoke();
                 }
                 else
-                    CryMessagebox.Create("This doesnt look right, are you sure this is a folder path?");
+                    CryMessagebox.Create(message: "This doesnt look right, are you sure this is a folder path?");
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
-                CryMessagebox.Create("Something went wrong");
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                CryMessagebox.Create(message: "Something went wrong");
             }
         }
 
@@ -636,20 +636,20 @@ namespace MileDor.Pages
                 {
                     if (iResult <= 0)
                     {
-                        CryMessagebox.Create("The timeout can not be lower than 1");
+                        CryMessagebox.Create(message: "The timeout can not be lower than 1");
                         return;
                     }
                     
                     Globals.m_xConfigHandler.m_xConfig.m_iTimeoutTime = iResult;
                     SaveSettings(sInfo: $"New timeout time: {Globals.m_xConfigHandler.m_xConfig.m_iTimeoutTime}s");
                 }
-                else CryMessagebox.Create("Bro thats anything but a digit");
+                else CryMessagebox.Create(message: "Bro thats anything but a digit");
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
-                CryMessagebox.Create("Something went wrong");
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                CryMessagebox.Create(message: "Something went wrong");
             }
         }
 
@@ -667,13 +667,13 @@ namespace MileDor.Pages
                     eCommandCDUpdate.Invoke("!quote", iResult);
                     SaveSettings(sInfo: $"New Quote cooldown: {Globals.m_xConfigHandler.m_xConfig.m_iQuoteAwaitTime}s");
                 }
-                else CryMessagebox.Create("Bro thats anything but a digit");
+                else CryMessagebox.Create(message: "Bro thats anything but a digit");
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
-                CryMessagebox.Create("Something went wrong");
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                CryMessagebox.Create(message: "Something went wrong");
             }
         }
 
@@ -691,13 +691,13 @@ namespace MileDor.Pages
                     eCommandCDUpdate.Invoke("!botinfo", iResult);
                     SaveSettings(sInfo: $"New Botinfo cooldown: {Globals.m_xConfigHandler.m_xConfig.m_iBotInfoAwaitTime}s");
                 }
-                else CryMessagebox.Create("Bro thats anything but a digit");
+                else CryMessagebox.Create(message: "Bro thats anything but a digit");
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
-                CryMessagebox.Create("Something went wrong");
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                CryMessagebox.Create(message: "Something went wrong");
             }
         }
 
@@ -715,13 +715,13 @@ namespace MileDor.Pages
                     eCommandCDUpdate.Invoke("!np", iResult);
                     SaveSettings(sInfo: $"New !np cooldown: {Globals.m_xConfigHandler.m_xConfig.m_iNpAwaitTime}s");
                 }
-                else CryMessagebox.Create("Bro thats anything but a digit");
+                else CryMessagebox.Create(message: "Bro thats anything but a digit");
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
-                CryMessagebox.Create("Something went wrong");
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                CryMessagebox.Create(message: "Something went wrong");
             }
         }
 
@@ -739,13 +739,13 @@ namespace MileDor.Pages
                     eCommandCDUpdate.Invoke("!help", iResult);
                     SaveSettings(sInfo: $"New !help cooldown: {Globals.m_xConfigHandler.m_xConfig.m_iHelpAwaitTime}s");
                 }
-                else CryMessagebox.Create("Bro thats anything but a digit");
+                else CryMessagebox.Create(message: "Bro thats anything but a digit");
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
-                CryMessagebox.Create("Something went wrong");
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                CryMessagebox.Create(message: "Something went wrong");
             }
         }
 
@@ -761,9 +761,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
-                CryMessagebox.Create("Something went wrong");
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                CryMessagebox.Create(message: "Something went wrong");
             }
         }
         
@@ -785,9 +785,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
-                CryMessagebox.Create("Something went wrong");
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                CryMessagebox.Create(message: "Something went wrong");
             }
         }
 
@@ -805,8 +805,8 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
             }
         }
 
@@ -833,7 +833,7 @@ namespace MileDor.Pages
                     Globals.m_xConfigHandler.SaveBranch();
                     _ShowNotification($"New Branch:\n{Globals.m_xBotInfo.GetBranch()}");
                     
-                    if (CryMessagebox.Create("This requires an Bot update, either you do it now or the bot will tell you on the next start that there is an update. Do you want to update now?",
+                    if (CryMessagebox.Create(message: "This requires an Bot update, either you do it now or the bot will tell you on the next start that there is an update. Do you want to update now?",
                             MessageboxStyle.YesNo) == MessageboxButton.Yes)
                     {
                         
@@ -843,9 +843,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
-                CryMessagebox.Create("Something went wrong");
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                CryMessagebox.Create(message: "Something went wrong");
             }
         }
 
@@ -864,8 +864,8 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
                 throw new Exception(message: ex.ToString());
             }
         }
@@ -877,15 +877,15 @@ namespace MileDor.Pages
                 if (!string.IsNullOrWhiteSpace(value: CustomTimeoutTextTextBox.Text))
                     Globals.m_xConfigHandler.m_xConfig.m_sTimeoutText = CustomTimeoutTextTextBox.Text;
                 else
-                    CryMessagebox.Create("You should not let the custom text be empty, either let it be the default text or put something in that is understandable");
+                    CryMessagebox.Create(message: "You should not let the custom text be empty, either let it be the default text or put something in that is understandable");
                 
                 SaveSettings(sInfo: "New timeout custom text");
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
-                CryMessagebox.Create("Something went wrong");
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                CryMessagebox.Create(message: "Something went wrong");
             }
         }
         
@@ -896,15 +896,15 @@ namespace MileDor.Pages
                 if (!string.IsNullOrWhiteSpace(value: CustomPermissionTextTextBox.Text))
                     Globals.m_xConfigHandler.m_xConfig.m_sPermissionText = CustomPermissionTextTextBox.Text;
                 else
-                    CryMessagebox.Create("You should not let the custom text be empty, either let it be the default text or put something in that is understandable");
+                    CryMessagebox.Create(message: "You should not let the custom text be empty, either let it be the default text or put something in that is understandable");
                 
                 SaveSettings(sInfo: "New permitted custom text");
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
-                CryMessagebox.Create("Something went wrong");
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                CryMessagebox.Create(message: "Something went wrong");
             }
         }
 
@@ -915,15 +915,15 @@ namespace MileDor.Pages
                 if (!string.IsNullOrWhiteSpace(value: CustomNotPermittedTextTextBox.Text))
                     Globals.m_xConfigHandler.m_xConfig.m_sNotPermittedText = CustomNotPermittedTextTextBox.Text;
                 else
-                    CryMessagebox.Create("You should not let the custom text be empty, either let it be the default text or put something in that is understandable");
+                    CryMessagebox.Create(message: "You should not let the custom text be empty, either let it be the default text or put something in that is understandable");
                 
                 SaveSettings(sInfo: "New not permitted custom text");
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
-                CryMessagebox.Create("Something went wrong");
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                CryMessagebox.Create(message: "Something went wrong");
             }
         }
         
@@ -934,15 +934,15 @@ namespace MileDor.Pages
                 if (!string.IsNullOrWhiteSpace(value: CustomNpTextTextBox.Text))
                     Globals.m_xConfigHandler.m_xConfig.m_sNpText = CustomNpTextTextBox.Text;
                 else
-                    CryMessagebox.Create("You should not let the custom text be empty, either let it be the default text or put something in that is understandable");
+                    CryMessagebox.Create(message: "You should not let the custom text be empty, either let it be the default text or put something in that is understandable");
                 
                 SaveSettings(sInfo: "New !np custom text");
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
-                CryMessagebox.Create("Something went wrong");
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                CryMessagebox.Create(message: "Something went wrong");
             }
         }
 
@@ -954,9 +954,9 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
-                CryMessagebox.Create("Something went wrong");
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
+                CryMessagebox.Create(message: "Something went wrong");
             }
         }
 
@@ -968,8 +968,8 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
             }
         }
         
@@ -1007,8 +1007,8 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
                 return -1;
             }
         }
@@ -1021,8 +1021,8 @@ namespace MileDor.Pages
             }
             catch (Exception ex)
             {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                Globals.m_xLogHandler.LogError(sData: ex.ToString());
+                Globals.m_xExceptionManager.AddException(m_sMethod: MethodBase.GetCurrentMethod(), m_xMainException: ex);
             }
         }
 

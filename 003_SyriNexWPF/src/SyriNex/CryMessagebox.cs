@@ -54,14 +54,14 @@ namespace SyriNex
         /// <summary>
         /// Create an Messagebox that allows you to select Yes or No. Also supports Ok and a Textbox with Ok.
         /// </summary>
-        /// <param name="sMsg">The Message Content</param>
-        /// <param name="eStyle">The Button Style of the Messagebox</param>
+        /// <param name="message">The Message Content</param>
+        /// <param name="style">The Button Style of the Messagebox</param>
         /// <returns>A return of the given Buttons in a tuple</returns>
-        public static MessageboxButton Create(string sMsg, MessageboxStyle eStyle)
+        public static MessageboxButton Create(string message, MessageboxStyle style)
         {
             Application.Current.Dispatcher.Invoke(new Action(delegate
             {
-                new CryMessagebox(sMsg, eStyle, 0).ShowDialog();
+                new CryMessagebox(message, style, 0).ShowDialog();
             }), TimeSpan.FromSeconds(5));
             return _msgButton;
         }
@@ -69,12 +69,12 @@ namespace SyriNex
         /// <summary>
         /// Create an Messagebox that contains a Ok-Button
         /// </summary>
-        /// <param name="sMsg">The Message Content</param>
-        public static void Create(string sMsg)
+        /// <param name="message">The Message Content</param>
+        public static void Create(string message)
         {
             Application.Current.Dispatcher.Invoke(new Action(delegate
             {
-                new CryMessagebox(sMsg, MessageboxStyle.Ok, 0).ShowDialog();
+                new CryMessagebox(message, MessageboxStyle.Ok, 0).ShowDialog();
             }), TimeSpan.FromSeconds(5));
         }
 

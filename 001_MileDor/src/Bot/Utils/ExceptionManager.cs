@@ -35,7 +35,7 @@ namespace MileDor.Bot.Utils
             internal System.Exception m_xCaughtException;
         }
 
-        internal void AddException(System.Reflection.MethodBase xMethodBase, System.Exception xCaughtException)
+        internal void AddException(System.Reflection.MethodBase m_sMethod, System.Exception m_xMainException)
         {
             try
             {
@@ -43,9 +43,9 @@ namespace MileDor.Bot.Utils
                     return;
 
                 lock (lxExceptions)
-                    lxExceptions.Add(new ExceptionInfo(xMethodBase, xCaughtException));
+                    lxExceptions.Add(new ExceptionInfo(m_sMethod, m_xMainException));
 
-                Globals.m_xLogHandler.LogError(xCaughtException.ToString());
+                Globals.m_xLogHandler.LogError(m_xMainException.ToString());
 
                 if (ExceptionCaught != null)
                 {

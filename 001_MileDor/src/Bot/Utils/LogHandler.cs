@@ -120,18 +120,18 @@ namespace MileDor.Bot.Utils
             }
         }
 
-        internal void LogError(string sToLog)
+        internal void LogError(string sData)
         {
             try
             {
                 lock (lsErrorLog)
-                    lsErrorLog.Add(DateTime.Now.ToShortTimeString() + " - " + sToLog);
+                    lsErrorLog.Add(DateTime.Now.ToShortTimeString() + " - " + sData);
             }
             catch (Exception xEx)
             {
                 File.AppendAllText(Globals.m_sBotPath + "CrashReport.txt", xEx.ToString(), Encoding.UTF8);
                 Globals.m_xExceptionManager.AddException(System.Reflection.MethodInfo.GetCurrentMethod(), xEx);
-                throw new Exception("Could not add log entry to network log " + sToLog, xEx);
+                throw new Exception("Could not add log entry to network log " + sData, xEx);
             }
         }
     }
