@@ -252,9 +252,15 @@ namespace MileDor.Bot.Command
 							}
 							sMsg += " no specific map was selected";
 						}
-						else
+						else if (filenames.Count != 0)
 						{
 							sMsg += "https://osu.ppy.sh/s/" + filenames[0];
+						}
+						else
+						{
+							_Log("Error", "Could not find the beatmap.", ELogStatus.ERROR);
+							Globals.m_xIrcBot.SendChatMessage("Sry can not find the map");
+							return;
 						}
 
                         Globals.m_xIrcBot.SendChatMessage("@" + m_sUserId + " " + sMsg + " .");
