@@ -60,7 +60,7 @@ namespace MileDor.Bot.Commands.Usercontrols
                 {
                     if (TimerTimeTextBox.Text.Length > 0)
                     {
-                        TimerTimeTextBox.Text = TimerTimeTextBox.Text.Substring(0, TimerTimeTextBox.Text.Length - 1);
+                        TimerTimeTextBox.Text = System.Text.RegularExpressions.Regex.Replace(TimerTimeTextBox.Text, @"\D", "");
                     }
                 }
             }

@@ -54,7 +54,7 @@ namespace MileDor.Bot.Commands.Usercontrols
             {
             if (Regex.Match(TimerTimeTextBox.Text, @"\D").Success && TimerTimeTextBox.Text.Length > 0)
             {
-                TimerTimeTextBox.Text = TimerTimeTextBox.Text.Substring(0, TimerTimeTextBox.Text.Length - 1);
+                TimerTimeTextBox.Text = Regex.Replace(TimerTimeTextBox.Text, @"\D", "");
             }
             }
             catch (Exception ex)
@@ -104,13 +104,15 @@ namespace MileDor.Bot.Commands.Usercontrols
 
             foreach (Command.Command xCommand in m_xCommandsToSave)
             {
-            xCommand.sDescription = CommandDescriptionTextBox.Text;
-            xCommand.eFeature = (EFeatureType)FeatureTypeCombobox.SelectedItem;
-            if (xCommand.eFeature == EFeatureType.Timer && !int.TryParse(TimerTimeTextBox.Text, out xCommand.iTimerInterval))
+            int iInterval = xCommand.iTimerInterval;
+            if ((EFeatureType)FeatureTypeCombobox.SelectedItem == EFeatureType.Timer && !int.TryParse(TimerTimeTextBox.Text, out iInterval))
             {
             CryMessagebox.Create("Check your interval textbox, seems like there is an issue. You know you should only use digits for an interval right? Something like E-9^10 doesnt work.");
             return;
             }
+            xCommand.sDescription = CommandDescriptionTextBox.Text;
+            xCommand.eFeature = (EFeatureType)FeatureTypeCombobox.SelectedItem;
+            xCommand.iTimerInterval = iInterval;
             xCommand.Dispose();
             if (xCommand.eFeature == EFeatureType.Timer) xCommand.StartTimer();
             }
