@@ -18,9 +18,14 @@ namespace MileDor.Bot.Utils.Environment
             try
             {
                 List<string> lsNames = new List<string>();
-                foreach (ManagementObject item in new ManagementObjectSearcher("Select Name from Win32_Processor").Get())
+                using (ManagementObjectSearcher xSearcher = new ManagementObjectSearcher("Select Name from Win32_Processor"))
+                using (ManagementObjectCollection xItems = xSearcher.Get())
+                foreach (ManagementObject item in xItems)
                 {
-                    lsNames.Add(item["Name"].ToString().Trim());
+                    using (item)
+                    {
+                        lsNames.Add(item["Name"].ToString().Trim());
+                    }
                 }
                 m_sCPUName = string.Join(", ", lsNames);
             }

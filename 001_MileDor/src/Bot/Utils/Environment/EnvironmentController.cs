@@ -43,9 +43,14 @@ namespace MileDor.Bot.Utils.Environment
             try
             {
                 int iCores = 0;
-                foreach (ManagementObject item in new ManagementObjectSearcher("Select * from Win32_Processor").Get())
+                using (ManagementObjectSearcher xSearcher = new ManagementObjectSearcher("Select * from Win32_Processor"))
+                using (ManagementObjectCollection xItems = xSearcher.Get())
+                foreach (ManagementObject item in xItems)
                 {
-                    iCores += int.Parse(item["NumberOfCores"].ToString());
+                    using (item)
+                    {
+                        iCores += int.Parse(item["NumberOfCores"].ToString());
+                    }
                 }
                 m_iCores = iCores;
             }
@@ -196,14 +201,14 @@ namespace MileDor.Bot.Utils.Environment
                     {
                         if (lsConfigLines[i].StartsWith("envState:"))
                         {
-                            lsConfigLines[i] = "envState:{" + string.Join("", m_sProcessorAffinityPhrase.Reverse()) + "}";
+                            lsConfigLines[i] = "envState:{" + m_sProcessorAffinityPhrase + "}";
                             break;
                         }
                     }
                 }
                 else
                 {
-                    lsConfigLines.Insert(2, "envState:{" + string.Join("", m_sProcessorAffinityPhrase.Reverse()) + "}");
+                    lsConfigLines.Insert(2, "envState:{" + m_sProcessorAffinityPhrase + "}");
                 }
                 File.WriteAllLines(Globals.m_sBotPath + "configs.cfg", lsConfigLines);
                 SyriNex.CryMessagebox.Create("Some of the changes from affinity only take effect after a bot restart, it is highly recommended to do so, but not necessary.");
