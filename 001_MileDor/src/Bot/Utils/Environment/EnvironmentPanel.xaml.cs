@@ -61,6 +61,8 @@ namespace MileDor.Bot.Utils.Environment
                         affinity += (((SyriNex.WPF.CheckBox)control).CheckStatus == SyriNex.WPF.CheckState.Checked ? 0 : 1).ToString();
                 }
 
+                affinity = new string(affinity.Reverse().ToArray());
+
                 if (Globals.m_xEnvironmentController.Validate(affinity, out char[] mask))
                 {
                     Globals.m_xEnvironmentController.SetAffinity(affinity);
