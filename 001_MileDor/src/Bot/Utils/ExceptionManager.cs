@@ -86,25 +86,33 @@ namespace MileDor.Bot.Utils
                 }
 
 
-                var xMail = new MailMessage("reporter@sender.example", "developer@recipient.example");
-                xMail.IsBodyHtml = true;
-                xMail.Subject = $"Exception Report DordaTor ver. {Globals.m_xBotInfo?.GetVersion()} [{Globals.m_xBotInfo?.GetBranch()}]";
-                xMail.Body = GetExceptionPreview();
-
-                SmtpClient client = new SmtpClient
+                using (var xMail = new MailMessage("reporter@sender.example", "developer@recipient.example"))
                 {
-                    Port = 587,
-                    DeliveryMethod = SmtpDeliveryMethod.Network,
-                    UseDefaultCredentials = false,
-                    Credentials = new System.Net.NetworkCredential("SMTP_USERNAME", "SMTP_PASSWORD"),
-                    EnableSsl = true,
-                    Host = "smtp.web.de"
-                };
+                    xMail.IsBodyHtml = true;
+                    xMail.Subject = $"Exception Report DordaTor ver. {Globals.m_xBotInfo?.GetVersion()} [{Globals.m_xBotInfo?.GetBranch()}]";
+                    int iReported;
+                    lock (lxExceptions)
+                    {
+                        xMail.Body = GetExceptionPreview();
+                        iReported = lxExceptions.Count;
+                    }
 
-                client.Send(xMail);
+                    SmtpClient client = new SmtpClient
+                    {
+                        Port = 587,
+                        DeliveryMethod = SmtpDeliveryMethod.Network,
+                        UseDefaultCredentials = false,
+                        Credentials = new System.Net.NetworkCredential("SMTP_USERNAME", "SMTP_PASSWORD"),
+                        EnableSsl = true,
+                        Host = "smtp.web.de"
+                    };
 
-                lock (lxExceptions)
-                    lxExceptions = new List<ExceptionInfo>();
+                    using (client)
+                        client.Send(xMail);
+
+                    lock (lxExceptions)
+                        lxExceptions.RemoveRange(0, iReported);
+                }
             }
             catch (Exception e)
             {
