@@ -219,7 +219,8 @@ namespace MileDor.Bot.Utils
         {
             try
             {
-                IrcClient irc = new IrcClient(xProfil.sIP, xProfil.iPort, xProfil.sBotName, xProfil.sOAuth);
+                using (IrcClient irc = new IrcClient(xProfil.sIP, xProfil.iPort, xProfil.sBotName, xProfil.sOAuth))
+                {
                 irc.SendIrcMessage("PING :tmi.twitch.tv");
                 // iLoop runs from 0 to 50, so at most 51 lines are read; with the 10 second
                 // timeout, a silent server can hold this for several minutes.
@@ -241,6 +242,7 @@ namespace MileDor.Bot.Utils
                 } while (iLoop <= 50);
 
                 return false;
+                }
             }
             catch (Exception e)
             {
