@@ -53,12 +53,14 @@ namespace MileDor.Bot.Utils
 
                 while(IsRunning)
                 {
+                    try
+                    {
                     lock (lsNetLog)
                     {
                         if (lsNetLog.Count() > 0)
                         {
                             File.AppendAllLines(NetLogPath, lsNetLog, Encoding.UTF8);
-                            lsNetLog = new List<string>();
+                            lsNetLog.Clear();
                         }
                     }
 
@@ -67,7 +69,7 @@ namespace MileDor.Bot.Utils
                         if (lsTwitchAPILog.Count() > 0)
                         {
                             File.AppendAllLines(TwitchAPILogPath, lsTwitchAPILog, Encoding.UTF8);
-                            lsTwitchAPILog = new List<string>();
+                            lsTwitchAPILog.Clear();
                         }
                     }
 
@@ -76,8 +78,14 @@ namespace MileDor.Bot.Utils
                         if (lsErrorLog.Count() > 0)
                         {
                             File.AppendAllLines(ErrorLogPath, lsErrorLog, Encoding.UTF8);
-                            lsErrorLog = new List<string>();
+                            lsErrorLog.Clear();
                         }
+                    }
+                    }
+                    catch (Exception xEx)
+                    {
+                        File.AppendAllText(Globals.m_sBotPath + "CrashReport.txt", xEx.ToString(), Encoding.UTF8);
+                        Globals.m_xExceptionManager.AddException(System.Reflection.MethodInfo.GetCurrentMethod(), xEx);
                     }
 
                     Task.Delay(5000).Wait();
