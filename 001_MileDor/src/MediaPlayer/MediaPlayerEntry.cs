@@ -52,7 +52,7 @@ namespace MileDor.MediaPlayer
                 this.Dispatcher.Invoke(() =>
                 {
                     this.ArtistText.Visibility = Visibility.Hidden;
-                    this.TitleText.Text = Path.GetFileNameWithoutExtension(sFileName);
+                    this.TitleText.Text = sFileName;
                 });
         }
 
