@@ -62,7 +62,7 @@ namespace MileDor.MediaPlayer
                 }
                 catch (Exception ex)
                 {
-                    throw new Exception("Could not add Media entry.", ex);
+                    this.Dispatcher.BeginInvoke(new Action(() => MessageBox.Show("Could not add Media entry." + Environment.NewLine + ex.Message)));
                 }
             });
         }
@@ -188,6 +188,7 @@ namespace MileDor.MediaPlayer
             _GetPreviousMediaAndSelect();
             m_bMediaIsPlaying = true;
             m_xMediaElement.Play();
+            this.PlayPauseButton.Source = m_xBitPauseImage;
         }
 
         private void ForwardButton_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
@@ -195,6 +196,7 @@ namespace MileDor.MediaPlayer
             _GetNextMediaAndSelect();
             m_bMediaIsPlaying = true;
             m_xMediaElement.Play();
+            this.PlayPauseButton.Source = m_xBitPauseImage;
         }
 
         private void M_xMediaElement_MediaEnded(object sender, RoutedEventArgs e)
