@@ -11,6 +11,7 @@ namespace MileDor.Osu
     {
         private Msn msn;
         private string m_sOldMapLink;
+        private readonly object m_xLock = new object();
 
         internal event LogEvent Log;
         internal event MSNChangedEvent MSNLog;
@@ -37,6 +38,12 @@ namespace MileDor.Osu
                     {
                         System.Threading.Tasks.Task.Run(() =>
                         {
+                            try
+                            {
+                            lock (m_xLock)
+                            {
+                            if (Globals.m_sMsnSong == dictionary["artist"] + " - " + dictionary["title"] && Globals.m_sMsnDiff == dictionary["diff"])
+                                return;
                             OsuMapInfo xOsuMap = new OsuMapInfo();
                             string sFullInfo = "";
                             if (Globals.m_xConfigHandler.m_xConfig.m_sOsuSongsFolderPath != null && Directory.Exists(Globals.m_xConfigHandler.m_xConfig.m_sOsuSongsFolderPath))
@@ -44,7 +51,7 @@ namespace MileDor.Osu
                                 _GetMapInfo($"{dictionary["artist"]} - {dictionary["title"]}", dictionary["diff"], ref xOsuMap);
                                 if (Globals.m_xConfigHandler.m_xConfig.m_bNpAutoPost)
                                 {
-                                    string sLink = $"{dictionary["artist"]} - {dictionary["title"]} [{dictionary["diff"]}] Link: https://osu.ppy.sh/b/{xOsuMap.sBeatmapID}";
+                                    string sLink = !string.IsNullOrWhiteSpace(xOsuMap.sBeatmapID) ? $"{dictionary["artist"]} - {dictionary["title"]} [{dictionary["diff"]}] Link: https://osu.ppy.sh/b/{xOsuMap.sBeatmapID}" : $"{dictionary["artist"]} - {dictionary["title"]} [{dictionary["diff"]}] Link: https://osu.ppy.sh/s/{xOsuMap.sBeatmapSetID}";
                                     if (m_sOldMapLink != sLink)
                                     {
                                         if (!string.IsNullOrWhiteSpace(xOsuMap.sBeatmapID))
@@ -62,6 +69,14 @@ namespace MileDor.Osu
 
                             System.IO.File.WriteAllText(Globals.m_sBotPath + "curSong.txt", $"{Globals.m_sMsnSong} [{Globals.m_sMsnDiff}]{(!string.IsNullOrWhiteSpace(sFullInfo) ? " {" + sFullInfo + "}" : "")}", System.Text.Encoding.UTF8);
                             MSNLog.Invoke(Globals.m_sMsnSong + " [" + dictionary["diff"] + "]" + (!string.IsNullOrWhiteSpace(sFullInfo) ? " {" + sFullInfo + "}" : ""), true);
+                            }
+                            }
+                            catch (Exception ex)
+                            {
+                                Globals.m_xLogHandler.LogError(ex.ToString());
+                                if (Log != null && !(ex is System.IO.IOException))
+                                    Log.Invoke("MSN Error", ex.ToString(), ELogStatus.ERROR);
+                            }
                         });
                     }
                     else
@@ -108,7 +123,7 @@ namespace MileDor.Osu
                 {
                     foreach (string sFilePath in Directory.GetFiles($"{sFolderPath}", "*.osu"))
                     {
-                        if (sFilePath.Contains(diff))
+                        if (Path.GetFileName(sFilePath).EndsWith($"[{diff}].osu"))
                         {
                             sDirPath = sFolderPath;
                             break;
@@ -121,7 +136,7 @@ namespace MileDor.Osu
                     string[] sAllLines = new string[sFiles.Length];
                     foreach (string sPath in sFiles)
                     {
-                        if (sPath.Contains(diff))
+                        if (Path.GetFileName(sPath).EndsWith($"[{diff}].osu"))
                         {
                             sAllLines = File.ReadAllLines(sPath);
                             break;
@@ -179,10 +194,10 @@ namespace MileDor.Osu
                                 else if (lines.Contains("BeatmapSetID:") && !bLinkSet)
                                 {
                                     sFinal = Regex.Split(lines, "[:]");
-                                    if (m_sOldMapLink != $"{sMapName} [{diff}] Link: https://osu.ppy.sh/b/{sFinal[1]}")
+                                    if (m_sOldMapLink != $"{sMapName} [{diff}] Link: https://osu.ppy.sh/s/{sFinal[1]}")
                                     {
                                         Globals.m_xIrcBot.SendChatMessage($"{sMapName} [{diff}] Link: https://osu.ppy.sh/s/{sFinal[1]}");
-                                        m_sOldMapLink = $"{sMapName} [{diff}] Link: https://osu.ppy.sh/b/{sFinal[1]}";
+                                        m_sOldMapLink = $"{sMapName} [{diff}] Link: https://osu.ppy.sh/s/{sFinal[1]}";
                                     }
                                     bLinkSet = true;
                                 }
