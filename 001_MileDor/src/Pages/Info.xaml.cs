@@ -23,6 +23,7 @@ namespace MileDor.Pages
     {
         private ManualResetEvent                m_xChangelogFlag;
         private NetProtocolBaseV2               m_xClient;
+        private int                             m_iChangelogState;
         private const           string          m_sServerParamSep = "%$%";
 
         public Info()
@@ -137,6 +138,7 @@ namespace MileDor.Pages
                 }
 
                 m_xChangelogFlag = new ManualResetEvent(false);
+                m_iChangelogState = 0;
                 m_xClient        = new NetProtocolBaseV2(new IPEndPoint(lxAddr, 61325), ENetProtocol.DORDATOR, "");
                 m_xClient.ReceivedData += Client_ReceivedData;
                 m_xClient.Connect(null, 5000, 90);
@@ -159,6 +161,11 @@ namespace MileDor.Pages
 
                 CryMessagebox.Create(
                     @"Could not get the changelog. Trying fallback, if this does not work please try again at a later time.");
+            }
+
+            if (Interlocked.CompareExchange(ref m_iChangelogState, 2, 0) != 0)
+            {
+                return;
             }
 
             try
@@ -189,7 +196,7 @@ namespace MileDor.Pages
         private void Client_ReceivedData(IPEndPoint xRemoteAddress, string sHeader, object xData, string sReserved,
                                          string     sType)
         {
-            if (sHeader == "chglog" && sType == "string")
+            if (sHeader == "chglog" && sType == "string" && Interlocked.CompareExchange(ref m_iChangelogState, 1, 0) == 0)
             {
                 m_xChangelogFlag.Set();
                 GetVersionInfos(((string)xData).Split(new[] {"\r\n"}, StringSplitOptions.RemoveEmptyEntries));
