@@ -64,8 +64,9 @@ namespace MileDor.Pages
                 {
                     lock (Globals.m_xConfigHandler.m_xConfig.m_lxLinkPermittedUser)
                     {
-                        if (Globals.m_xConfigHandler.m_xConfig.m_lxLinkPermittedUser.Any(xUser => xUser.sName == xUserInfo.sName))
-                            _RemoveUser(Globals.m_xConfigHandler.m_xConfig.m_lxLinkPermittedUser.Find(xUser => xUser.sName == xUserInfo.sName).sName);
+                        lock (Globals.m_xConfigHandler.m_xConfig.m_lxTempLinkPermittedUser)
+                            if (Globals.m_xConfigHandler.m_xConfig.m_lxLinkPermittedUser.Any(xUser => xUser.sName == xUserInfo.sName) || Globals.m_xConfigHandler.m_xConfig.m_lxTempLinkPermittedUser.Any(xUser => xUser.sName == xUserInfo.sName))
+                                _RemoveUser(xUserInfo.sName);
 
                         Globals.m_xConfigHandler.m_xConfig.m_lxLinkPermittedUser.Add((PermanentUserInfo)xUserInfo);
                         Globals.m_xConfigHandler.SaveSettings();
@@ -82,6 +83,7 @@ namespace MileDor.Pages
                             return;
                         }
 
+                    lock (Globals.m_xConfigHandler.m_xConfig.m_lxLinkPermittedUser)
                     lock (Globals.m_xConfigHandler.m_xConfig.m_lxTempLinkPermittedUser)
                     {
                         if (Globals.m_xConfigHandler.m_xConfig.m_lxTempLinkPermittedUser.Any(xUser => xUser.sName == xUserInfo.sName))
