@@ -68,13 +68,23 @@ namespace MileDor
             }
         }
 
-        private void UserControl_Loaded(object sender, RoutedEventArgs e)
+        private async void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
             BringIntoView();
-            webView.EnsureCoreWebView2Async();
+            Task tEnsure = webView.EnsureCoreWebView2Async();
 #pragma warning disable 4014
             ChangeTwitchSourceAsync();
 #pragma warning restore 4014
+            try
+            {
+                await tEnsure;
+            }
+            catch (Exception x)
+            {
+                Globals.m_xLogHandler.LogError(x.ToString());
+                Globals.m_xExceptionManager.AddException(System.Reflection.MethodBase.GetCurrentMethod(), x);
+                Log("Error", x.ToString(), SyriNex.WPF.ELogStatus.ERROR);
+            }
         }
 
         private void CryWindowDesignable_Closing(object sender, CancelEventArgs e)

@@ -48,10 +48,19 @@ namespace MileDor.Pages
 
 
         #region Functions
-        private void Main_Loaded(object sender, RoutedEventArgs e)
+        private async void Main_Loaded(object sender, RoutedEventArgs e)
         {
-            BringIntoView();
-            webView.EnsureCoreWebView2Async();
+            try
+            {
+                BringIntoView();
+                await webView.EnsureCoreWebView2Async();
+            }
+            catch (Exception xException)
+            {
+                Globals.m_xLogHandler.LogError(xException.ToString());
+                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), xException);
+                Log.AddEntry("Error", xException + "", SyriNex.WPF.ELogStatus.ERROR);
+            }
         }
 
         internal async Task ChangeTwitchSourceAsync(string sChannel)
