@@ -18,13 +18,26 @@ namespace MileDor.Pages
 
             try
             {
-                webView.EnsureCoreWebView2Async();
+                _ = EnsureWebViewAsync();
             }
             catch (Exception e)
             {
                 Globals.m_xLogHandler.LogError(e.ToString());
                 CryMessagebox.Create("Something went wrong while loading the dashboard, either try again or restart the bot please.");
                 return;
+            }
+        }
+
+        private async Task EnsureWebViewAsync()
+        {
+            try
+            {
+                await webView.EnsureCoreWebView2Async();
+            }
+            catch (Exception e)
+            {
+                Globals.m_xLogHandler.LogError(e.ToString());
+                CryMessagebox.Create("Something went wrong while loading the dashboard, either try again or restart the bot please.");
             }
         }
 
