@@ -119,7 +119,14 @@ namespace MileDor.UserControls.KeyCounter
                     this.colorG = System.Math.Max(this.colorG - 15, 0);
                     this.colorB = System.Math.Max(this.colorB - 15, 0);
 
-                    this.ResetColor();
+                    if (this.colorR > 0 || this.colorG > 0 || this.colorB > 0)
+                    {
+                        this.UpdateColor();
+                    }
+                    else
+                    {
+                        this.ResetColor();
+                    }
                 }
                 return retVal;
             }
