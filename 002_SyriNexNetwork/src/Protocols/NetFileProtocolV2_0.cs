@@ -125,7 +125,7 @@ namespace SyriNex.Network.Protocols
 							while (xFileData.TransmissionProgress < xFileData.Size)
 							{
 								fileBytes = new byte[iBuffer];
-								bin.Read(fileBytes, 0, fileBytes.Length);
+								ReadExact(bin.BaseStream, fileBytes, fileBytes.Length);
 
 								//1MB chunks
 								if (Encrypt)
@@ -194,7 +194,7 @@ namespace SyriNex.Network.Protocols
 						while (xFileData.TransmissionProgress < xFileData.Size)
 						{
 							acBytes = new byte[iBuffer];
-							xReader.Read(acBytes, 0, acBytes.Length);
+							ReadExact(xReader.BaseStream, acBytes, acBytes.Length);
 
 							//1MB chunks
 							if (Encrypt)
@@ -249,12 +249,12 @@ namespace SyriNex.Network.Protocols
 
 				lock (inStream)
 				{
-					inStream.Read(acLength, 0, 4);
+					ReadExact(inStream, acLength, 4);
 					iLength = BitConverter.ToInt32(acLength, 0);
 
 					acRaw = new byte[iLength];
 
-					inStream.Read(acRaw, 0, iLength);
+					ReadExact(inStream, acRaw, iLength);
 
 				}
 
@@ -280,7 +280,7 @@ namespace SyriNex.Network.Protocols
 
 					xNetworkReader.ReadTimeout = iTimeout;
 
-					xNetworkReader.Read(lenBytes, 0, 4);
+					ReadExact(xNetworkReader, lenBytes, 4);
 
 					xNetworkReader.ReadTimeout = TimeOut;
 
@@ -319,11 +319,11 @@ namespace SyriNex.Network.Protocols
 
 				lock (inStream)
 				{
-					inStream.Read(acLength, 0, 4);
+					ReadExact(inStream, acLength, 4);
 					iLength = BitConverter.ToInt32(acLength, 0);
 					acRaw = new byte[iLength];
 
-					inStream.Read(acRaw, 0, iLength);
+					ReadExact(inStream, acRaw, iLength);
 
 					xInFile = JsonConvert.DeserializeObject<FileDataV2>(Encoding.Unicode.GetString(acRaw), m_xJsonSettings);
 
@@ -367,7 +367,12 @@ namespace SyriNex.Network.Protocols
 									int iRead = 0;
 									while (iRead != bytes.Length)
 									{
-										iRead += inStream.Read(bytes, iRead, bytes.Length - iRead);
+										int iChunk = inStream.Read(bytes, iRead, bytes.Length - iRead);
+										if (iChunk == 0)
+										{
+											throw new EndOfStreamException();
+										}
+										iRead += iChunk;
 									}
 
 									(int Length, byte[] Data) = Crypto.Decrypt_AES_ToByte(bytes, EncryptionKey);
@@ -379,6 +384,10 @@ namespace SyriNex.Network.Protocols
 								{
 									bytes = new byte[iBuffer];
 									iCount = inStream.Read(bytes, 0, bytes.Length);
+									if (iCount == 0)
+									{
+										throw new EndOfStreamException();
+									}
 								}
 
 								bin.Write(bytes, 0, iCount);
@@ -418,6 +427,20 @@ namespace SyriNex.Network.Protocols
 		private void FileData_ProgressStepChanged(FileDataV2 xFileData, long lBytesStep)
 		{
 			BytesTransmissioned(lBytesStep);
+		}
+
+		private static void ReadExact(Stream xStream, byte[] acBuffer, int iCount)
+		{
+			int iRead = 0;
+			while (iRead < iCount)
+			{
+				int iChunk = xStream.Read(acBuffer, iRead, iCount - iRead);
+				if (iChunk == 0)
+				{
+					throw new EndOfStreamException();
+				}
+				iRead += iChunk;
+			}
 		}
 
 		private static bool IsInsideFolder(string sBaseFolder, string sPath)
