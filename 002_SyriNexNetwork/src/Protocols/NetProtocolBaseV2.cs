@@ -174,6 +174,7 @@ namespace SyriNex.Network.Protocols
                 Running = false;
                 if (m_xProtocol != null)
                     m_xProtocol.Running = false;
+                m_xClient?.Close();
             }
         }
 
@@ -192,12 +193,13 @@ namespace SyriNex.Network.Protocols
         /// until this timeout expires, the connection will be stopped automatically.</param>
         public void Listen(Int32 iTimeout = 15, Int32 iListeningTimeout = 90)
         {
+            TcpListener xListener = null;
             try
             {
                 if (Running)
                     return;
                 Running = true;
-                TcpListener xListener = new TcpListener(IPAddress.Any, m_xRemoteAddress.Port);
+                xListener = new TcpListener(IPAddress.Any, m_xRemoteAddress.Port);
                 xListener.Start();
                 Task<TcpClient> xLoopAwaiter = null;
                 while (Running)
@@ -213,15 +215,22 @@ namespace SyriNex.Network.Protocols
                         if (xLoopAwaiter.IsCompleted)
                         {
                             if (!(xLoopAwaiter.Result.Client.RemoteEndPoint as IPEndPoint).Address.Equals(m_xRemoteAddress.Address))
+                            {
+                                xLoopAwaiter.Result.Close();
                                 break;
+                            }
                             m_xClient = xLoopAwaiter.Result;
                             OwnTimeout = iListeningTimeout;
                             if (!CommunicateProtocol())
+                            {
+                                xLoopAwaiter.Result.Close();
                                 break;
+                            }
                             SimpleNetworking.Send(m_xClient.GetStream(), OwnTimeout);
                             m_xProtocol.Running = true;
                             Task.Run(() => { Receive(iListeningTimeout); });
                             Connected = true;
+                            xListener.Stop();
                             return;
                         }
                     }
@@ -229,6 +238,7 @@ namespace SyriNex.Network.Protocols
             }
             catch
             {
+                xListener?.Stop();
                 Connected = false;
                 Running = false;
                 if (m_xProtocol != null)
@@ -257,7 +267,11 @@ namespace SyriNex.Network.Protocols
                 m_xClient = xClient;
                 OwnTimeout = iListeningTimeout;
                 if (!CommunicateProtocol())
+                {
+                    Running = false;
+                    xClient.Close();
                     return;
+                }
                 SimpleNetworking.Send(m_xClient.GetStream(), OwnTimeout);
                 m_xProtocol.Running = true;
                 Task.Run(() => { Receive(iListeningTimeout); });
@@ -450,6 +464,8 @@ namespace SyriNex.Network.Protocols
                         m_xClient?.Close();
                         m_xClient?.Dispose();
                     }
+                Connected = false;
+                Running = false;
                 Disconnected?.Invoke(Address);
             }
         }
@@ -670,6 +686,7 @@ namespace SyriNex.Network.Protocols
                     if (Running)
                         Stop();
                     m_xProtocol = null;
+                    m_xClient?.Close();
                     m_xLogWriter?.Close();
                     m_xLogWriter?.Dispose();
                 }
