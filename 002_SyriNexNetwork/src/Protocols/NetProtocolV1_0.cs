@@ -176,7 +176,7 @@ namespace SyriNex.Network.Protocols
 
 				if (ProtocolSettings.CallDataTransfer)
 				{
-					DataTransfer(acData.Length + 0x4);
+					DataTransfer(acData.Length);
 				}
 			}
 			catch
@@ -230,6 +230,7 @@ namespace SyriNex.Network.Protocols
 						}
 						catch (Exception ex)
 						{
+							if (xConTask.IsCompletedSuccessfully) { xConTask.Result.Dispose(); }
 							UnexpectedExceptions(ex);
 						}
 					}
@@ -286,6 +287,7 @@ namespace SyriNex.Network.Protocols
 						}
 						catch (Exception ex)
 						{
+							if (xConTask.IsCompletedSuccessfully) { xConTask.Result.Dispose(); }
 							UnexpectedExceptions(ex);
 						}
 					});
@@ -338,6 +340,7 @@ namespace SyriNex.Network.Protocols
 						}
 						catch (Exception ex)
 						{
+							if (xConTask.IsCompletedSuccessfully) { xConTask.Result.Dispose(); }
 							UnexpectedExceptions(ex);
 						}
 					},TaskContinuationOptions.NotOnFaulted
@@ -385,6 +388,7 @@ namespace SyriNex.Network.Protocols
 						}
 						catch (Exception ex)
 						{
+							if (xConTask.IsCompletedSuccessfully) { xConTask.Result.Dispose(); }
 							UnexpectedExceptions(ex);
 						}
 					}, TaskContinuationOptions.NotOnFaulted
@@ -510,6 +514,7 @@ namespace SyriNex.Network.Protocols
 			try
 			{
 				int iRead = 0;
+				bool bPending = false;
 
 				NetworkStream xStream = xClient.GetStream();
 
@@ -559,9 +564,17 @@ namespace SyriNex.Network.Protocols
 
 						lock (xClient)
 						{
-							if (xStream.Read(acLength, 0, 4) == 0)
+							int iHeader = xStream.Read(acLength, 0, 4);
+							if (iHeader == 0)
 							{
 								continue;
+							}
+							bPending = true;
+							while (iHeader < 4)
+							{
+								int iPart = xStream.Read(acLength, iHeader, 4 - iHeader);
+								if (iPart == 0) { return; }
+								iHeader += iPart;
 							}
 
 							iLength = BitConverter.ToInt32(acLength, 0);
@@ -571,10 +584,13 @@ namespace SyriNex.Network.Protocols
 							int iRecured;
 							do
 							{
-								iRecured = iRead + xStream.Read(acLength, iRead, iLength - iRead);
+								int iPart = xStream.Read(acLength, iRead, iLength - iRead);
+								if (iPart == 0 && iLength > 0) { return; }
+								iRecured = iRead + iPart;
 								iRead = iRecured;
 							}
 							while (iRecured != iLength);
+							bPending = false;
 
 							if (ProtocolSettings.CallDataTransfer)
 							{
@@ -610,6 +626,7 @@ namespace SyriNex.Network.Protocols
 					catch (IOException)
 					{
 						Log("IOException");
+						if (bPending) { return; }
 						continue;
 					}
 					catch (ObjectDisposedException) {
@@ -684,6 +701,10 @@ namespace SyriNex.Network.Protocols
 					{
 						UnexpectedExceptions(ex);
 						throw;
+					}
+					finally
+					{
+						xListener.Stop();
 					}
 				});
 			}
