@@ -132,7 +132,7 @@ namespace SyriNex.Network.Protocols
                     xStream.Flush();
                 }
     
-                if (ProtocolSettings.CallDataTransfer) { DataTransfer(acBytes.Length + sizeof(Int32)); }
+                if (ProtocolSettings.CallDataTransfer) { DataTransfer(acBytes.Length); }
             }
             catch { throw; }
         }
@@ -171,7 +171,11 @@ namespace SyriNex.Network.Protocols
                         xNetFP.Log -= Log;
                         xConTask.Result.Dispose();
                     }
-                    catch (Exception Ex) { UnexpectedExceptions(Ex); }
+                    catch (Exception Ex)
+                    {
+                        if (xConTask.Status == TaskStatus.RanToCompletion) { xConTask.Result.Dispose(); }
+                        UnexpectedExceptions(Ex);
+                    }
                 });
             }
             catch { throw; }
@@ -210,7 +214,7 @@ namespace SyriNex.Network.Protocols
                         xNetFP.Log -= Log;
                         xConTask.Result.Dispose();
                     }
-                    catch (Exception Ex) { UnexpectedExceptions(Ex); }
+                    catch (Exception Ex) { if (xConTask.Status == TaskStatus.RanToCompletion) { xConTask.Result.Dispose(); } UnexpectedExceptions(Ex); }
                 });
             }
             catch { throw; }
@@ -243,7 +247,7 @@ namespace SyriNex.Network.Protocols
                         xNetFP.Log -= Log;
                         xConTask.Result.Dispose();
                     }
-                    catch (Exception Ex) { UnexpectedExceptions(Ex); }
+                    catch (Exception Ex) { if (xConTask.Status == TaskStatus.RanToCompletion) { xConTask.Result.Dispose(); } UnexpectedExceptions(Ex); }
                 }, TaskContinuationOptions.NotOnFaulted);
             }
             catch { throw; }
@@ -275,7 +279,7 @@ namespace SyriNex.Network.Protocols
                         xNetFP.Log -= Log;
                         xConTask.Result.Dispose();
                     }
-                    catch (Exception Ex) { UnexpectedExceptions(Ex); }
+                    catch (Exception Ex) { if (xConTask.Status == TaskStatus.RanToCompletion) { xConTask.Result.Dispose(); } UnexpectedExceptions(Ex); }
                 }, TaskContinuationOptions.NotOnFaulted);
             }
             catch { throw; }
@@ -348,7 +352,7 @@ namespace SyriNex.Network.Protocols
                         xNetFP.Log -= Log;
                         xConTask.Result.Dispose();
                     }
-                    catch (Exception Ex) { UnexpectedExceptions(Ex); }
+                    catch (Exception Ex) { if (xConTask.Status == TaskStatus.RanToCompletion) { xConTask.Result.Dispose(); } UnexpectedExceptions(Ex); }
                 });
             }
             catch { throw; }
@@ -395,7 +399,7 @@ namespace SyriNex.Network.Protocols
                             xNetFP.Log -= Log;
                             xConTask.Result.Dispose();
                         }
-                        catch (Exception Ex) { UnexpectedExceptions(Ex); }
+                        catch (Exception Ex) { if (xConTask.Status == TaskStatus.RanToCompletion) { xConTask.Result.Dispose(); } UnexpectedExceptions(Ex); }
                     });
                 });
 
@@ -444,7 +448,7 @@ namespace SyriNex.Network.Protocols
                         xNetFP.Log -= Log;
                         xConTask.Result.Dispose();
                     }
-                    catch (Exception Ex) { UnexpectedExceptions(Ex); }
+                    catch (Exception Ex) { if (xConTask.Status == TaskStatus.RanToCompletion) { xConTask.Result.Dispose(); } UnexpectedExceptions(Ex); }
                 });
             }
             catch { throw; }
@@ -480,7 +484,7 @@ namespace SyriNex.Network.Protocols
                         xNetFP.Log -= Log;
                         xConTask.Result.Dispose();
                     }
-                    catch (Exception Ex) { UnexpectedExceptions(Ex); }
+                    catch (Exception Ex) { if (xConTask.Status == TaskStatus.RanToCompletion) { xConTask.Result.Dispose(); } UnexpectedExceptions(Ex); }
                 }, TaskContinuationOptions.NotOnFaulted);
             }
             catch { throw; }
@@ -529,10 +533,12 @@ namespace SyriNex.Network.Protocols
 
                         lock (xClient)
                         {
-                            if (!xStream.DataAvailable || xStream.Read(acReceiveBytes, 0, 4) == 0)
+                            int iHeaderRead = 0;
+                            if (!xStream.DataAvailable || (iHeaderRead = xStream.Read(acReceiveBytes, 0, 4)) == 0)
                             {
                                 continue;
                             }
+                            if (iHeaderRead < 4) { ReadPayload(xStream, 4 - iHeaderRead).CopyTo(acReceiveBytes, iHeaderRead); }
 
                             iSize = BitConverter.ToInt32(acReceiveBytes, 0);
                             if (iSize < 0)
@@ -564,7 +570,7 @@ namespace SyriNex.Network.Protocols
                             xTime.Restart();
                         }
                     }
-                    catch (IOException) { Log("IOException"); }
+                    catch (IOException) { Log("IOException"); return; }
                     catch (ObjectDisposedException) { return; }
                     catch { throw; }
                 }
@@ -621,6 +627,7 @@ namespace SyriNex.Network.Protocols
                         return xListener.AcceptTcpClient();
                     }
                     catch (Exception Ex) { UnexpectedExceptions(Ex); throw; }
+                    finally { xListener.Stop(); }
                 });
             }
             catch { throw; }
