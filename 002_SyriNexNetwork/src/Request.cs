@@ -69,7 +69,7 @@ namespace SyriNex.Network
         /// Prints out the ID + Header.
         /// </summary>
         /// <returns></returns>
-        public virtual string ToString()
+        public override string ToString()
         {
             return $"{this.ID};{this.RequestHeader}";
         }
