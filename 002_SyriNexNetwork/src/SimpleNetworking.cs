@@ -40,7 +40,7 @@ namespace SyriNex.Network
         {
             try
             {
-                if (sText.Length == 0) return;//Überspringen.
+                if (sText.Length == 0) { xNetworkWriter.Write(BitConverter.GetBytes(0), 0, 4); xNetworkWriter.Flush(); return; }//Nur die Länge 0 senden.
                 // String in GetBytes verwandeln.
                 byte[] acMessage = Encoding.UTF8.GetBytes(sText);
                 // GetBytes in länge konvertieren.
@@ -81,7 +81,7 @@ namespace SyriNex.Network
         {
             try
             {
-                if (acBytes.Length == 0) return;//Überspringen.
+                if (acBytes.Length == 0) { xSocket.Send(BitConverter.GetBytes(0)); return; }//Nur die Länge 0 senden.
                 // GetBytes in länge konvertieren.
                 byte[] acSize = BitConverter.GetBytes(acBytes.Length);
                 // Zuerst die GetBytes-Länge übertragen
@@ -113,19 +113,27 @@ namespace SyriNex.Network
                         timeOutLastSetting = xNetworkReader.ReadTimeout;
                         xNetworkReader.ReadTimeout = iTimeoutTime;
                     }
-                    int iCurrentLength = ReceiveInt(xNetworkReader); // Empfange die Länge des Textes
-                    if (iCurrentLength == 0)
+                    try
+                    {
+                        int iCurrentLength = BitConverter.ToInt32(_ReceiveBytes(xNetworkReader, 4), 0); // Empfange die Länge des Textes
+                        if (iCurrentLength == 0)
+                        {
+                            if (bCanTimeOut)
+                                xNetworkReader.ReadTimeout = timeOutLastSetting; // Reset the timeout value.
+                            return "";
+                        }
+                        // Create a buffer.
+                        byte[] _acBuffer = _ReceiveBytes(xNetworkReader, iCurrentLength);
+                        if (bCanTimeOut)
+                            xNetworkReader.ReadTimeout = timeOutLastSetting; // Reset the timeout value.
+                        // Cast the data to a string.
+                        return Encoding.UTF8.GetString(_acBuffer, 0, iCurrentLength);
+                    }
+                    finally
                     {
                         if (bCanTimeOut)
                             xNetworkReader.ReadTimeout = timeOutLastSetting; // Reset the timeout value.
-                        return "";
                     }
-                    // Create a buffer.
-                    byte[] _acBuffer = _ReceiveBytes(xNetworkReader, iCurrentLength);
-                    if (bCanTimeOut)
-                        xNetworkReader.ReadTimeout = timeOutLastSetting; // Reset the timeout value.
-                    // Cast the data to a string.
-                    return Encoding.UTF8.GetString(_acBuffer, 0, iCurrentLength);
                 }
             }
             catch (Exception ex)
@@ -200,7 +208,7 @@ namespace SyriNex.Network
                         timeOutLastSetting = xNetworkReader.ReadTimeout;
                         xNetworkReader.ReadTimeout = iTimeoutTime;
                     }
-                    int iCurrentLength = ReceiveInt(xNetworkReader); // Empfange die Länge der Daten
+                    int iCurrentLength = BitConverter.ToInt32(_ReceiveBytes(xNetworkReader, 4), 0); // Empfange die Länge der Daten
                     if (iCurrentLength == 0)
                     {
                         if (bCanTimeOut)
