@@ -10,6 +10,8 @@ namespace SyriNex.WPF.Animations
 
         private EAnimationState m_eState;
 
+        private DateTime m_xPauseTimeStamp;
+
         public EAnimationState AnimationState
         {
             get { return m_eState; }
@@ -39,6 +41,8 @@ namespace SyriNex.WPF.Animations
         {
             lock (LockObject)
             {
+                if (m_eState != EAnimationState.Paused)
+                    m_xPauseTimeStamp = DateTime.Now;
                 m_eState = EAnimationState.Paused;
             }
         }
@@ -46,7 +50,11 @@ namespace SyriNex.WPF.Animations
         public void Resume()
         {
             lock (LockObject)
+            {
+                if (m_eState == EAnimationState.Paused)
+                    m_xEndTimeStamp = m_xEndTimeStamp + (DateTime.Now - m_xPauseTimeStamp);
                 m_eState = EAnimationState.Started;
+            }
         }
 
         public void Stop()
