@@ -10,7 +10,7 @@ namespace SyriNex.WPF.Animations {
         private object DispatcherLockObject = new object();
         private DispatcherTimer m_xDispatchTimer;
 
-        public bool IsRunning { get { lock (DispatcherLockObject) { return m_xDispatchTimer.IsEnabled; } } }
+        public bool IsRunning { get { lock (DispatcherLockObject) { return m_xDispatchTimer != null && m_xDispatchTimer.IsEnabled; } } }
 
 
         public bool AutoStartStop { get; set; }
@@ -39,7 +39,9 @@ namespace SyriNex.WPF.Animations {
         }
         public void Stop() {
             lock (DispatcherLockObject) {
-                m_xDispatchTimer.Stop();
+                if (m_xDispatchTimer != null) {
+                    m_xDispatchTimer.Stop();
+                }
             }
         }
         public void SetUpdateInterval(int iInterval) {
