@@ -226,8 +226,10 @@ namespace SyriNex.WPF
         private void CryButtonDesignlet_PreviewMouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             base.OnPreviewMouseUp(e);
+            bool wasPressed = IsPressed;
             IsPressed = false;
-            ButtonClicked(this, e);
+            if (wasPressed)
+                ButtonClicked(this, e);
         }
 
         private void CryButtonDesignlet_MouseLeave(object sender, System.Windows.Input.MouseEventArgs e)
