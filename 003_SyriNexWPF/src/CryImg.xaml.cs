@@ -65,7 +65,7 @@ public partial class CryImg : UserControl
         internal ElementType Type;
 
         /// <summary>
-        /// Each point array holds X at index 0 and Y at index 1, and both are cast to double when
+        /// Each point array holds X at index 0 and Y at index 1, and both are converted to double when
         /// drawn.
         /// </summary>
         [JsonProperty("NormalizedStartPointData")]
@@ -118,7 +118,7 @@ public partial class CryImg : UserControl
             if (element.Type != ElementType.Line) continue;
 
             // For example, start [0, 0] and end [1, 1] give a diagonal from (0,0) to (1,1).
-            Geometry lineGeo = new LineGeometry(new Point((double)element.NormalizedStartPointData[0], (double)element.NormalizedStartPointData[1]), new Point((double)element.NormalizedEndPointData[0], (double)element.NormalizedEndPointData[1]));
+            Geometry lineGeo = new LineGeometry(new Point(Convert.ToDouble(element.NormalizedStartPointData[0]), Convert.ToDouble(element.NormalizedStartPointData[1])), new Point(Convert.ToDouble(element.NormalizedEndPointData[0]), Convert.ToDouble(element.NormalizedEndPointData[1])));
             xGeoGroup.Children.Add(lineGeo);
         }
         // The whole group is assigned at once, replacing the earlier drawing rather than adding to
