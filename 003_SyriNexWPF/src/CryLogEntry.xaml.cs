@@ -21,7 +21,7 @@ namespace SyriNex.WPF
 
             if (bLogTime && bLogDate)
             {
-                LogTime.Content = string.Format("{0}", Encoding.UTF8.GetString(Encoding.Default.GetBytes(DateTime.UtcNow.ToString())));
+                LogTime.Content = string.Format("{0}", Encoding.UTF8.GetString(Encoding.Default.GetBytes(DateTime.Now.ToString())));
             }
             else if (bLogTime)
             {
