@@ -91,7 +91,7 @@ public partial class CrySVG : UserControl
         XmlAttribute? xAttribute = element.Attributes["fill"];
         // A value of "none" leaves Fill unset. Any other value goes through ColorConverter, for
         // example "#FF0000" or "Red", and a string it cannot read throws.
-        if (xAttribute != null && xAttribute.Value != "none")
+        if (xAttribute != null && xAttribute.Value != "none" && xAttribute.Value != "currentColor")
             DrawPath.Fill = new SolidColorBrush((Color)ColorConverter.ConvertFromString(xAttribute.Value));
         xAttribute = element.Attributes["stroke"];
         if (xAttribute != null && xAttribute.Value != "currentColor")
@@ -114,7 +114,7 @@ public partial class CrySVG : UserControl
                 if (itNode.Name == "g" && itNode.Attributes != null)
                 {
                     xAttribute = itNode.Attributes["fill"];
-                    if (xAttribute != null && xAttribute.Value != "none")
+                    if (xAttribute != null && xAttribute.Value != "none" && xAttribute.Value != "currentColor")
                     {
                         // Groups are visited in document order, so the fill of the last g element
                         // that has one becomes the stroke.
@@ -157,12 +157,14 @@ public partial class CrySVG : UserControl
                     else
                         throw new ArgumentException("The given source it not a valid svg file");
 
-                    if (itNode.Attributes["fill"] != null && itNode.Attributes["fill"].Value != "none")
+                    if (itNode.Attributes["fill"] != null && itNode.Attributes["fill"].Value != "none" && itNode.Attributes["fill"].Value != "currentColor")
                         xLine.Fill = new SolidColorBrush((Color)ColorConverter.ConvertFromString(itNode.Attributes["fill"].Value));
-                    if (itNode.Attributes["stroke"] != null)
+                    if (itNode.Attributes["stroke"] != null && itNode.Attributes["stroke"].Value != "currentColor")
                         xLine.Stroke = new SolidColorBrush((Color)ColorConverter.ConvertFromString(itNode.Attributes["stroke"].Value));
                     if (itNode.Attributes["stroke-opacity"] != null)
                         xLine.Opacity = double.Parse(itNode.Attributes["stroke-opacity"].Value, CultureInfo.InvariantCulture);
+
+                    xGeoGroup.Children.Add(new LineGeometry(new Point(xLine.X1, xLine.Y1), new Point(xLine.X2, xLine.Y2)));
                 }
 
                 // Recursion runs for every node that has children, so paths nested in groups at
