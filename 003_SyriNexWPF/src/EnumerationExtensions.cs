@@ -11,7 +11,7 @@ namespace SyriNex.WPF {
 
             var iMax = lsList.Select(s => s.Length).Max();
 
-            var lsOut = (from s in lsList select new { OrgStr = s, SortStr = Regex.Replace(s, @"\d+", m => m.Value.PadLeft(4, '0')) }).OrderBy(x => x.SortStr).Select(x => x.OrgStr);
+            var lsOut = (from s in lsList select new { OrgStr = s, SortStr = Regex.Replace(s, @"\d+", m => m.Value.PadLeft(iMax, '0')) }).OrderBy(x => x.SortStr).Select(x => x.OrgStr);
             return lsOut;
         }
     }
