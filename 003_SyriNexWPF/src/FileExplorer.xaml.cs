@@ -82,10 +82,21 @@ namespace SyriNex.WPF
 		private void _GetIO()
 		{
 			IOStackPanel.Children.Clear();
+			m_lsSelectedPaths.Clear();
 			BodyScrollViewer.ScrollToTop();
 
-			var xDirectories = Directory.GetDirectories(m_sPath);
-			IEnumerable<string> xFiles = Directory.GetFiles(m_sPath);
+			string[] xDirectories;
+			IEnumerable<string> xFiles;
+			try
+			{
+				xDirectories = Directory.GetDirectories(m_sPath);
+				xFiles = Directory.GetFiles(m_sPath);
+			}
+			catch (Exception ex) when (ex is UnauthorizedAccessException || ex is IOException)
+			{
+				CryMessagebox.Create(ex.Message);
+				return;
+			}
 
 
 			List<string> lxDirs = xDirectories.CustomSort().ToList();
@@ -298,6 +309,10 @@ namespace SyriNex.WPF
 					foreach(string sPath in m_lsSelectedPaths)
 					{
 						xStr.Add(sPath);
+					}
+					if (xStr.Count == 0)
+					{
+						return;
 					}
 					Clipboard.SetFileDropList(xStr);
 
