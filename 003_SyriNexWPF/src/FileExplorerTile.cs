@@ -216,7 +216,10 @@ namespace SyriNex.WPF
                         // The loop only reads _selectedItems; the reload happens afterwards and
                         // replaces the listing the selection belonged to.
                         foreach (var item in _selectedItems)
-                            File.Delete(item.Path);
+                        {
+                            if (item.IsFile)
+                                File.Delete(item.Path);
+                        }
 
                         _GetIO();
                     }
@@ -236,6 +239,7 @@ namespace SyriNex.WPF
         void _GetIO()
         {
             IsLoading = true;
+            _selectedItems.Clear();
             Task.Run(() =>
             {
                 try
@@ -382,6 +386,7 @@ namespace SyriNex.WPF
                 // the vault or typed into the dialog are checked against sTestPath.
                 if (creds == null)
                 {
+                    string saveUser = null;
                     // The vault is searched by host name first and then by the IP text, so an
                     // entry saved under either key is found.
                     if (!string.IsNullOrWhiteSpace(domain))
@@ -416,7 +421,7 @@ namespace SyriNex.WPF
                             parts = new string[] { "", parts[0] };
                         creds = new NetworkCredential(parts[1], dialog.Creds.Password, parts[0]);
                         if (dialog.SaveCreds)
-                            SaveUserCreds(domain, dialog.Creds.Username, creds.Password);
+                            saveUser = dialog.Creds.Username;
                     }
                     else
                     {
@@ -445,6 +450,8 @@ namespace SyriNex.WPF
 
                         return false;
                     }
+                    if (saveUser != null)
+                        SaveUserCreds(domain, saveUser, creds.Password);
                 }
 
                 return true;
@@ -542,7 +549,11 @@ namespace SyriNex.WPF
         void DeselectAll()
         {
             while (_selectedItems.Count > 0)
-                _selectedItems[0].IsSelected = false;
+            {
+                var item = _selectedItems[0];
+                item.IsSelected = false;
+                _selectedItems.Remove(item);
+            }
         }
 
         /// <summary>
@@ -556,6 +567,8 @@ namespace SyriNex.WPF
             foreach (var selectedFile in _selectedItems)
                 files.Add(selectedFile.Path);
 
+            if (files.Count == 0)
+                return;
             Clipboard.SetFileDropList(files);
             Notification.Invoke(this, "Copied to clipboard", "");
         }
