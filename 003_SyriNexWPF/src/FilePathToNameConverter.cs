@@ -1,7 +1,6 @@
 /*
  * Reduces a file path string to its file name with extension, so C:\Data\report.txt becomes
- * report.txt. Values that are not strings pass through, and an empty string makes the FileInfo
- * constructor throw.
+ * report.txt. Values that are not strings pass through, and so does an empty string.
  */
 using System.Globalization;
 using System.IO;
@@ -12,7 +11,7 @@ public class FilePathToNameConverter : ConverterMarkupExtension<FilePathToNameCo
 {
     public override object Convert(object value, Type targetType, object? parameter, CultureInfo culture)
     {
-        if(value is string val && val != null)
+        if(value is string val && !string.IsNullOrEmpty(val))
         {
             return new FileInfo(val).Name;
         }
