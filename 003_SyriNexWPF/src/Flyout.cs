@@ -129,9 +129,9 @@ public class Flyout : FrameworkElement
         offsetToDoMove += targetWindow.Top - TargetTranslatePoint.Y + (TargetItem != null ? TargetItem.ActualHeight : 0);
 
         // Here we will check if the value to move it up isn't too large, so it wont go over the window Y and out of the screen
-        if (-TargetTranslatePoint.Y > targetWindow.Height * 0.5)
+        if (-TargetTranslatePoint.Y > targetWindow.ActualHeight * 0.5)
         {
-            offsetToDoMove -= _window.Height + (TargetItem != null ? TargetItem.ActualHeight : 0);
+            offsetToDoMove -= _window.ActualHeight + (TargetItem != null ? TargetItem.ActualHeight : 0);
             _window.MaxHeight = -TargetTranslatePoint.Y;
         }
         else
@@ -142,7 +142,7 @@ public class Flyout : FrameworkElement
 
             // Otherwise MaxHeight is the space below the target. For example, window height 600,
             // target y 100 and target height 30 give 470, minus the drag bar height.
-            _window.MaxHeight = (targetWindow.Height - -TargetTranslatePoint.Y - (TargetItem != null ? TargetItem.ActualHeight : 0))
+            _window.MaxHeight = (targetWindow.ActualHeight - -TargetTranslatePoint.Y - (TargetItem != null ? TargetItem.ActualHeight : 0))
                 - DragBarHeight;
         }
 
