@@ -291,21 +291,23 @@ public partial class FolderComparer : UserControl, INotifyPropertyChanged
                 try
                 {
                     (string, string)[] missingFiles;
+                    bool lastCopy;
 
                     lock (this._missingFilesLock)
                     {
+                        lastCopy = this._lastCopy;
                         missingFiles = this._missingFiles.ToArray();
                         this._missingFiles.Clear();
-                    }
 
-                    // The batch also joins the run total, which DifferedFiles is built from.
-                    this._totalMissingFiles.AddRange(missingFiles);
+                        // The batch also joins the run total, which DifferedFiles is built from.
+                        this._totalMissingFiles.AddRange(missingFiles);
+                    }
 
                     // An empty tick after the walk has finished means nothing remains, so it
                     // releases Compare's final wait.
                     if (missingFiles.Length == 0)
                     {
-                        if (_lastCopy)
+                        if (lastCopy)
                             this._lastCopyResetEvent.Set();
 
                         return;
@@ -329,7 +331,7 @@ public partial class FolderComparer : UserControl, INotifyPropertyChanged
 
                     // If the walk had already ended before this tick drained the list, this batch
                     // is the last one and Compare may continue.
-                    if (_lastCopy)
+                    if (lastCopy)
                         _lastCopyResetEvent.Set();
 
                 }
@@ -373,7 +375,10 @@ public partial class FolderComparer : UserControl, INotifyPropertyChanged
                 {
                     // From now on, the next tick sets the event, whether it finds the list empty
                     // or dispatches what remained.
-                    this._lastCopy = true;
+                    lock (this._missingFilesLock)
+                    {
+                        this._lastCopy = true;
+                    }
 
                     // Gives the timer up to 30 seconds, three tick intervals, to signal. On
                     // timeout a message is shown, and the timer is stopped and disposed anyway.
@@ -530,7 +535,10 @@ public partial class FolderComparer : UserControl, INotifyPropertyChanged
                             }
                             catch (Exception ex)
                             {
-                                errors.Add(ex.ToString());
+                                lock (errors)
+                                {
+                                    errors.Add(ex.ToString());
+                                }
                             }
                         });
 
@@ -542,7 +550,10 @@ public partial class FolderComparer : UserControl, INotifyPropertyChanged
                             }
                             catch (Exception ex)
                             {
-                                errors.Add(ex.ToString());
+                                lock (errors)
+                                {
+                                    errors.Add(ex.ToString());
+                                }
                             }
                         });
 
@@ -683,6 +694,8 @@ public partial class FolderComparer : UserControl, INotifyPropertyChanged
 
             if (netCred == null)
             {
+                string? saveUserName = null;
+
                 if (!string.IsNullOrWhiteSpace(domain)) //use domain itself
                 {
                     netCred = this.TryGetCredentials(domain);
@@ -733,7 +746,7 @@ public partial class FolderComparer : UserControl, INotifyPropertyChanged
                     {
                         // The full name as typed, with any domain prefix, is stored, so the vault
                         // entry splits the same way when it is read back in the else branch.
-                        this.SaveUserCreds(domain, dialog.Creds.Username, netCred.Password);
+                        saveUserName = dialog.Creds.Username;
                     }
                 }
                 else //Credential Manager, already added, parse username if required:
@@ -768,6 +781,11 @@ public partial class FolderComparer : UserControl, INotifyPropertyChanged
                     CryMessagebox.Create(ex.ToString());
                     this._netCache.Remove($@"\\{xAddress.ToString()}", 445, "Negotiate"); //Wrong credentials get removed!
                     return false;
+                }
+
+                if (saveUserName != null)
+                {
+                    this.SaveUserCreds(domain, saveUserName, netCred.Password);
                 }
             } //credential cache not null -> no need to bother with auth, return true;
 
@@ -1090,7 +1108,7 @@ public partial class FolderComparer : UserControl, INotifyPropertyChanged
                 return;
             }
 
-            if (differedFiles.Length == 0)
+            if (differedFiles == null || differedFiles.Length == 0)
             {
                 CryMessagebox.Create("No files to copy loaded. Use either the Import feature or check for diffs with the compare feature.");
                 return;
