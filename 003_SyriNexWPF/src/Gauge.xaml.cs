@@ -31,6 +31,7 @@ public partial class Gauge : UserControl
         // Clamping sets Value again, which re-enters this method through the property callback and
         // draws with the clamped value. The return prevents drawing twice. With Max 100, setting
         // 130 stores 100 and the needle is drawn at +90 degrees.
+        if (Min > Max) return;
         if (Value > Max)
         {
             Value = Max;
