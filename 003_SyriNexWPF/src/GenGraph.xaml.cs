@@ -32,9 +32,9 @@ namespace SyriNex.WPF
 
                 var xWorkList = gt.m_diclxGraphPoints[sTmp];
 
-                for (int rw = xWorkList.Count; rw > 0 && (xWorkList.Count - xNewList.Count) > 0; rw--)
+                for (int rw = Math.Min(xWorkList.Count, xNewList.Count); rw > 0; rw--)
                 {
-                    xNewList[xWorkList.Count - rw] = xWorkList[rw];
+                    xNewList[xNewList.Count - rw] = xWorkList[xWorkList.Count - rw];
                 }
 
                 gt.m_diclxGraphPoints[sTmp] = xNewList;
@@ -208,10 +208,12 @@ namespace SyriNex.WPF
 
             if(EvaluationRule.HasFlag(GraphEvaluationRule.AutoAdjustMinMax))
             {
+                double dOldMin = MinValue, dOldMax = MaxValue;
                 MinValue = Math.Min(LowestValue*1.1, _dMinVisibleValue);
                 MaxValue = Math.Max(HighestValue*1.1, _dMaxVisibleValue);
 
-                return;
+                if (MinValue != dOldMin || MaxValue != dOldMax)
+                    return;
             }
 
             DrawGraph(iSeries);
@@ -240,10 +242,12 @@ namespace SyriNex.WPF
 
             if (EvaluationRule.HasFlag(GraphEvaluationRule.AutoAdjustMinMax))
             {
+                double dOldMin = MinValue, dOldMax = MaxValue;
                 MinValue = Math.Min(LowestValue*1.1, _dMinVisibleValue);
                 MaxValue = Math.Max(HighestValue*1.1, _dMaxVisibleValue);
 
-                return;
+                if (MinValue != dOldMin || MaxValue != dOldMax)
+                    return;
             }
 
             DrawGraph(iSeries);
@@ -304,6 +308,8 @@ namespace SyriNex.WPF
                         
 
                         // Cur
+                        if (m_iSeriesToFitCurVal == iSeries)
+                        {
                         this.CurLabel.Content = xPoints.Last().Value.ToString("#0.00");
 
                         double dCurValLabelY = xPoints.Last().Y - this.CurLabel.Height / 2;
@@ -326,6 +332,7 @@ namespace SyriNex.WPF
                         {
                             UpdateInterferedLabel(xLabelToMove, CurLabel);
                         }
+                        }
 
                         // Avg
                         if (ShowAvg)
@@ -341,13 +348,13 @@ namespace SyriNex.WPF
 
                             this.AvgLabel.Content = "Avg " + Math.Round(dAvgVal, AvgDecimalPoints);
 
-                            dAvgY = dAvgY - AvgLabel.Height / 2;
-                            if (dAvgY < 25)
-                                dAvgY += 25;
-                            else if (dAvgY > GraphCanvas.ActualHeight - 30)
-                                dAvgY -= 25;
+                            double dAvgLabelY = dAvgY - AvgLabel.Height / 2;
+                            if (dAvgLabelY < 25)
+                                dAvgLabelY += 25;
+                            else if (dAvgLabelY > GraphCanvas.ActualHeight - 30)
+                                dAvgLabelY -= 25;
 
-                            this.AvgLabel.Margin = new Thickness(0, dAvgY - ZeroLabel.Height / 2, 0, 0);
+                            this.AvgLabel.Margin = new Thickness(0, dAvgLabelY - ZeroLabel.Height / 2, 0, 0);
 
                             // Interference check
                             (bInterfering, xLabelToMove) = InterfereWithLabel(InnerLabelGrid.Children, AvgLabel);
@@ -470,6 +477,7 @@ namespace SyriNex.WPF
 
             foreach (var xSeries in m_diclxGraphPoints.Values)
             {
+                xMin = new Point(0, 0, 0); xMax = new Point(0, GraphCanvas.ActualWidth, 0);
                 foreach (var xPoint in xSeries)
                 {
                     if (xPoint.X <= p.X)
@@ -520,7 +528,7 @@ namespace SyriNex.WPF
                         dMouseThing = (dMouseThing - dXDiff) * -1;
                     }
 
-                    double dCurValue = dValueDiff * (dMouseThing / dXDiff) + Math.Min(xMinPoint.Value, xMaxPoint.Value);
+                    double dCurValue = dXDiff == 0 ? xMinPoint.Value : dValueDiff * (dMouseThing / dXDiff) + Math.Min(xMinPoint.Value, xMaxPoint.Value);
 
                     strContent += $"{xMinPoint.TimeStamp} - {xMaxPoint.TimeStamp}{Environment.NewLine}{dCurValue.ToString("#0.00")}" + (i != lxMin.Count - 1 ? Environment.NewLine : "");
                 }
@@ -582,7 +590,7 @@ namespace SyriNex.WPF
             else
             {
                 xP.Value = Math.Max(Math.Min(MaxValue, xP.OriginValue), MinValue);
-                xP.Y = -((GraphCanvas.ActualHeight / MaxValue) * Math.Max(Math.Min(MaxValue, xP.OriginValue), MinValue) - GraphCanvas.ActualHeight);
+                xP.Y = -((GraphCanvas.ActualHeight / (MaxValue - MinValue)) * (Math.Max(Math.Min(MaxValue, xP.OriginValue), MinValue) - MinValue) - GraphCanvas.ActualHeight);
             }
 
             if (double.IsNaN(xP.Y))
