@@ -160,11 +160,12 @@ public partial class GenGraphV2 : UserControl, INotifyPropertyChanged
 
         // Sets Value on the caller's point objects, then copies them into a new list that replaces
         // Values. A null sequence leaves Values unchanged.
-        foreach (var point in points)
+        var list = points.ToList();
+        foreach (var point in list)
         {
             point.Value = Math.Max(Math.Min(Settings.MaxValue, point.OriginValue), Settings.MinValue);
         }
-        Values = [.. points];
+        Values = list;
     }
 
     #region tooltip
@@ -186,21 +187,28 @@ public partial class GenGraphV2 : UserControl, INotifyPropertyChanged
         var rightPoint = new GenGraphPoint(0);
         // Relies on Values being in ascending X order, which holds because slots are assigned by
         // index. leftPoint ends as the last point at or before the cursor and rightPoint as the
-        // first point at or after it. Either one stays a zero-valued point at X 0 when no point
-        // qualifies.
+        // first point at or after it. When no point qualifies on one side, the point found on
+        // the other side stands for both.
+        bool leftFound = false, rightFound = false;
         foreach (GenGraphPoint point in Values)
         {
             if (point.X <= c.X)
             {
                 leftPoint = point;
+                leftFound = true;
             }
 
             if (point.X >= c.X)
             {
                 rightPoint = point;
+                rightFound = true;
                 break;
             }
         }
+        if (!leftFound)
+            leftPoint = rightPoint;
+        if (!rightFound)
+            rightPoint = leftPoint;
 
         if (!shift)
         {
@@ -248,7 +256,7 @@ public partial class GenGraphV2 : UserControl, INotifyPropertyChanged
                 // Example: left value 10 at X 100, right value 30 at X 140 and the cursor at 110
                 // give 20 * 10/40 + 10 = 15. With the two values swapped, xPos becomes 30 and the
                 // result is 25.
-                double value = deltaY * (xPos / (double)width) +
+                double value = width == 0 ? (double)leftPoint2.Value : deltaY * (xPos / (double)width) +
                                (double)Math.Min(leftPoint2.Value, rightPoint2.Value);
 
                 content +=
