@@ -32,7 +32,11 @@ namespace SyriNex.WPF
                 }
                 if (HeaderGrid.ColumnDefinitions.Count() != 0)
                 {
-                    HeaderGrid.ColumnDefinitions.RemoveRange(0, HeaderGrid.ColumnDefinitions.Count() - 1);
+                    HeaderGrid.ColumnDefinitions.Clear();
+                    foreach (TextBlock xOld in HeaderGrid.Children.OfType<TextBlock>().ToList())
+                    {
+                        HeaderGrid.Children.Remove(xOld);
+                    }
                 }
                 for (int i = 0; i < value.Item1; i++)
                 {
@@ -251,9 +255,9 @@ namespace SyriNex.WPF
                     {
                         if (this.EntryStackpanel.Children.Count != 0)
                         {
-                            for (int i = 0; i < this.EntryStackpanel.Children.Count; i++)
+                            for (int i = this.EntryStackpanel.Children.Count - 1; i >= 0; i--)
                             {
-                                if (((ListBoxEntry)this.EntryStackpanel.Children[i]).Tag.ToString() == sName)
+                                if ((this.EntryStackpanel.Children[i] as FrameworkElement)?.Tag?.ToString() == sName)
                                 {
                                     this.EntryStackpanel.Children.Remove(this.EntryStackpanel.Children[i]);
                                 }
