@@ -68,6 +68,7 @@ namespace SyriNex.WPF
             catch (Exception e)
             {
                 File.AppendAllText(LibProperties.LibExecutivePath + "LibCrashReport.txt", e.ToString(), Encoding.UTF8);
+                throw;
             }
         }
 
@@ -101,6 +102,7 @@ namespace SyriNex.WPF
             catch (Exception e)
             {
                 File.AppendAllText(LibProperties.LibExecutivePath + "LibCrashReport.txt", e.ToString(), Encoding.UTF8);
+                throw;
             }
         }
 
