@@ -5,6 +5,7 @@
  * current list is watched. ShowTime, ShowHeader, TimeFormat and the per-entry border thickness are
  * dependency properties for the template.
  */
+using System;
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
@@ -171,7 +172,7 @@ namespace SyriNex.WPF
         /// </summary>
         private void LogItems_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            _RemoveItems();
+            Dispatcher.BeginInvoke(new Action(_RemoveItems));
         }
         #endregion
     }
