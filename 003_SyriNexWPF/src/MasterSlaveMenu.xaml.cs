@@ -37,7 +37,7 @@ namespace SyriNex.WPF
                 {
                     m_xMasterHighlightBG = value;
                     if (m_xPreviousSelected != null)
-                        m_xPreviousSelected.Background = value;
+                        m_xPreviousSelected.MainBorder.Background = value;
                 }
             }
 
@@ -51,9 +51,9 @@ namespace SyriNex.WPF
                     m_xMasterBG = value;
                     foreach (Control xControl in EntryStackPanel.Children)
                     {
-                        if (xControl is MasterEntry)
+                        if (xControl is MasterEntry && xControl != m_xPreviousSelected)
                         {
-                            ((MasterEntry)xControl).Background = m_xMasterBG;
+                            ((MasterEntry)xControl).MainBorder.Background = m_xMasterBG;
                         }
                     }
                 }
@@ -117,6 +117,11 @@ namespace SyriNex.WPF
             {
                 try
                 {
+                    if (xEntry == m_xPreviousSelected)
+                    {
+                        MainFrame.Content = null;
+                        m_xPreviousSelected = null;
+                    }
                     EntryStackPanel.Children.Remove(xEntry);
                     Control xSlave = xEntry.Slave.Child;
                     xEntry.Dispose();
@@ -133,12 +138,9 @@ namespace SyriNex.WPF
                 {
                     foreach (MasterEntry xEntry in EntryStackPanel.Children)
                     {
-                        if (xEntry.Tag == Tag)
+                        if (Equals(xEntry.Tag, Tag))
                         {
-                            EntryStackPanel.Children.Remove(xEntry);
-                            Control xSlave = xEntry.Slave.Child;
-                            xEntry.Dispose();
-                            return xSlave;
+                            return RemoveEntry(xEntry);
                         }
                     }
                     return null;
