@@ -50,6 +50,8 @@ namespace SyriNex.WPF.Menu
                     // Both collections are passed as the item lists of a Replace argument: every
                     // entry of the old collection is unbound and every entry of the new one is
                     // bound, including the contents of any nested groups.
+                    oldvalue.CollectionChanged -= menu.Items_CollectionChanged;
+                    newvalue.CollectionChanged += menu.Items_CollectionChanged;
                     menu.Items_CollectionChanged(menu, new NotifyCollectionChangedEventArgs(
                         NotifyCollectionChangedAction.Replace,
                         newvalue, oldvalue));
@@ -69,6 +71,8 @@ namespace SyriNex.WPF.Menu
                         return;
                     if (dpchangedargs.NewValue is not ObservableCollection<ContentControl> newvalue)
                         return;
+                    oldvalue.CollectionChanged -= menu.Items_CollectionChanged;
+                    newvalue.CollectionChanged += menu.Items_CollectionChanged;
                     menu.Items_CollectionChanged(menu, new NotifyCollectionChangedEventArgs(
                         NotifyCollectionChangedAction.Replace,
                         newvalue, oldvalue));
@@ -486,12 +490,16 @@ namespace SyriNex.WPF.Menu
                     if (group.Tag?.Equals(tag) == true)
                         return group;
                     // parentGroup is overwritten with each group before its children are searched.
-                    // If nothing matches inside the group, the loop continues with the next
-                    // sibling.
+                    // If nothing matches inside the group, parentGroup is restored and the loop
+                    // continues with the next sibling.
+                    var outerGroup = parentGroup;
                     parentGroup = group;
                     var recursiveResult = RecursiveSearch(ref parentGroup, @group.Items, tag);
                     if (recursiveResult == null)
+                    {
+                        parentGroup = outerGroup;
                         continue;
+                    }
                     return recursiveResult;
                 }
                 if (mi.Tag?.Equals(tag) == true)
@@ -705,7 +713,7 @@ namespace SyriNex.WPF.Menu
             {
                 if (item is GroupMenuGroup mi)
                 {
-                    if (mi.Tag == tag)
+                    if (mi.Tag?.Equals(tag) == true)
                         return mi;
                     var found = FindItemByTag(mi.Items, tag);
                     if (found != null)
