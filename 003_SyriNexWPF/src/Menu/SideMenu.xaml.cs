@@ -22,7 +22,7 @@ namespace SyriNex.WPF.Menu
         {
             MenuEntry xMenu = new MenuEntry(sInfoText, xInfoImage, bShowSeperator, sHiddenInfo)
             {
-                Name = sInfoText.Replace(" ", "_").Replace("\\", "_"),
+                Name = ToEntryName(sInfoText),
                 VerticalAlignment = System.Windows.VerticalAlignment.Stretch,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
                 Visibility = visibility
@@ -34,7 +34,7 @@ namespace SyriNex.WPF.Menu
         {
             MenuEntry xMenu = new MenuEntry(sInfoText, xInfoImage, bShowSeperator, sHiddenInfo)
             {
-                Name = sInfoText.Replace(" ", "_").Replace("\\", "_"),
+                Name = ToEntryName(sInfoText),
                 VerticalAlignment = System.Windows.VerticalAlignment.Stretch,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
                 Visibility = visibility
@@ -46,7 +46,7 @@ namespace SyriNex.WPF.Menu
         {
             MenuEntry xMenu = new MenuEntry(sInfoText, xBGDefaultColor, bShowSeperator, sHiddenInfo)
             {
-                Name = sInfoText.Replace(" ", "_").Replace("\\", "_"),
+                Name = ToEntryName(sInfoText),
                 VerticalAlignment = System.Windows.VerticalAlignment.Stretch,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
                 Visibility = visibility
@@ -64,7 +64,7 @@ namespace SyriNex.WPF.Menu
         {
             MenuEntry xMenu = new MenuEntry(sInfoText, xInfoImage, bShowSeperator, sHiddenInfo)
             {
-                Name = sInfoText.Replace(" ", "_").Replace("\\", "_"),
+                Name = ToEntryName(sInfoText),
                 VerticalAlignment = System.Windows.VerticalAlignment.Stretch,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
                 Visibility = visibility
@@ -76,7 +76,7 @@ namespace SyriNex.WPF.Menu
         {
             MenuEntry xMenu = new MenuEntry(sInfoText, xInfoImage, bShowSeperator, sHiddenInfo)
             {
-                Name = sInfoText.Replace(" ", "_").Replace("\\", "_"),
+                Name = ToEntryName(sInfoText),
                 VerticalAlignment = System.Windows.VerticalAlignment.Stretch,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
                 Visibility = visibility
@@ -88,7 +88,7 @@ namespace SyriNex.WPF.Menu
         {
             MenuEntry xMenu = new MenuEntry(sInfoText, xBGDefaultColor, bShowSeperator, sHiddenInfo)
             {
-                Name = sInfoText.Replace(" ", "_").Replace("\\", "_"),
+                Name = ToEntryName(sInfoText),
                 VerticalAlignment = System.Windows.VerticalAlignment.Stretch,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
                 Visibility = visibility
@@ -106,19 +106,33 @@ namespace SyriNex.WPF.Menu
         {
             foreach (object xMenu in TopStackPanel.Children)
             {
-                if (xMenu is MenuEntry xMenuEntryTop && xMenuEntryTop.Name == sName.Replace(" ", "_").Replace("\\", "_"))
+                if (xMenu is MenuEntry xMenuEntryTop && xMenuEntryTop.Name == ToEntryName(sName))
                 {
                     return xMenuEntryTop;
                 }
             }
             foreach (object xMenu in BottomStackPanel.Children)
             {
-                if (xMenu is MenuEntry xMenuEntryTop && xMenuEntryTop.Name == sName.Replace(" ", "_").Replace("\\", "_"))
+                if (xMenu is MenuEntry xMenuEntryTop && xMenuEntryTop.Name == ToEntryName(sName))
                 {
                     return xMenuEntryTop;
                 }
             }
             return null;
+        }
+
+        private static string ToEntryName(string sText)
+        {
+            char[] xChars = sText.ToCharArray();
+            for (int i = 0; i < xChars.Length; i++)
+            {
+                if (!char.IsLetterOrDigit(xChars[i]) && xChars[i] != '_')
+                {
+                    xChars[i] = '_';
+                }
+            }
+            string sResult = new string(xChars);
+            return sResult.Length > 0 && char.IsDigit(sResult[0]) ? "_" + sResult : sResult;
         }
 
         private void MenuEntry_MenuItemClicked(string sName, string sHiddenInfo)
