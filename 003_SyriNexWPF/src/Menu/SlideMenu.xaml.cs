@@ -71,7 +71,7 @@ namespace SyriNex.WPF.Menu
                 foreach (Control xControl in BodyStackPanel.Children)
                 {
                     SlideMenuItem xConcreteControl = xControl as SlideMenuItem;
-                    if (xConcreteControl != null && xConcreteControl.Tag == Tag)
+                    if (xConcreteControl != null && object.Equals(xConcreteControl.Tag, Tag))
                         return xConcreteControl;
                 }
                 return null;
