@@ -4,6 +4,7 @@
  */
 using System.Globalization;
 using System.IO;
+using System.Linq;
 
 namespace SyriNex.WPF;
 
@@ -12,11 +13,11 @@ public class MultiPathSplitterConverter : MultiConverMarkupExtension<MultiPathSp
 
     public override object Convert(object[] values, Type targetType, object? parameter, CultureInfo culture)
     {
-        // The join runs only when the array passed in is itself a string array; any other array is
+        // The join runs only when every value passed in is a string; any other array is
         // returned as it is.
-        if(values is string[] found)
+        if(values.All(v => v is string))
         {
-            return string.Join("\\", found);
+            return string.Join("\\", values);
         }
 
         return values;
