@@ -46,7 +46,7 @@ namespace SyriNex.WPF
 
 			m_lxGraphPoints.Add(xPoint);
 
-			if ((Ruleset & GraphSortRule.SortByX) == GraphSortRule.None)
+			if (Ruleset == GraphSortRule.SortByX)
 			{
 				m_lxGraphPoints = m_lxGraphPoints.OrderBy(xP => xP.XValue).ToList();
 			}
@@ -78,7 +78,7 @@ namespace SyriNex.WPF
 			{
 				System.Windows.Point xP = new System.Windows.Point(m_lxGraphPoints[i].XScaled, m_lxGraphPoints[i].YScaled);
 				dAvg += xP.Y;
-				dXAvg += m_lxGraphPoints[i].XValue;
+				dXAvg += m_lxGraphPoints[i].YValue;
 				xPath.Segments.Add(new LineSegment(xP, true));
 			}
 
