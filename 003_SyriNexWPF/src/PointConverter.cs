@@ -48,7 +48,7 @@ public class PointConverter : MultiConverMarkupExtension<PointConverter>
         #endregion
 
         // The figure is filled and closed only when MinValue is positive. It starts at the right
-        // edge, at the Y the newest point currently holds.
+        // edge, at the Y computed for the newest point.
         var xx = new PathFigure
         {
                 IsFilled = settings.MinValue > 0,
@@ -75,6 +75,7 @@ public class PointConverter : MultiConverMarkupExtension<PointConverter>
             xx.Segments.Add(new LineSegment(new Point(points[i].X, Math.Max(strokeThickness, points[i].Y)), true));
             avgValue += points[i].Value;
         }
+        xx.StartPoint = new Point(xDic.Last().Value, points.Last().Y);
 
         //Path AverAge
         #region Path AverAge
