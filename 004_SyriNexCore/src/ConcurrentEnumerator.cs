@@ -30,7 +30,8 @@ namespace SyriNex.Core
 
         ~ConcurrentEnumerator()
         {
-            Dispose();
+            if (_sharedContext != null && Monitor.IsEntered(_sharedContext))
+                Dispose();
         }
 
         public T Current => _current!;
