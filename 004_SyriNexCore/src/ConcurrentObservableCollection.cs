@@ -89,7 +89,7 @@ namespace SyriNex.Core
             lock (_sharedContext)
             {
                 _items.Insert(index, item);
-                _NotifyCollectionChanged(NotifyCollectionChangedAction.Add, item);
+                _NotifyCollectionChanged(NotifyCollectionChangedAction.Add, item, index);
             }
         }
 
@@ -97,11 +97,13 @@ namespace SyriNex.Core
         {
             lock (_sharedContext)
             {
-                bool success = _items.Remove(item);
+                int index = _items.IndexOf(item);
+                bool success = index >= 0;
                 // No events are raised when the item was not found.
                 if(success)
                 {
-                    _NotifyCollectionChanged(NotifyCollectionChangedAction.Remove, item);
+                    _items.RemoveAt(index);
+                    _NotifyCollectionChanged(NotifyCollectionChangedAction.Remove, item, index);
                 }
                 return success;
             }
@@ -113,7 +115,7 @@ namespace SyriNex.Core
                 // The item is read before RemoveAt so the Remove event can carry it.
                 T item = _items[index];
                 _items.RemoveAt(index);
-                _NotifyCollectionChanged(NotifyCollectionChangedAction.Remove, item);
+                _NotifyCollectionChanged(NotifyCollectionChangedAction.Remove, item, index);
             }
         }
 
@@ -156,6 +158,12 @@ namespace SyriNex.Core
             _count = _items.Count;
             PropertyChanged?.Invoke(this, new(nameof(Count)));
             CollectionChanged?.Invoke(this, new(action, item));
+        }
+        private void _NotifyCollectionChanged(NotifyCollectionChangedAction action, T item, int index)
+        {
+            _count = _items.Count;
+            PropertyChanged?.Invoke(this, new(nameof(Count)));
+            CollectionChanged?.Invoke(this, new(action, item, index));
         }
         /// <summary>
         /// The items argument is not put into the event, since a Reset event takes no item list;
