@@ -34,6 +34,10 @@ namespace SyriNex.Core.Tasks
         /// </summary>
         private decimal m_dGlobalWrite;
         /// <summary>
+        /// Guards every read and update of m_dGlobalWrite.
+        /// </summary>
+        private readonly object m_xGlobalWriteLock = new object();
+        /// <summary>
         /// Run flag read by every copy loop. It is set before a run starts and cleared by Stop,
         /// which makes readers, writers and folder walks leave their loops.
         /// </summary>
@@ -674,7 +678,7 @@ namespace SyriNex.Core.Tasks
                 // size still counts toward the bytes reported, so progress covers the whole set.
                 if (File.Exists(sDestinationPath) && !this.OverrideExisting)
                 {
-                    m_dGlobalWrite += new FileInfo(sSourcePath).Length;
+                    lock (m_xGlobalWriteLock) { m_dGlobalWrite += new FileInfo(sSourcePath).Length; }
                     return;
                 }
 
@@ -712,16 +716,16 @@ namespace SyriNex.Core.Tasks
                             {
                                 // Each read adds to the running total; the loop ends when the
                                 // total equals the source length or the run flag is cleared.
-                                ilBytesCopied += iRead = xSourceStream.Read(acBuffer, 0, acBuffer.Length);
+                                ilBytesCopied += iRead = xSourceStream.ReadAtLeast(acBuffer, acBuffer.Length);
 
                                 writeLockEvent.Set();
                                 if (ilBytesCopied == lSourceLength)
                                 {
                                     break;
                                 }
-                                // The wait is capped at 5 seconds, so the reader does not block
-                                // forever if the writer has stopped.
-                                readLockEvent.WaitOne(5000);
+                                // The wait is checked every 5 seconds, so the reader does not block
+                                // forever if the run is stopped or the writer has failed.
+                                if (!WaitForSignal(readLockEvent, 5000, () => writeException != null)) { break; }
 
                                 // Later chunks are min(WRSpeed, remaining). With a 1,048,576-byte
                                 // chunk and a 2,621,440-byte file, the reads are 1,048,576,
@@ -752,10 +756,11 @@ namespace SyriNex.Core.Tasks
 
                             while ((ilBytesCopied != lSourceLength) && m_bRun)
                             {
-                                // The writer waits up to 15 seconds for a chunk. Its copy buffer
+                                // The writer waits for a chunk, checking every 15 seconds whether
+                                // the run was stopped or the reader failed. Its copy buffer
                                 // is resized to match the reader's buffer, which only changes size
                                 // for the last, shorter chunk.
-                                writeLockEvent.WaitOne(15000);
+                                if (!WaitForSignal(writeLockEvent, 15000, () => readException != null)) { break; }
                                 if (acCopyBuffer.Length != acBuffer.Length)
                                 {
                                     acCopyBuffer = new byte[acBuffer.Length];
@@ -771,7 +776,7 @@ namespace SyriNex.Core.Tasks
                                 // The counter and m_dGlobalWrite advance by the copied buffer's
                                 // full length, which is what the timer later reports.
                                 ilBytesCopied += acCopyBuffer.Length;
-                                m_dGlobalWrite += acCopyBuffer.Length;
+                                lock (m_xGlobalWriteLock) { m_dGlobalWrite += acCopyBuffer.Length; }
                             }
 
                             // After a stop, the partial destination is closed and deleted, and the
@@ -806,6 +811,8 @@ namespace SyriNex.Core.Tasks
                     // checked after both have joined.
                     if (writeException != null || readException != null)
                     {
+                        xFileStream.Close();
+                        File.Delete(sDestinationPath);
                         m_lsFailedFiles.Add((sSourcePath, sDestinationPath));
                         _CopyLog($"Failed to copy file '{sSourcePath}' to '{sDestinationPath}'");
                     }
@@ -865,12 +872,11 @@ namespace SyriNex.Core.Tasks
         /// </summary>
         void UpdateProgress()
         {
-            decimal dfSend = m_dGlobalWrite;
+            decimal dfSend;
+            lock (m_xGlobalWriteLock) { dfSend = m_dGlobalWrite; m_dGlobalWrite = 0; }
             decimal m_dFloat;
             decimal m_dPowTwo = dfSend / 1024 / 1024;
             m_dFloat = m_dPowTwo;
-
-            m_dGlobalWrite = 0;
 
             Progress += m_dFloat;
 
@@ -884,6 +890,19 @@ namespace SyriNex.Core.Tasks
         private void _CopyLog(string info)
         {
             CopyLog(this, $"[{DateTime.Now.ToValidFilenameTime()}] {info}");
+        }
+
+        /// <summary>
+        /// Waits until the event is signalled. Returns false if the run is stopped or the other
+        /// side has failed while waiting.
+        /// </summary>
+        private bool WaitForSignal(WaitHandle xEvent, int iTimeout, Func<bool> fnFailed)
+        {
+            while (!xEvent.WaitOne(iTimeout))
+            {
+                if (!m_bRun || fnFailed()) { return false; }
+            }
+            return true;
         }
         #endregion
         #endregion
