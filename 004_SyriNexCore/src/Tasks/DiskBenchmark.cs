@@ -7,6 +7,7 @@
  * the file. TaskFinished follows, so the speed properties are current only after Start returns.
  */
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -124,7 +125,11 @@ namespace SyriNex.Core.Tasks
                 ulong cluster, sector, freeClusters, clusters;
                 // Despite its name, cluster receives sectors per cluster and sector receives bytes
                 // per sector, so their product is the cluster size in bytes.
-                GetDiskFreeSpace(Path.GetPathRoot(sPath), out cluster, out sector, out freeClusters, out clusters);
+                string sRoot = Path.GetPathRoot(Path.GetFullPath(sPath));
+                if (!sRoot.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                    sRoot += Path.DirectorySeparatorChar;
+                if (!GetDiskFreeSpace(sRoot, out cluster, out sector, out freeClusters, out clusters))
+                    throw new Win32Exception(Marshal.GetLastWin32Error());
 
                 // get data - 4096 clusters of data
                 this.m_acData = new byte[cluster * sector * 256 * 16];
@@ -263,12 +268,16 @@ namespace SyriNex.Core.Tasks
                     }
                 }
 
-                // delete the file
-                File.Delete(sTestPath);
             }
             catch
             {
                 throw;
+            }
+            finally
+            {
+                // delete the file
+                if (File.Exists(sTestPath))
+                    File.Delete(sTestPath);
             }
         }
     }
