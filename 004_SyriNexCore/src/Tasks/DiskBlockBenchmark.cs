@@ -188,6 +188,8 @@ namespace SyriNex.Core.Tasks
                 // FileMode.Create makes or truncates the randomly named file. The clock starts
                 // only once the file is open and stops before the stream is disposed, so opening
                 // and closing are not timed.
+                try
+                {
                 using (FileStream stream = new FileStream(sTestPath, FileMode.Create, FileAccess.Write))
                 {
                     clock.Start();
@@ -203,9 +205,12 @@ namespace SyriNex.Core.Tasks
 
                     clock.Stop();
                 }
-
-                // delete the file
-                File.Delete(sTestPath);
+                }
+                finally
+                {
+                    // delete the file
+                    File.Delete(sTestPath);
+                }
 
                 // return block size per millisecond
                 long elapsed = Math.Max(1L, clock.ElapsedMilliseconds);
