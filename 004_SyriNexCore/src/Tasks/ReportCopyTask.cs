@@ -41,6 +41,7 @@ public class ReportCopyTask : ITask
     /// tasks at once, add to it, and UpdateProgress reads and resets it.
     /// </summary>
     private decimal m_dGlobalRead;
+    private readonly object m_xReadLock = new object();
     /// <summary>
     /// Set by Start and cleared by Stop; the copy code checks it before each subfolder, each file
     /// and each chunk, so clearing it ends the work early.
@@ -214,6 +215,9 @@ public class ReportCopyTask : ITask
             // folders.
             FilesToCopy = lsFiles.Count;
 
+            xTimer?.Dispose();
+            xTimer = null;
+
             if (ReportRate > 0)
             {
                 // Each Start builds a new timer, but it only starts ticking once Max is known.
@@ -222,8 +226,8 @@ public class ReportCopyTask : ITask
             }
 
             // From here on the work runs on the thread pool. An exception is written to the
-            // console and to ExceptionManager and is not rethrown, so State stays Running and
-            // TaskFinished is not raised.
+            // console and to ExceptionManager and is not rethrown; the timer is stopped, State
+            // returns to Idle and TaskFinished is raised.
             m_xCopyTask = Task.Run(() =>
             {
                 try
@@ -278,6 +282,9 @@ public class ReportCopyTask : ITask
                 {
                     Console.Write(x.ToString());
                     ExceptionManager.AddException(x);
+                    xTimer?.Stop();
+                    State = ETaskState.Idle;
+                    TaskFinished(this, EventArgs.Empty);
                 }
             });
 
@@ -368,9 +375,9 @@ public class ReportCopyTask : ITask
                         fSearchFolder(sDir);
                 }
 
-                // Built from the captured root source path rather than the current folder, so each
-                // nested folder receives the root source folder's timestamps.
-                var xDir = new DirectoryInfo(sSourcePath);
+                // Built from the current folder, so each nested folder receives its own source
+                // folder's timestamps.
+                var xDir = new DirectoryInfo(sDirectoryPath);
 
                 // Removes the root source path to leave the relative part: with root
                 // "\\?\C:\Data\" and current "\\?\C:\Data\Sub\Deep\" this yields "Sub\Deep\",
@@ -508,7 +515,7 @@ public class ReportCopyTask : ITask
             // reach Max.
             if (File.Exists(sDestinationPath) && !OverrideExisting)
             {
-                m_dGlobalRead += new FileInfo(sSourcePath).Length;
+                lock (m_xReadLock) m_dGlobalRead += new FileInfo(sSourcePath).Length;
 
                 return;
             }
@@ -536,12 +543,12 @@ public class ReportCopyTask : ITask
                     while (read != 0 && m_bRun)
                     {
                         lTotalRead += read = xReadStream.Read(arr, 0, arr.Length);
-                        xWriteStream.Write(arr, 0, arr.Length);
+                        xWriteStream.Write(arr, 0, read);
 
-                        m_dGlobalRead += read;
+                        lock (m_xReadLock) m_dGlobalRead += read;
 
-                        // Sizes the next buffer to the bytes left, because Write uses the full
-                        // buffer length: a 40000-byte file reads 16384, then 16384, then 7232
+                        // Sizes the next buffer to the bytes left: a 40000-byte file reads
+                        // 16384, then 16384, then 7232
                         // bytes, and a final zero-length buffer ends the loop.
                         if ((lLength - lTotalRead) >= 16384) arr = new byte[16384];
                         else arr = new byte[lLength - lTotalRead];
@@ -558,6 +565,12 @@ public class ReportCopyTask : ITask
                     // when ReportRate is zero.
                     if(ReportRate == 0)
                         UpdateProgress();
+                }
+
+                if (!m_bRun && lTotalRead < lLength)
+                {
+                    File.Delete(sDestinationPath);
+                    return;
                 }
 
                 //Set file attributes to old file attributes
@@ -603,9 +616,13 @@ public class ReportCopyTask : ITask
     /// </summary>
     private void UpdateProgress()
     {
-        decimal dRead = m_dGlobalRead/1024/1024;
-        m_dGlobalRead = 0;
-        Progress = Progress + dRead;
+        decimal dRead;
+        lock (m_xReadLock)
+        {
+            dRead = m_dGlobalRead/1024/1024;
+            m_dGlobalRead = 0;
+            Progress = Progress + dRead;
+        }
 
         ProgressChanged(this, [(decimal)dRead, Progress]);
 
