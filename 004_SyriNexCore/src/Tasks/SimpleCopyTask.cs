@@ -25,6 +25,7 @@ public class SimpleCopyTask : CopyTask
     /// converts this value to megabytes and resets it.
     /// </summary>
     private decimal m_dGlobalWrite      = 0;
+    private readonly object m_xGlobalWriteLock = new();
     /// <summary>
     /// Stop flag read by the copy loops between folders, files and chunks; clearing it makes each
     /// loop leave at its next check.
@@ -405,11 +406,14 @@ public class SimpleCopyTask : CopyTask
     /// </summary>
     private void CopyFile(string sSourcePath, string sDestinationPath)
     {
+        bool bDestinationCreated = false;
         try
         {
             if (File.Exists(sDestinationPath) && !OverrideExisting)
             {
-                m_dGlobalWrite += new FileInfo(sSourcePath).Length;
+                long iExistingLength = new FileInfo(sSourcePath).Length;
+                lock (m_xGlobalWriteLock)
+                    m_dGlobalWrite += iExistingLength;
                 return;
             }
 
@@ -418,16 +422,19 @@ public class SimpleCopyTask : CopyTask
             long iLength = xSourceFileStream.Length;
 
             using FileStream xDestinationFileStream = new(sDestinationPath, FileMode.Create, FileAccess.Write);
+            bDestinationCreated = true;
             // The first buffer holds the whole file when the file is smaller than a chunk. An
             // empty file gets a zero-length buffer, whose read returns 0 and ends the loop at
             // once.
             byte[] asByteArray = new byte[iLength >= WRSpeed ? WRSpeed : iLength];
-            int iReadBytes = 0, iBytesRead = -1;
+            long iReadBytes = 0;
+            int iBytesRead = -1;
             while (iBytesRead != 0 && m_bRun)
             { //While needed bytes are not read
                 iReadBytes += iBytesRead = xSourceFileStream.Read(asByteArray, 0, asByteArray.Length);
                 xDestinationFileStream.Write(asByteArray, 0, iBytesRead);
-                m_dGlobalWrite += iBytesRead;
+                lock (m_xGlobalWriteLock)
+                    m_dGlobalWrite += iBytesRead;
                 // With WRSpeed at 1 MB, a 2.5 MB file is read as 1 MB, 1 MB and 0.5 MB; the buffer
                 // then shrinks to zero length, and that read returns 0 and ends the loop.
                 if (iLength - iReadBytes > WRSpeed)
@@ -437,9 +444,15 @@ public class SimpleCopyTask : CopyTask
                 else
                     break; //safety to break if size was truncated
             }
+            if (iReadBytes < iLength)
+                throw new OperationCanceledException();
         }
         catch
         {
+            if (bDestinationCreated)
+            {
+                try { File.Delete(sDestinationPath); } catch { }
+            }
             m_lsFailedFiles.Add((sSourcePath, sDestinationPath));
         }
     }
@@ -512,8 +525,12 @@ public class SimpleCopyTask : CopyTask
     /// </summary>
     private void UpdateProgress()
     {
-        decimal dDataInMegaByte = m_dGlobalWrite / 1024 / 1024;
-        m_dGlobalWrite = 0;
+        decimal dDataInMegaByte;
+        lock (m_xGlobalWriteLock)
+        {
+            dDataInMegaByte = m_dGlobalWrite / 1024 / 1024;
+            m_dGlobalWrite = 0;
+        }
         Progress += dDataInMegaByte;
         ProgressChanged(this, [dDataInMegaByte, Progress]);
     }
