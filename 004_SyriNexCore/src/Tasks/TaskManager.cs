@@ -57,6 +57,8 @@ namespace SyriNex.Core.Tasks
             catch (Exception e)
             {
                 _LogError("Failed to start task " + task.Name + ": " + e.Message);
+                _tasks.Remove(task);
+                Changed(nameof(TaskCount));
                 throw;
             }
             _Log("Task start " + task.Name + " completed");
