@@ -54,7 +54,7 @@ namespace UpdaterWPF
         internal void Close()
         {
             try { 
-                if(xTcpClientV4 != null && xTcpClientV4.Connected)
+                if(xTcpClientV4 != null)
                 {
                     xTcpClientV4.Close();
                     xTcpClientV4.Dispose();
@@ -76,10 +76,12 @@ namespace UpdaterWPF
                     throw new Exception("Could not find the given ip/dns");
                 }
 
-                if (!xTcpClientV4.BeginConnect(addresses[0], iPort, null, null).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(dTimeout)))
+                IAsyncResult xConnectResult = xTcpClientV4.BeginConnect(addresses[0], iPort, null, null);
+                if (!xConnectResult.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(dTimeout)))
                 {
                     throw new SocketException((int)SocketError.TimedOut);
                 }
+                xTcpClientV4.EndConnect(xConnectResult);
                 try
                 {
                     if (xTcpClientV4.Connected)
@@ -98,6 +100,7 @@ namespace UpdaterWPF
             catch
             {
                 Log("Could not establish a connection to the server.");
+                xTcpClientV4?.Close();
                 throw;
             }
         }
@@ -117,7 +120,7 @@ namespace UpdaterWPF
                 if (bGetResponse)
                 {
                     byte[] aRecieveBufferSize = new byte[4];
-                    xNetworkStream.Read(aRecieveBufferSize, 0, aRecieveBufferSize.Length);
+                    _ReadExact(aRecieveBufferSize);
 
                     int iMaxBufferSize = BitConverter.ToInt32(aRecieveBufferSize, 0);
 
@@ -139,7 +142,12 @@ namespace UpdaterWPF
                     int iRecievedData;
                     do
                     {
-                        iRecievedData = iOffset + xNetworkStream.Read(asRecieveData, iOffset, (iMaxBufferSize - iOffset));
+                        int iRead = xNetworkStream.Read(asRecieveData, iOffset, (iMaxBufferSize - iOffset));
+                        if (iRead == 0 && iOffset < iMaxBufferSize)
+                        {
+                            throw new IOException("Connection closed before the full response was received.");
+                        }
+                        iRecievedData = iOffset + iRead;
                         iOffset = iRecievedData;
                     } while (iRecievedData != iMaxBufferSize);
                     return System.Text.Encoding.UTF8.GetString(asRecieveData);
@@ -163,9 +171,9 @@ namespace UpdaterWPF
                 if (bGetResponse)
                 {
                     byte[] aRecieveBufferSize = new byte[4];
-                    xNetworkStream.Read(aRecieveBufferSize, 0, aRecieveBufferSize.Length);
+                    _ReadExact(aRecieveBufferSize);
                     byte[] asRecieveData = new byte[BitConverter.ToInt32(aRecieveBufferSize, 0)];
-                    xNetworkStream.Read(asRecieveData, 0, asRecieveData.Length);
+                    _ReadExact(asRecieveData);
 
                     return System.Text.Encoding.UTF8.GetString(asRecieveData);
                 }
@@ -191,9 +199,9 @@ namespace UpdaterWPF
                 if (bGetResponse)
                 {
                     byte[] aRecieveBufferSize = new byte[4];
-                    xNetworkStream.Read(aRecieveBufferSize, 0, aRecieveBufferSize.Length);
+                    _ReadExact(aRecieveBufferSize);
                     byte[] asRecieveData = new byte[BitConverter.ToInt32(aRecieveBufferSize, 0)];
-                    xNetworkStream.Read(asRecieveData, 0, asRecieveData.Length);
+                    _ReadExact(asRecieveData);
 
                     return System.Text.Encoding.UTF8.GetString(asRecieveData);
                 }
@@ -211,7 +219,7 @@ namespace UpdaterWPF
             try
             {
                 byte[] aRecieveBufferSize = new byte[4];
-                xNetworkStream.Read(aRecieveBufferSize, 0, 4);
+                _ReadExact(aRecieveBufferSize);
 
                 int iRecieveSize = BitConverter.ToInt32(aRecieveBufferSize, 0);
 
@@ -220,7 +228,7 @@ namespace UpdaterWPF
 
 
                 byte[] asRecieveData = new byte[iRecieveSize];
-                xNetworkStream.Read(asRecieveData, 0, iRecieveSize);
+                _ReadExact(asRecieveData);
 
                 return System.Text.Encoding.UTF8.GetString(asRecieveData, 0, iRecieveSize);
             }
@@ -255,7 +263,7 @@ namespace UpdaterWPF
                 //Resize the recieve buffer
                 numBytesToRecieveUsed = 4;
                 byte[] abBytesToRecieve = new byte[numBytesToRecieveUsed];
-                xNetworkStream.Read(abBytesToRecieve, 0, numBytesToRecieveUsed);
+                _ReadExact(abBytesToRecieve);
                 numBytesToRecieveUsed = BitConverter.ToInt32(abBytesToRecieve, 0);
 
                 Log.Invoke(string.Format("{0} files to update.", numBytesToRecieveUsed));
@@ -279,12 +287,12 @@ namespace UpdaterWPF
 
                     int numBytesFileSize = 8;
                     byte[] abFileSizeRecieved = new byte[numBytesFileSize];
-                    xNetworkStream.Read(abFileSizeRecieved, 0, numBytesFileSize);
+                    _ReadExact(abFileSizeRecieved);
                     long lFileSizeRecieved = BitConverter.ToInt64(abFileSizeRecieved, 0);
                     _LogToFile(string.Format("FileSize:{0}", lFileSizeRecieved));
 
 
-                    string sDirectory = Path.GetDirectoryName(_ResolveInside(AppDomain.CurrentDomain.BaseDirectory, sFileName));
+                    string sDirectory = Path.GetDirectoryName(_ResolveInside(UpdaterProperties.m_sUpdaterPath, sFileName));
                     string sTargetFile = _ResolveInside(UpdaterProperties.m_sUpdaterPath, sFileName);
                     if (!Directory.Exists(sDirectory))
                     {
@@ -309,6 +317,10 @@ namespace UpdaterWPF
                             {
                                 //Recieving data
                                 ByteSent = xNetworkStream.Read(FileData, 0, BufferSize);
+                                if (ByteSent == 0)
+                                {
+                                    throw new IOException("Connection closed before the file was fully received.");
+                                }
                                 _binReaderL.Write(FileData, 0, ByteSent);
                                 lUpdateFileSize += ByteSent;
                                 if (lUpdateFileSize + BufferSize > lFileSizeRecieved && lUpdateFileSize != lFileSizeRecieved)
@@ -366,6 +378,19 @@ namespace UpdaterWPF
                 throw new IOException("The file name points outside of the program folder: " + sRelative);
             }
             return sFull;
+        }
+        private void _ReadExact(byte[] abBuffer)
+        {
+            int iOffset = 0;
+            while (iOffset < abBuffer.Length)
+            {
+                int iRead = xNetworkStream.Read(abBuffer, iOffset, abBuffer.Length - iOffset);
+                if (iRead == 0)
+                {
+                    throw new IOException("Connection closed before all data was received.");
+                }
+                iOffset += iRead;
+            }
         }
         private void _CopyIntoArray(ref byte[] abCopyInto, byte[] abCopyFrom)
         {
