@@ -31,6 +31,7 @@ namespace SyriNex.Core.Tasks
 		/// CopyFile add to it, and UpdateProgress converts it to MiB and resets it.
 		/// </summary>
 		private decimal m_dGlobalWrite;
+		private readonly object m_xGlobalWriteLock = new object();
 		/// <summary>
 		/// Run flag checked by every copy loop. Stop sets it to false, and loops then break early,
 		/// and partial destination files are deleted.
@@ -605,7 +606,7 @@ namespace SyriNex.Core.Tasks
 				// full copy.
 				if (File.Exists(sDestinationPath) && !this.OverrideExisting)
 				{
-					m_dGlobalWrite += new FileInfo(sSourcePath).Length;
+					lock (m_xGlobalWriteLock) { m_dGlobalWrite += new FileInfo(sSourcePath).Length; }
 					return;
 				}
 
@@ -676,7 +677,7 @@ namespace SyriNex.Core.Tasks
 							while (lRead != lSourceLength && m_bRun)
 							{
 								// read into the acBuffer
-								iReadLength = sourceFileStream.Read(acBuffer, 0, acBuffer.Length);
+								iReadLength = sourceFileStream.ReadAtLeast(acBuffer, acBuffer.Length);
 								// The buffer is sized to the exact remaining byte count, so each
 								// Read is expected to fill it. The writer copies the whole buffer
 								// length.
@@ -692,8 +693,8 @@ namespace SyriNex.Core.Tasks
 								if (lRead == lSourceLength)
 									break;
 
-								// wait for being able to read again
-								xReadLockEvent.WaitOne(5000);
+								// wait for being able to read again, until the run stops or the writer fails
+								if (!WaitForSignal(xReadLockEvent, 5000, () => writeException != null)) { break; }
 
 								// readjust read buffer if the data is too little
 								if ((lSourceLength - lRead) >= this.WRSpeed)
@@ -734,8 +735,8 @@ namespace SyriNex.Core.Tasks
 						// write in the destination stream
 						while (lWritePos != lSourceLength && m_bRun)
 						{
-							// wait for being able to write
-							xWriteLockEvent.WaitOne(15000);
+							// wait for being able to write, until the run stops or the reader fails
+							if (!WaitForSignal(xWriteLockEvent, 15000, () => readException != null)) { break; }
 
 							// set local buffer to read buffer, release read buffer so it can load new data
 							if (cBuffer.Length != acBuffer.Length)
@@ -751,7 +752,7 @@ namespace SyriNex.Core.Tasks
 							lWritePos += cBuffer.Length;
 							// Feeds the progress counter chunk by chunk, so the timer shows
 							// progress inside large files.
-							m_dGlobalWrite += cBuffer.Length;
+							lock (m_xGlobalWriteLock) { m_dGlobalWrite += cBuffer.Length; }
 						}
 
 						// After a stop the partial destination is closed and deleted, and the main
@@ -887,12 +888,24 @@ namespace SyriNex.Core.Tasks
 			return resAttr;
 		}
 
+		/// <summary>
+		/// Waits until the event is signalled. Returns false if the run is stopped or the other
+		/// side has failed while waiting.
+		/// </summary>
+		private bool WaitForSignal(WaitHandle xEvent, int iTimeout, Func<bool> fnFailed)
+		{
+			while (!xEvent.WaitOne(iTimeout))
+			{
+				if (!m_bRun || fnFailed()) { return false; }
+			}
+			return true;
+		}
+
 		private void UpdateProgress()
 		{
 			// Converts bytes to MiB. For example, 5,242,880 bytes gives 5.
-			decimal addAmount = m_dGlobalWrite / 1024 / 1024;
-
-			m_dGlobalWrite = 0;
+			decimal addAmount;
+			lock (m_xGlobalWriteLock) { addAmount = m_dGlobalWrite / 1024 / 1024; m_dGlobalWrite = 0; }
 			this.Progress += addAmount;
 			// The handler gets an array holding the MiB added since the last report and the new
 			// total.

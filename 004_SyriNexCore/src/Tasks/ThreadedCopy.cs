@@ -704,7 +704,7 @@ namespace SyriNex.Core.Tasks
                         {
                             // Read may return fewer bytes than asked for, and the running total
                             // counts the bytes actually read.
-                            lTransferLenght += iReadLenght = sourceFileStream.Read(acBuffer, 0, acBuffer.Length);
+                            lTransferLenght += iReadLenght = sourceFileStream.ReadAtLeast(acBuffer, acBuffer.Length);
                             if (ReadBackHash)
                             {
                                 md5OrgFile.TransformBlock(acBuffer, 0, iReadLenght, acBuffer, 0);
