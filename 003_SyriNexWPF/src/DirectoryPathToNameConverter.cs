@@ -12,7 +12,7 @@ public class DirectoryPathToNameConverter : ConverterMarkupExtension<DirectoryPa
 {
     public override object Convert(object value, Type targetType, object? parameter, CultureInfo culture)
     {
-        if(value is string val && val != null)
+        if(value is string val && !string.IsNullOrEmpty(val))
         {
             return new DirectoryInfo(val).Name;
         }
