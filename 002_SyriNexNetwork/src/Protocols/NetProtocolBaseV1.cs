@@ -157,11 +157,13 @@ namespace SyriNex.Network.Protocols
                 Running = false;
                 if (m_xProtocol != null)
                     m_xProtocol.Running = false;
+                m_xClient?.Close();
             }
         }
 
         public void Listen(int iTimeout = 15, int iListeningTimeout = 90)
         {
+            TcpListener xListener = null;
             try
             {
 
@@ -169,7 +171,7 @@ namespace SyriNex.Network.Protocols
                     return;
 
                 Running = true;
-                TcpListener xListener = new TcpListener(IPAddress.Any, m_xRemoteAddress.Port); //Warning, this can throw Socket exceptions (below the exception level of this project)
+                xListener = new TcpListener(IPAddress.Any, m_xRemoteAddress.Port); //Warning, this can throw Socket exceptions (below the exception level of this project)
                 xListener.Start();
 
 
@@ -191,13 +193,19 @@ namespace SyriNex.Network.Protocols
                         if (xListenerTask.IsCompleted)
                         {
                             if (!(xListenerTask.Result.Client.RemoteEndPoint as IPEndPoint).Address.Equals(m_xRemoteAddress.Address))
+                            {
+                                xListenerTask.Result.Close();
                                 break;
+                            }
 
                             //Accept tcp client requests
                             m_xClient = xListenerTask.Result;
                             OwnTimeout = iListeningTimeout;
                             if (!CommunicateProtocol())
+                            {
+                                xListenerTask.Result.Close();
                                 break;
+                            }
 
                             //Sending own Timeout
                             SimpleNetworking.Send(m_xClient.GetStream(), OwnTimeout);
@@ -208,6 +216,7 @@ namespace SyriNex.Network.Protocols
                             //Start the reading loop on custom port
                             Task.Run(() => { Receive(iListeningTimeout); });
                             Connected = true;
+                            xListener.Stop();
 
                             return;
                         }
@@ -217,6 +226,7 @@ namespace SyriNex.Network.Protocols
             }
             catch
             {
+                xListener?.Stop();
                 Connected = false;
                 Running = false;
                 if (m_xProtocol != null)
@@ -241,7 +251,11 @@ namespace SyriNex.Network.Protocols
                 m_xClient = xClient;
                 OwnTimeout = iListeningTimeout;
                 if (!CommunicateProtocol())
+                {
+                    Running = false;
+                    xClient.Close();
                     return;
+                }
 
                 //Sending own Timeout
                 SimpleNetworking.Send(m_xClient.GetStream(), OwnTimeout);
@@ -355,6 +369,8 @@ namespace SyriNex.Network.Protocols
                     }
                 }
 
+                Connected = false;
+                Running = false;
                 Disconnected(Address);
             }
         }
@@ -553,6 +569,7 @@ namespace SyriNex.Network.Protocols
                         Stop();
 
                     m_xProtocol = null;
+                    m_xClient?.Close();
                     m_xLogWriter?.Close();
                     m_xLogWriter?.Dispose();
                 }
