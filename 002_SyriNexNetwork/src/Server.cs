@@ -220,6 +220,8 @@ namespace SyriNex.Network
                                     break;
                                 }
 
+                                t1.Result.Close();
+                                t2.Result.Close();
                                 IsConnected = false;
                                 Log.Invoke(this, "Clients are invalid");
                                 continue;
