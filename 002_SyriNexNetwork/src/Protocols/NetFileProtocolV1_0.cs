@@ -133,7 +133,7 @@ namespace SyriNex.Network.Protocols
                         {
                             var acData = new byte[iBufferSize];
 
-                            int iCurrentRead = xReader.Read(acData, 0, acData.Length);
+                            xReader.BaseStream.ReadExactly(acData, 0, acData.Length);
 
                             //Send the data
 
@@ -195,10 +195,10 @@ namespace SyriNex.Network.Protocols
                 //Reading the data
                 lock (xNetworkReader)
                 {
-                    xNetworkReader.Read(acReader_NumberByte, 0, 4);
+                    xNetworkReader.ReadExactly(acReader_NumberByte, 0, 4);
                     iDataLength = BitConverter.ToInt32(acReader_NumberByte, 0);
                     acData = new byte[iDataLength];
-                    xNetworkReader.Read(acData, 0, iDataLength);
+                    xNetworkReader.ReadExactly(acData, 0, iDataLength);
                 }
 
                 xNetworkReader.ReadTimeout = iReadTimeout;
@@ -225,7 +225,7 @@ namespace SyriNex.Network.Protocols
                     xNetworkReader.ReadTimeout = iTimeout;
 
 
-                    xNetworkReader.Read(acReader_NumberByte, 0, 4);
+                    xNetworkReader.ReadExactly(acReader_NumberByte, 0, 4);
 
                     xNetworkReader.ReadTimeout = iReadTimeout;
                     //Combining the data
@@ -269,10 +269,10 @@ namespace SyriNex.Network.Protocols
                 lock (xNetworkStream)
                 {
                     //Getting the file header
-                    xNetworkStream.Read(acFileHeaderLengthData, 0, 4);
+                    xNetworkStream.ReadExactly(acFileHeaderLengthData, 0, 4);
                     int iFileHeaderLength = BitConverter.ToInt32(acFileHeaderLengthData, 0);
                     var acFileHeaderBytes = new byte[iFileHeaderLength];
-                    xNetworkStream.Read(acFileHeaderBytes, 0, iFileHeaderLength);
+                    xNetworkStream.ReadExactly(acFileHeaderBytes, 0, iFileHeaderLength);
 
                     //Parse the file header and get information abo the file and folders that should be send
                     xFileData = JsonConvert.DeserializeObject<FileDataV1>(System.Text.Encoding.Unicode.GetString(acFileHeaderBytes), m_xJsonSettings);
@@ -313,6 +313,8 @@ namespace SyriNex.Network.Protocols
                             {
                                 acData = new byte[iBufferSize];
                                 iCurrentRead = xNetworkStream.Read(acData, 0, acData.Length);
+                                if (iCurrentRead == 0)
+                                    throw new EndOfStreamException();
                             }
 
                             //Write the data
