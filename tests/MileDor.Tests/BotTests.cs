@@ -108,6 +108,56 @@ namespace MileDor.Tests
         }
 
         [Fact]
+        public void TryConnectionLogsOutAfterThePong()
+        {
+            TcpListener xServer = new TcpListener(IPAddress.Loopback, 0);
+            xServer.Start();
+            Task<bool> tTry = Task.Run(() => IrcClient.TryConnection(new Profil { sIP = "127.0.0.1", iPort = ((IPEndPoint)xServer.LocalEndpoint).Port, sBotName = "dordabot", sOAuth = "oauth:token" }));
+            using TcpClient xTest = xServer.AcceptTcpClient();
+            xTest.ReceiveTimeout = 5000;
+            StreamReader xIn = new StreamReader(xTest.GetStream());
+            for (int i = 0; i < 4; i++)
+                xIn.ReadLine();
+            new StreamWriter(xTest.GetStream()) { AutoFlush = true }.WriteLine(":tmi.twitch.tv PONG tmi.twitch.tv :tmi.twitch.tv");
+            Assert.True(tTry.Wait(5000) && tTry.Result);
+            Assert.Null(xIn.ReadLine());
+            xServer.Stop();
+        }
+
+        [Fact]
+        public void LogLoopWritesAgainAfterAFailedWrite()
+        {
+            Globals.m_xExceptionManager = new ExceptionManager();
+            string sErrorLog = s_sDir + Guid.NewGuid() + ".txt";
+            Directory.CreateDirectory(sErrorLog);
+            LogHandler xLog = new LogHandler(s_sDir + Guid.NewGuid() + ".net", s_sDir + Guid.NewGuid() + ".api", sErrorLog);
+            xLog.LogError("first");
+            Thread.Sleep(1000);
+            Directory.Delete(sErrorLog);
+            xLog.LogError("second");
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(sErrorLog) && File.ReadAllText(sErrorLog).Contains("second"), 12000));
+            xLog.IsRunning = false;
+        }
+
+        [Fact]
+        public void MsnPostsASetLinkOnce()
+        {
+            string sSongs = s_sDir + Guid.NewGuid() + Path.DirectorySeparatorChar;
+            Directory.CreateDirectory(sSongs + "123 Artist - Title");
+            File.WriteAllLines(sSongs + "123 Artist - Title" + Path.DirectorySeparatorChar + "Artist - Title (Mapper) [Hard].osu", new[] { "[Metadata]", "Version:Hard", "BeatmapSetID:123", "[TimingPoints]" });
+            m_xConfig.m_sOsuSongsFolderPath = sSongs;
+            m_xConfig.m_bNpAutoPost = true;
+            Globals.m_sMsnSong = "";
+            Globals.m_sMsnDiff = "";
+            Osu.OsuMSN xMsn = new Osu.OsuMSN();
+            xMsn.MSNLog += (sInfo, bPlaying) => { };
+            xMsn.SetNewMsnString(new Dictionary<string, string> { { "artist", "Artist" }, { "title", "Title" }, { "diff", "Hard" } });
+            Assert.Equal("Artist - Title [Hard] Link: https://osu.ppy.sh/s/123", _Chat());
+            Assert.True(SpinWait.SpinUntil(() => Globals.m_sMsnDiff == "Hard", 5000));
+            _AssertNothingSent();
+        }
+
+        [Fact]
         public void ChatLineReachesACommandsReply()
         {
             m_xBot.RegisterCommand(new CheckForBlacklistCommand());

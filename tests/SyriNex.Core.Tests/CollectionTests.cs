@@ -1,3 +1,4 @@
+using System.Collections.Specialized;
 using Xunit;
 
 namespace SyriNex.Core.Tests
@@ -36,6 +37,18 @@ namespace SyriNex.Core.Tests
             Assert.Equal(new[] { "c" }, xCollection.ToArray());
             xCollection.Clear();
             Assert.Equal(new[] { "Add:1", "Add:2", "Replace:2", "Remove:1", "Reset:0" }, lsEvents);
+        }
+
+        [Fact]
+        public void ConcurrentObservableCollectionGivesTheIndexOfInsertAndRemoveAt()
+        {
+            ConcurrentObservableCollection<string> xCollection = new ConcurrentObservableCollection<string>();
+            xCollection.Add("a");
+            List<int> liIndexes = new List<int>();
+            xCollection.CollectionChanged += (s, e) => liIndexes.Add(e.Action == NotifyCollectionChangedAction.Add ? e.NewStartingIndex : e.OldStartingIndex);
+            xCollection.Insert(0, "b");
+            xCollection.RemoveAt(1);
+            Assert.Equal(new[] { 0, 1 }, liIndexes);
         }
     }
 }

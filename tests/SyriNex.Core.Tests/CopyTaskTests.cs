@@ -38,5 +38,19 @@ namespace SyriNex.Core.Tests
             ArgumentException xError = Assert.Throws<ArgumentException>(() => xTask.Start(@"\\srv\share\a.txt", Path.GetTempPath(), true));
             Assert.Contains("is not valid", xError.Message);
         }
+
+        [Fact]
+        public void ReportCopyTaskFinishesWhenTheDestinationFolderIsMissing()
+        {
+            string sSource = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllBytes(Path.Combine(sSource, "a.bin"), new byte[10]);
+            ReportCopyTask xTask = new ReportCopyTask();
+            using ManualResetEventSlim xDone = new ManualResetEventSlim();
+            xTask.TaskFinished += (s, e) => xDone.Set();
+            Assert.True(xTask.Start(Path.Combine(sSource, "a.bin"), Path.Combine(sSource, "missing") + "/").Item1);
+            Assert.True(xDone.Wait(5000));
+            Assert.NotEqual(ETaskState.Running, xTask.State);
+            Directory.Delete(sSource, true);
+        }
     }
 }

@@ -32,5 +32,17 @@ namespace SyriNex.Core.Tests
             Assert.True(xEmpty.Wait(5000));
             Assert.Equal(new[] { 1, 0 }, liCounts);
         }
+
+        [Fact]
+        public void StartingATaskTwiceLeavesNoStaleEntry()
+        {
+            TaskManager xManager = new TaskManager();
+            TaskProperties xTask = xManager.CreateTask(o => null, "once");
+            xManager.RunTask(xTask);
+            Assert.Throws<InvalidOperationException>(() => xManager.RunTask(xTask));
+            xTask.Wait(CancellationToken.None, 5000);
+            SpinWait.SpinUntil(() => xManager.TaskCount == 0, 5000);
+            Assert.Equal(0, xManager.TaskCount);
+        }
     }
 }

@@ -319,6 +319,76 @@ namespace SyriNex.Network.Tests
 			Assert.True(xServer1.Connected && xClient1.Connected && xServer2.Connected && xClient2.Connected);
 		}
 
+		static (TcpClient Server, TcpClient Client) RawPair()
+		{
+			TcpListener xListener = new TcpListener(IPAddress.Loopback, 0);
+			xListener.Start();
+			TcpClient xClient = new TcpClient();
+			xClient.Connect((IPEndPoint)xListener.LocalEndpoint);
+			TcpClient xServer = xListener.AcceptTcpClient();
+			xListener.Stop();
+			return (xServer, xClient);
+		}
+
+		[Fact(Timeout = 30000)]
+		public async Task SimpleNetworkingKeepsTheCallersTimeoutAndFramesEmptyTexts()
+		{
+			(TcpClient xServer, TcpClient xClient) = RawPair();
+			using (xServer)
+			using (xClient)
+			{
+				NetworkStream xIn = xServer.GetStream();
+				xIn.ReadTimeout = 3000;
+				Assert.Equal("", SimpleNetworking.ReceiveString(xIn, true, 200));
+				Assert.Equal(3000, xIn.ReadTimeout);
+				SimpleNetworking.Send(xClient.GetStream(), "");
+				SimpleNetworking.Send(xClient.GetStream(), "next");
+				Assert.Equal("", SimpleNetworking.ReceiveString(xIn, true, 2000));
+				Assert.Equal("next", SimpleNetworking.ReceiveString(xIn, true, 2000));
+			}
+		}
+
+		[Fact(Timeout = 30000)]
+		public async Task ReceiveJoinsALengthPrefixThatArrivesInPieces()
+		{
+			(TcpClient xA, TcpClient xB) = RawPair();
+			(TcpClient xServer, TcpClient xClient) = RawPair();
+			using (xA) using (xB) using (xServer) using (xClient)
+			{
+				new NetProtocolV2_0(ENetProtocol.V2_0).Send(xA, "split", "text", "");
+				WaitUntil(() => xB.Available > 4);
+				Thread.Sleep(100);
+				byte[] acFrame = new byte[xB.Available];
+				xB.GetStream().ReadExactly(acFrame);
+
+				ConcurrentQueue<string> lsGot = new();
+				NetProtocolV2_0 xProtocol = new NetProtocolV2_0(ENetProtocol.V2_0) { Running = true };
+				xProtocol.ReceivedData += (sName, _, _, _) => lsGot.Enqueue(sName);
+				Task xLoop = Task.Run(() => xProtocol.Receive(xServer, 10));
+				xClient.GetStream().Write(acFrame, 0, 1);
+				Thread.Sleep(300);
+				xClient.GetStream().Write(acFrame, 1, acFrame.Length - 1);
+				WaitUntil(() => lsGot.Count > 0 || xLoop.IsCompleted, 5000);
+				Assert.Equal(new[] { "split" }, lsGot);
+				xProtocol.Running = false;
+			}
+		}
+
+		[Fact(Timeout = 30000)]
+		public async Task V1ReceiveEndsWhenThePeerClosesMidMessage()
+		{
+			(TcpClient xServer, TcpClient xClient) = RawPair();
+			using (xServer)
+			{
+				NetProtocolV1_0 xProtocol = new NetProtocolV1_0(ENetProtocol.V1_0) { Running = true };
+				Task xLoop = Task.Run(() => xProtocol.Receive(xServer, 0));
+				xClient.GetStream().Write(BitConverter.GetBytes(100).Concat(new byte[10]).ToArray());
+				Thread.Sleep(300);
+				xClient.Close();
+				Assert.True(xLoop.Wait(5000), "the receive loop spins on a closed stream");
+			}
+		}
+
 		[Fact]
 		public void ProgressionRoutineRunsEveryStepOnce()
 		{
