@@ -206,12 +206,12 @@ namespace SyriNex.Network
                                 }
 
                                 Log.Invoke(this, "Found clients...");
-                                IPEndPoint x1EP = t1.Result.Client.RemoteEndPoint as IPEndPoint;
-                                IPEndPoint x2EP = t2.Result.Client.RemoteEndPoint as IPEndPoint;
+                                IPEndPoint xSendEndPoint = t1.Result.Client.RemoteEndPoint as IPEndPoint;
+                                IPEndPoint xReceiveEndPoint = t2.Result.Client.RemoteEndPoint as IPEndPoint;
                                 // Example: a pair where the send side comes from RemoteAddress but
                                 // the receive side from another host is rejected, and a fresh pair
                                 // of accepts starts.
-                                if (x1EP.Address.Equals(RemoteAddress) && x2EP.Address.Equals(RemoteAddress))
+                                if (xSendEndPoint.Address.Equals(RemoteAddress) && xReceiveEndPoint.Address.Equals(RemoteAddress))
                                 {
                                     SendRemoteClient = t1.Result;
                                     ReceiveRemoteClient = t2.Result;

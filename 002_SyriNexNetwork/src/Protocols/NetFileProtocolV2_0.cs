@@ -62,13 +62,13 @@ namespace SyriNex.Network.Protocols
 				var bytes = Encoding.Unicode.GetBytes(serialObject);
 				var lenBytes = BitConverter.GetBytes(bytes.Length);
 
-				var xtream = xClient.GetStream();
+				var xStream = xClient.GetStream();
 
-				lock (xtream)
+				lock (xStream)
 				{
-					xtream.Write(lenBytes, 0, lenBytes.Length);
-					xtream.Write(bytes, 0, bytes.Length);
-					xtream.Flush();
+					xStream.Write(lenBytes, 0, lenBytes.Length);
+					xStream.Write(bytes, 0, bytes.Length);
+					xStream.Flush();
 				}
 			}
 			catch
@@ -98,8 +98,8 @@ namespace SyriNex.Network.Protocols
 		public void SendFile(TcpClient xClient,FileDataV2 xFileData,string sFilePath)
 		{
 			int TimeOut = xClient.ReceiveTimeout;
-			int TimeOut2 = xClient.SendTimeout;
-			int TimeOut3 = 60000;
+			int iSendTimeout = xClient.SendTimeout;
+			int iTransferTimeout = 60000;
 
 			try
 			{
@@ -107,8 +107,8 @@ namespace SyriNex.Network.Protocols
 
 				StartedFileTransmission(xFileData);
 
-				xClient.ReceiveTimeout = TimeOut3;
-				xClient.SendTimeout = TimeOut3;
+				xClient.ReceiveTimeout = iTransferTimeout;
+				xClient.SendTimeout = iTransferTimeout;
 
 				Send(xClient, xFileData);
 
@@ -147,7 +147,7 @@ namespace SyriNex.Network.Protocols
 							outStream.Flush();
 
 							//Wait for response
-							Receive(xClient, TimeOut3);
+							Receive(xClient, iTransferTimeout);
 						}
 					}
 				}
@@ -162,15 +162,15 @@ namespace SyriNex.Network.Protocols
 				xFileData.ProgressStepChanged -= FileData_ProgressStepChanged;
 
 				xClient.ReceiveTimeout = TimeOut;
-				xClient.SendTimeout = TimeOut2;
+				xClient.SendTimeout = iSendTimeout;
 			}
 		}
 
 		public void SendFile(TcpClient xClient, FileDataV2 xFileData, Stream xFileStream)
 		{
 			int TimeOut = xClient.ReceiveTimeout;
-			int TimeOut2 = xClient.SendTimeout;
-			int TimeOut3 = 60000;
+			int iSendTimeout = xClient.SendTimeout;
+			int iTransferTimeout = 60000;
 
 			try
 			{
@@ -178,18 +178,18 @@ namespace SyriNex.Network.Protocols
 
 				StartedFileTransmission(xFileData);
 
-				xClient.ReceiveTimeout = TimeOut3;
-				xClient.SendTimeout = TimeOut3;
+				xClient.ReceiveTimeout = iTransferTimeout;
+				xClient.SendTimeout = iTransferTimeout;
 
 				Send(xClient, xFileData);
 
-				NetworkStream xNetward = xClient.GetStream();
+				NetworkStream xNetworkStream = xClient.GetStream();
 				int iBuffer = xFileData.Size > 1000000 ? 1000000 : (int)xFileData.Size;
 				byte[] acBytes;
 
 				using (BinaryReader xReader = new BinaryReader(xFileStream))
 				{
-					lock (xNetward)
+					lock (xNetworkStream)
 					{
 						while (xFileData.TransmissionProgress < xFileData.Size)
 						{
@@ -200,10 +200,10 @@ namespace SyriNex.Network.Protocols
 							if (Encrypt)
 							{
 								acBytes = Crypto.Encrypt_AES_FromByte(acBytes, EncryptionKey);
-								Send(xNetward, acBytes.Length);
+								Send(xNetworkStream, acBytes.Length);
 							}
 
-							xNetward.Write(acBytes, 0, acBytes.Length);
+							xNetworkStream.Write(acBytes, 0, acBytes.Length);
 
 							xFileData.AddProcess(iBuffer);
 
@@ -213,10 +213,10 @@ namespace SyriNex.Network.Protocols
 							}
 						}
 
-						xNetward.Flush();
+						xNetworkStream.Flush();
 
 						//Wait for response
-						Receive(xClient, TimeOut3);
+						Receive(xClient, iTransferTimeout);
 					}
 				}
 			}
@@ -230,7 +230,7 @@ namespace SyriNex.Network.Protocols
 				xFileData.ProgressStepChanged -= FileData_ProgressStepChanged;
 
 				xClient.ReceiveTimeout = TimeOut;
-				xClient.SendTimeout = TimeOut2;
+				xClient.SendTimeout = iSendTimeout;
 			}
 		}
 
@@ -297,9 +297,9 @@ namespace SyriNex.Network.Protocols
 		{
 			FileDataV2 xInFile = null;
 			int TimeOut = xClient.ReceiveTimeout;
-			int TimeOut2 = xClient.SendTimeout;
-			int TimeOut3 = 5000;
-			int TimeOut4 = 60000;
+			int iSendTimeout = xClient.SendTimeout;
+			int iStreamTimeout = 5000;
+			int iTransferTimeout = 60000;
 
 			try
 			{
@@ -307,15 +307,15 @@ namespace SyriNex.Network.Protocols
 
 				CheckDirectoryPath(ref sDestinationFolder);
 
-				xClient.ReceiveTimeout = TimeOut4;
-				xClient.SendTimeout = TimeOut4;
+				xClient.ReceiveTimeout = iTransferTimeout;
+				xClient.SendTimeout = iTransferTimeout;
 
 				byte[] acRaw;
 				int iLength;
 
 				var inStream = xClient.GetStream();
-				TimeOut3 = inStream.ReadTimeout;
-				inStream.ReadTimeout = TimeOut4;
+				iStreamTimeout = inStream.ReadTimeout;
+				inStream.ReadTimeout = iTransferTimeout;
 
 				lock (inStream)
 				{
@@ -362,7 +362,7 @@ namespace SyriNex.Network.Protocols
 
 								if (Encrypt)
 								{
-									bytes = new byte[ReceiveInt(inStream, TimeOut4)];
+									bytes = new byte[ReceiveInt(inStream, iTransferTimeout)];
 
 									int iRead = 0;
 									while (iRead != bytes.Length)
@@ -405,7 +405,7 @@ namespace SyriNex.Network.Protocols
 
 				Send(xClient, "ok");
 
-				inStream.ReadTimeout = TimeOut3;
+				inStream.ReadTimeout = iStreamTimeout;
 			}
 			catch
 			{
@@ -420,7 +420,7 @@ namespace SyriNex.Network.Protocols
 				}
 
 				xClient.ReceiveTimeout = TimeOut;
-				xClient.SendTimeout = TimeOut2;
+				xClient.SendTimeout = iSendTimeout;
 			}
 		}
 
