@@ -76,10 +76,10 @@ namespace UpdaterWPF
 
                 // Both extractions run before the check so each is attempted; either returning
                 // false ends the process with exit code 1.
-                bool bWriteSyriNex = WriteDLL("WpfAnimatedGif.dll");
-                bool bWritewpf = WriteDLL("SyriNex.WPF.dll");
+                bool bWriteAnimatedGif = WriteDLL("WpfAnimatedGif.dll");
+                bool bWriteSyriNexWpf = WriteDLL("SyriNex.WPF.dll");
 
-                if (!(bWriteSyriNex && bWritewpf))
+                if (!(bWriteAnimatedGif && bWriteSyriNexWpf))
                 {
                     System.Windows.MessageBox.Show("Something went wrong while setting up the updater, please delete the updater and start the Bot again.");
                     Environment.Exit(1);

@@ -301,7 +301,7 @@ namespace UpdaterWPF
 
 
                     using (FileStream fileStream = File.Create(sTargetFile))
-                    using (BinaryWriter _binReaderL = new(fileStream))
+                    using (BinaryWriter xFileWriter = new(fileStream))
                     {
                         try
                         {
@@ -309,27 +309,27 @@ namespace UpdaterWPF
                             long lUpdateFileSize = 0;
                             int BufferSize = lFileSizeRecieved > 1500 ? 1500 : (int)lFileSizeRecieved;
                             byte[] FileData = new byte[BufferSize];
-                            int ByteSent;
+                            int iBytesRead;
 
                             long fSend = 0;
                             _UpdateTotalOfFileProgress(xEntry, lFileSizeRecieved);
                             while (lUpdateFileSize < lFileSizeRecieved)
                             {
                                 //Recieving data
-                                ByteSent = xNetworkStream.Read(FileData, 0, BufferSize);
-                                if (ByteSent == 0)
+                                iBytesRead = xNetworkStream.Read(FileData, 0, BufferSize);
+                                if (iBytesRead == 0)
                                 {
                                     throw new IOException("Connection closed before the file was fully received.");
                                 }
-                                _binReaderL.Write(FileData, 0, ByteSent);
-                                lUpdateFileSize += ByteSent;
+                                xFileWriter.Write(FileData, 0, iBytesRead);
+                                lUpdateFileSize += iBytesRead;
                                 if (lUpdateFileSize + BufferSize > lFileSizeRecieved && lUpdateFileSize != lFileSizeRecieved)
                                 {
                                     BufferSize = (int)(lFileSizeRecieved - lUpdateFileSize);
                                     FileData = new byte[BufferSize];
                                 }
-                                Progress.Invoke(ByteSent);
-                                fSend += ByteSent;
+                                Progress.Invoke(iBytesRead);
+                                fSend += iBytesRead;
                                 if (fSend > 100000 || lUpdateFileSize == lFileSizeRecieved)
                                 {
                                     _UpdateProgressbar(xEntry, fSend);
@@ -345,7 +345,7 @@ namespace UpdaterWPF
                         }
                         finally
                         {
-                            _binReaderL.Close();
+                            xFileWriter.Close();
                             fileStream.Close();
                         }
                         SendSmallText("ok");
