@@ -112,7 +112,7 @@ namespace MileDor.Bot.Command
 				string sDiffInSong = "";
 				string sBeatmapPath = "";
 				string sSongPath = "";
-				string sNoDiffInSongPath = "";
+				string sDiffFilePath = "";
 
 				bool bIsDiffInSong = false;
 
@@ -157,12 +157,12 @@ namespace MileDor.Bot.Command
                                 string[] splitnumber = Regex.Split(splitpath[splitpath.Length - 1], @"\D+");
                                 filenames.Add(splitnumber[0]);
 
-                                foreach (var lol in Directory.GetFiles(d, "*.osu"))
+                                foreach (var sOsuFile in Directory.GetFiles(d, "*.osu"))
                                 {
-                                    if (lol.Contains(sDiffInSong))
+                                    if (sOsuFile.Contains(sDiffInSong))
                                     {
-                                        _Log("Osu! Filename", lol, ELogStatus.DEFAULT);
-                                        sNoDiffInSongPath = lol;
+                                        _Log("Osu! Filename", sOsuFile, ELogStatus.DEFAULT);
+                                        sDiffFilePath = sOsuFile;
                                         bIsDiffInSong = true;
                                         break;
                                     }
@@ -172,7 +172,7 @@ namespace MileDor.Bot.Command
                                     }
                                 }
 
-                                if (sNoDiffInSongPath != "")
+                                if (sDiffFilePath != "")
                                     break;
                             }
                         }
@@ -182,7 +182,7 @@ namespace MileDor.Bot.Command
 
                     if (bIsDiffInSong)
                     {
-                        text = File.ReadAllText(sNoDiffInSongPath);
+                        text = File.ReadAllText(sDiffFilePath);
                     }
                     else
                     {
@@ -197,7 +197,7 @@ namespace MileDor.Bot.Command
 
 					if (text.Contains("BeatmapID") || text.Contains("BeatmapSetID"))
 					{
-						using var r = new StreamReader(sNoDiffInSongPath);
+						using var r = new StreamReader(sDiffFilePath);
 						while ((line = r.ReadLine()) != null)
 						{
 							if (line.StartsWith("BeatmapID"))
@@ -339,11 +339,11 @@ namespace MileDor.Bot.Command
 
 								filenames.Add(splitnumber[0]);
 
-								foreach (var lol in Directory.GetFiles(dir[count], "*.osu"))
+								foreach (var sOsuFile in Directory.GetFiles(dir[count], "*.osu"))
 								{
-									if (lol.Contains("[" + Globals.m_sMsnDiff + "]"))
+									if (sOsuFile.Contains("[" + Globals.m_sMsnDiff + "]"))
 									{
-										sPath = lol;
+										sPath = sOsuFile;
 										bIsDiffInSong = true;
 										break;
 									}
@@ -379,11 +379,11 @@ namespace MileDor.Bot.Command
 								if (!filenames.Contains(splitnumber[0]))
 									filenames.Add(splitnumber[0]);
 
-								foreach (var lol in Directory.GetFiles(dir[count], "*.osu"))
+								foreach (var sOsuFile in Directory.GetFiles(dir[count], "*.osu"))
 								{
-									if (lol.Contains("[" + Globals.m_sMsnDiff + "]"))
+									if (sOsuFile.Contains("[" + Globals.m_sMsnDiff + "]"))
                                     {
-                                        sPath = lol;
+                                        sPath = sOsuFile;
 										bIsDiffInSong = true;
 										break;
 									}
