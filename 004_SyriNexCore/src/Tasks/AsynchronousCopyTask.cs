@@ -139,11 +139,11 @@ namespace SyriNex.Core.Tasks
 				else
 				{
 					// calculate WRSpeed
-					GetDiskFreeSpace(Path.GetPathRoot(asSourcePaths[0]), out ulong tmp1, out ulong tmp2, out ulong tmp3, out _);
+					GetDiskFreeSpace(Path.GetPathRoot(asSourcePaths[0]), out ulong uiSectorsPerCluster, out ulong uiBytesPerSector, out _, out _);
 
 					// Cluster size times 256. For example, 8 sectors per cluster × 512 bytes is
 					// 4096 bytes, and × 256 gives a 1 MiB buffer.
-					this.WRSpeed = (int)(tmp1 * tmp2) * 256;
+					this.WRSpeed = (int)(uiSectorsPerCluster * uiBytesPerSector) * 256;
 				}
 
 				// analyse the given sources if they are directories or files
@@ -279,9 +279,9 @@ namespace SyriNex.Core.Tasks
 				else
 				{
 					// calculate WRSpeed
-					GetDiskFreeSpace(Path.GetPathRoot(asSourcePaths[0]), out ulong tmp1, out ulong tmp2, out ulong tmp3, out _);
+					GetDiskFreeSpace(Path.GetPathRoot(asSourcePaths[0]), out ulong uiSectorsPerCluster, out ulong uiBytesPerSector, out _, out _);
 
-					this.WRSpeed = (int)(tmp1 * tmp2) * 256;
+					this.WRSpeed = (int)(uiSectorsPerCluster * uiBytesPerSector) * 256;
 				}
 
 				// start the timer

@@ -852,11 +852,11 @@ namespace SyriNex.Core.Tasks
         FileAttributes ChangeAttributes(FileAttributes orgAttr)
         {
             FileAttributes newAttributes = FileAttributes.None;
-            foreach (FileAttributes FoI in FileAttributeArray)
+            foreach (FileAttributes attr in FileAttributeArray)
             {
-                if (orgAttr.HasFlag(FoI))
+                if (orgAttr.HasFlag(attr))
                 {
-                    newAttributes |= FoI;
+                    newAttributes |= attr;
                 }
             }
 
