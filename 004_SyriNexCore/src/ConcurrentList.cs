@@ -122,7 +122,6 @@ namespace SyriNex.Core
 
             lock (_sharedContext)
             {
-                T? item = _items[index];
                 _items.RemoveAt(index);
                 _count = _items.Count;
             }

@@ -184,7 +184,6 @@ public class SimpleCopyTask : CopyTask
             // exception), the run flag is cleared; a scheduled task keeps it set.
             if (m_xCopyTask == null || m_xCopyTask != null && m_xCopyTask.Status != TaskStatus.Running && m_xCopyTask.Status != TaskStatus.WaitingToRun)
             {
-                _ = m_xCopyTask?.Status;
                 m_bRun = false;
             }
         }
@@ -267,7 +266,6 @@ public class SimpleCopyTask : CopyTask
         {
             if (m_xCopyTask == null || m_xCopyTask != null && m_xCopyTask.Status != TaskStatus.Running && m_xCopyTask.Status != TaskStatus.WaitingToRun)
             {
-                _ = m_xCopyTask?.Status;
                 m_bRun = false;
             }
         }

@@ -25,12 +25,12 @@ namespace SyriNex.Core.Tasks
         /// </summary>
         public TaskProperties CreateTask(Func<object, object> action, string name = "")
         {
-            return _ = new TaskProperties(action, name, default, _InnerCallback);
+            return new TaskProperties(action, name, default, _InnerCallback);
         }
 
         public TaskProperties CreateTask(Func<object, object> action, object[] args, string name = "")
         {
-            return _ = new TaskProperties(action, name, default, _InnerCallback, args);
+            return new TaskProperties(action, name, default, _InnerCallback, args);
         }
 
         public TaskProperties RunTask(Func<object, object> action, object[]? args = null, string name = "")
