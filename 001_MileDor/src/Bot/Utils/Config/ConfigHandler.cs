@@ -158,17 +158,17 @@ namespace MileDor.Bot.Utils.Config
         {
             try
             {
-                foreach(string current in new List<string>(configsContent))
+                foreach(string sLine in new List<string>(configsContent))
                 {
-                    string text = current.Substring(1, current.Length - 1);
+                    string sCommand = sLine.Substring(1, sLine.Length - 1);
                     MileDor.Bot.Command.EFeatureType eFeatureType;
-                    if(text.StartsWith("[/"))
+                    if(sCommand.StartsWith("[/"))
                     {
-                        int num = text.IndexOf("[/") + "[/".Length;
-                        int num2 = text.IndexOf("\\]");
-                        string value = text.Substring(num, num2 - num);
-                        eFeatureType = (MileDor.Bot.Command.EFeatureType)Enum.Parse(typeof(MileDor.Bot.Command.EFeatureType), value);
-                        text = text.Substring(num2 + "\\]".Length);
+                        int iTypeStart = sCommand.IndexOf("[/") + "[/".Length;
+                        int iTypeEnd = sCommand.IndexOf("\\]");
+                        string sType = sCommand.Substring(iTypeStart, iTypeEnd - iTypeStart);
+                        eFeatureType = (MileDor.Bot.Command.EFeatureType)Enum.Parse(typeof(MileDor.Bot.Command.EFeatureType), sType);
+                        sCommand = sCommand.Substring(iTypeEnd + "\\]".Length);
                     }
                     else
                     {
@@ -176,25 +176,25 @@ namespace MileDor.Bot.Utils.Config
                     }
                     if(eFeatureType == MileDor.Bot.Command.EFeatureType.Timer)
                     {
-                        int num3 = text.IndexOf("[") + "[".Length;
-                        int num4 = text.IndexOf("]");
-                        string text2 = text.Substring(num3, num4 - num3);
-                        text = text.Substring(num4 + "]".Length);
-                        string[] array = text.Split(new string[]
+                        int iIntervalStart = sCommand.IndexOf("[") + "[".Length;
+                        int iIntervalEnd = sCommand.IndexOf("]");
+                        string sInterval = sCommand.Substring(iIntervalStart, iIntervalEnd - iIntervalStart);
+                        sCommand = sCommand.Substring(iIntervalEnd + "]".Length);
+                        string[] asParts = sCommand.Split(new string[]
                         {
                     ";"
                         }, 2, StringSplitOptions.None);
-                        MileDor.Bot.Command.Command command = new MileDor.Bot.Command.Command(eFeatureType, array[0], array[1], Convert.ToInt32(text2));
-                        xConfig.m_lxCommands.Add(command);
+                        MileDor.Bot.Command.Command xCommand = new MileDor.Bot.Command.Command(eFeatureType, asParts[0], asParts[1], Convert.ToInt32(sInterval));
+                        xConfig.m_lxCommands.Add(xCommand);
                     }
                     else
                     {
-                        string[] array2 = text.Split(new string[]
+                        string[] asParts = sCommand.Split(new string[]
                         {
                     ";"
                         }, 2, StringSplitOptions.None);
-                        MileDor.Bot.Command.Command command2 = new MileDor.Bot.Command.Command(eFeatureType, array2[0], array2[1]);
-                        xConfig.m_lxCommands.Add(command2);
+                        MileDor.Bot.Command.Command xCommand = new MileDor.Bot.Command.Command(eFeatureType, asParts[0], asParts[1]);
+                        xConfig.m_lxCommands.Add(xCommand);
                     }
                 }
             }
