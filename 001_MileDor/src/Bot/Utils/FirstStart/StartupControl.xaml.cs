@@ -7,7 +7,6 @@ using MileDor.Bot.Utils.FirstStart.SubPages;
 using MileDor.Bot.Utils.Config;
 using MileDor.Bot.Utils.Info;
 using System.Drawing.Text;
-using MessageBox = SyriNex.CryMessagebox;
 
 namespace MileDor.Bot.Utils.FirstStart
 {
@@ -48,7 +47,7 @@ namespace MileDor.Bot.Utils.FirstStart
             catch (Exception e)
             {
                 Globals.m_xLogHandler.LogError(e.ToString());
-                MessageBox.Create("Something went wrong please restart the bot!");
+                SyriNex.CryMessagebox.Create("Something went wrong please restart the bot!");
             }
         }
 
@@ -73,7 +72,7 @@ namespace MileDor.Bot.Utils.FirstStart
                 }
                 else
                 {
-                    MessageBox.Create("The osu songs folder path does not exist, please correct it or deactivate !np!");
+                    SyriNex.CryMessagebox.Create("The osu songs folder path does not exist, please correct it or deactivate !np!");
                     this.FinishButton.IsEnabled = true;
                     return false;
                 }
@@ -104,7 +103,7 @@ namespace MileDor.Bot.Utils.FirstStart
             {
                 if (string.IsNullOrEmpty(xBasicSettings.PrebuildChannelTextbox.Text))
                 {
-                    MessageBox.Create("Fill the channelname please.");
+                    SyriNex.CryMessagebox.Create("Fill the channelname please.");
                     this.FinishButton.IsEnabled = true;
                     return false;
                 }
@@ -127,7 +126,7 @@ namespace MileDor.Bot.Utils.FirstStart
                     string.IsNullOrEmpty(xBasicSettings.PortTextbox.Text)
                     )
                 {
-                    MessageBox.Create("Fill all properties properly please.");
+                    SyriNex.CryMessagebox.Create("Fill all properties properly please.");
                     this.FinishButton.IsEnabled = true;
                     return false;
                 }
@@ -140,7 +139,7 @@ namespace MileDor.Bot.Utils.FirstStart
                 };
                 if (!int.TryParse(xBasicSettings.PortTextbox.Text.Trim(), out xProfil.iPort))
                 {
-                    MessageBox.Create("The port textbox should only contain the port value and nothing else!");
+                    SyriNex.CryMessagebox.Create("The port textbox should only contain the port value and nothing else!");
                     this.FinishButton.IsEnabled = true;
                     return false;
                 }
@@ -161,7 +160,7 @@ namespace MileDor.Bot.Utils.FirstStart
             }
             else
             {
-                MessageBox.Create("The connection properties are not valid! Try changing them till the test button accepts it!");
+                SyriNex.CryMessagebox.Create("The connection properties are not valid! Try changing them till the test button accepts it!");
                 this.FinishButton.IsEnabled = true;
                 return false;
             }
@@ -192,7 +191,7 @@ namespace MileDor.Bot.Utils.FirstStart
             catch (Exception ex)
             {
                 Globals.m_xLogHandler.LogError(ex.ToString());
-                MessageBox.Create("Something went wrong please restart the bot!");
+                SyriNex.CryMessagebox.Create("Something went wrong please restart the bot!");
             }
         }
 
@@ -220,7 +219,7 @@ namespace MileDor.Bot.Utils.FirstStart
             catch (Exception ex)
             {
                 Globals.m_xLogHandler.LogError(ex.ToString());
-                MessageBox.Create("Something went wrong please restart the bot!");
+                SyriNex.CryMessagebox.Create("Something went wrong please restart the bot!");
             }
         }
 
@@ -243,7 +242,7 @@ namespace MileDor.Bot.Utils.FirstStart
             catch (Exception ex)
             {
                 Globals.m_xLogHandler.LogError(ex.ToString());
-                MessageBox.Create("Something went wrong please restart the bot!");
+                SyriNex.CryMessagebox.Create("Something went wrong please restart the bot!");
             }
         }
 
@@ -293,7 +292,7 @@ namespace MileDor.Bot.Utils.FirstStart
             catch (Exception ex)
             {
                 Globals.m_xLogHandler.LogError(ex.ToString());
-                MessageBox.Create("Something went wrong please restart the bot!");
+                SyriNex.CryMessagebox.Create("Something went wrong please restart the bot!");
             }
         }
     }
