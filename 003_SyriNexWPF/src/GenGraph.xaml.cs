@@ -748,7 +748,7 @@ namespace SyriNex.WPF
                 }
 
                 // redraw
-                (this as GenGraph).DrawGraph(fTmp);
+                DrawGraph(fTmp);
             }
         }
     }

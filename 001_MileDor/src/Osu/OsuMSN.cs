@@ -241,7 +241,7 @@ namespace MileDor.Osu
         public void Dispose()
         {
             if (msn != null)
-                ((IDisposable)msn).Dispose();
+                msn.Dispose();
         }
     }
 }

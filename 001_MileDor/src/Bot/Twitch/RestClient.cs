@@ -240,7 +240,6 @@ namespace MileDor.Bot.Twitch
                         this._LogToFile("Got data for user/s " + sRequestURL);
                         Data xData = new Data(lxRequests.First().RequestType);
                         JsonConvert.PopulateObject(xJSONReader.ReadToEnd(), xData, this.m_JsonSettings);
-                        var RequestType = lxRequests.First().RequestType;
 
                         lxRequests.ForEach(xRequest =>
                         {
