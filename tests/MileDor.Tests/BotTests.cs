@@ -1,8 +1,8 @@
 /*
  * The bot's jobs, run in a plain net10.0 process on loopback: the IRC client against a TcpListener that
  * stands in for Twitch chat, chat commands through Bot, the chatters' table in SQLite, the REST client's
- * user lookup against an HttpListener that stands in for the Helix API, and the V1 config conversion;
- * with them the slips mended in those jobs. A method that names a WPF type (MainPage, CryMessagebox,
+ * user lookup against an HttpListener that stands in for the Helix API, and the V1 config conversion.
+ * A method that names a WPF type (MainPage, CryMessagebox,
  * MessageBox, brushes) fails to compile here when it is first called, so: chat lines enter Bot at
  * _CheckActiveCommands (its _ReadIRC and _CheckMessage name them), one pass of RestClient's request loop
  * is run by the test (its loop names MessageBox), and ConfigHandler, ConfigV2 and RestClient are made
