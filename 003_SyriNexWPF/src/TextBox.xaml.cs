@@ -15,7 +15,7 @@ using System.Windows.Media;
 namespace SyriNex.WPF
 {
     /// <summary>
-    /// Interaction logic for OldTextBox.xaml
+    /// Interaction logic for TextBox.xaml
     /// </summary>
     public partial class TextBox : UserControl
     {
