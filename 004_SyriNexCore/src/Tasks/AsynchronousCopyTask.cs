@@ -535,34 +535,34 @@ namespace SyriNex.Core.Tasks
 				}
 
 				// run every function to its task
-				for (int exe = 0; exe < iDirectoriesCount; exe++)
+				for (int iDirectory = 0; iDirectory < iDirectoriesCount; iDirectory++)
 				{
-					int iIndex = exe;
+					int iIndex = iDirectory;
 					// Copying the loop index into iIndex gives each task its own value instead of
 					// the shared loop variable.
 					aoDirectoryTasks[iIndex] = Task.Run(() => startReadTask(iIndex));
 				}
 
 				// copy the local files aswell, since the Task wont do teh last level
-				DirectoryInfo directoryInfo1 = new DirectoryInfo(sSourcePath);
+				DirectoryInfo xSourceInfo = new DirectoryInfo(sSourcePath);
 
 				// Replacing a string with itself gives an empty string, so top-level files go
 				// directly into the destination folder.
-				string sDestinationPath1 = sSourcePath.Replace(sSourcePath, "");
+				string sDestinationFolder = sSourcePath.Replace(sSourcePath, "");
 
 				// go through every file and copy it
-				string[] asFiles1 = Directory.GetFiles(sSourcePath, "*.*", SearchOption.TopDirectoryOnly);
+				string[] asFiles = Directory.GetFiles(sSourcePath, "*.*", SearchOption.TopDirectoryOnly);
 
-				Directory.CreateDirectory(sDestinationPath1 = Path.GetFullPath(sDestinationPath + sDestinationPath1));
+				Directory.CreateDirectory(sDestinationFolder = Path.GetFullPath(sDestinationPath + sDestinationFolder));
 
-				foreach (string sFile in asFiles1)
+				foreach (string sFile in asFiles)
 				{
 					if (!m_bRun) break;
 
 					string sOrgFilePath = sFile;
 					if (!sOrgFilePath.StartsWith("\\\\"))
 						sOrgFilePath = "\\\\?\\" + sOrgFilePath;
-					string sDestFilePath = Path.Combine(sDestinationPath1, Path.GetFileName(sOrgFilePath));
+					string sDestFilePath = Path.Combine(sDestinationFolder, Path.GetFileName(sOrgFilePath));
 					if (!sDestFilePath.StartsWith("\\\\"))
 						sDestFilePath = "\\\\?\\" + sDestFilePath;
 
@@ -574,9 +574,9 @@ namespace SyriNex.Core.Tasks
 
 				// Set only after all subfolder tasks are done, so later writes inside the folder
 				// do not change these timestamps.
-				Directory.SetCreationTime(sDestinationPath1, directoryInfo1.CreationTime);
-				Directory.SetLastAccessTime(sDestinationPath1, directoryInfo1.LastAccessTime);
-				Directory.SetLastWriteTime(sDestinationPath1, directoryInfo1.LastWriteTime);
+				Directory.SetCreationTime(sDestinationFolder, xSourceInfo.CreationTime);
+				Directory.SetLastAccessTime(sDestinationFolder, xSourceInfo.LastAccessTime);
+				Directory.SetLastWriteTime(sDestinationFolder, xSourceInfo.LastWriteTime);
 			}
 			catch (Exception exception)
 			{
