@@ -177,7 +177,7 @@ public partial class GenGraphV2 : UserControl, INotifyPropertyChanged
             return;
         // While left Ctrl is held, the tooltip shows the nearest point's raw value. Otherwise it
         // shows a value interpolated between the two points around the cursor.
-        var shift = Keyboard.IsKeyDown(Key.LeftCtrl);
+        var ctrlHeld = Keyboard.IsKeyDown(Key.LeftCtrl);
 
         List<GenGraphPoint> hoverLeftPoints = [];
         List<GenGraphPoint> hoverRightPoints = [];
@@ -210,7 +210,7 @@ public partial class GenGraphV2 : UserControl, INotifyPropertyChanged
         if (!rightFound)
             rightPoint = leftPoint;
 
-        if (!shift)
+        if (!ctrlHeld)
         {
             hoverLeftPoints.Add(leftPoint);
             hoverRightPoints.Add(rightPoint);
@@ -234,7 +234,7 @@ public partial class GenGraphV2 : UserControl, INotifyPropertyChanged
         tipValue.PlacementRectangle = new Rect(c.X, c.Y, 0, 0);
 
         var content = "";
-        if (!shift)
+        if (!ctrlHeld)
         {
             for (var index = 0; index < hoverLeftPoints.Count; index++)
             {
@@ -275,7 +275,7 @@ public partial class GenGraphV2 : UserControl, INotifyPropertyChanged
 
         tipValue.Content = content;
 
-        if (!shift)
+        if (!ctrlHeld)
         {
             MouseDashPath.X1 = c.X;
             MouseDashPath.Y1 = 0;
