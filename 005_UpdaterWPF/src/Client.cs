@@ -120,7 +120,7 @@ namespace UpdaterWPF
                 if (bGetResponse)
                 {
                     byte[] aRecieveBufferSize = new byte[4];
-                    _ReadExact(aRecieveBufferSize);
+                    xNetworkStream.ReadExactly(aRecieveBufferSize);
 
                     int iMaxBufferSize = BitConverter.ToInt32(aRecieveBufferSize, 0);
 
@@ -171,9 +171,9 @@ namespace UpdaterWPF
                 if (bGetResponse)
                 {
                     byte[] aRecieveBufferSize = new byte[4];
-                    _ReadExact(aRecieveBufferSize);
+                    xNetworkStream.ReadExactly(aRecieveBufferSize);
                     byte[] asRecieveData = new byte[BitConverter.ToInt32(aRecieveBufferSize, 0)];
-                    _ReadExact(asRecieveData);
+                    xNetworkStream.ReadExactly(asRecieveData);
 
                     return System.Text.Encoding.UTF8.GetString(asRecieveData);
                 }
@@ -199,9 +199,9 @@ namespace UpdaterWPF
                 if (bGetResponse)
                 {
                     byte[] aRecieveBufferSize = new byte[4];
-                    _ReadExact(aRecieveBufferSize);
+                    xNetworkStream.ReadExactly(aRecieveBufferSize);
                     byte[] asRecieveData = new byte[BitConverter.ToInt32(aRecieveBufferSize, 0)];
-                    _ReadExact(asRecieveData);
+                    xNetworkStream.ReadExactly(asRecieveData);
 
                     return System.Text.Encoding.UTF8.GetString(asRecieveData);
                 }
@@ -219,7 +219,7 @@ namespace UpdaterWPF
             try
             {
                 byte[] aRecieveBufferSize = new byte[4];
-                _ReadExact(aRecieveBufferSize);
+                xNetworkStream.ReadExactly(aRecieveBufferSize);
 
                 int iRecieveSize = BitConverter.ToInt32(aRecieveBufferSize, 0);
 
@@ -228,7 +228,7 @@ namespace UpdaterWPF
 
 
                 byte[] asRecieveData = new byte[iRecieveSize];
-                _ReadExact(asRecieveData);
+                xNetworkStream.ReadExactly(asRecieveData);
 
                 return System.Text.Encoding.UTF8.GetString(asRecieveData, 0, iRecieveSize);
             }
@@ -263,7 +263,7 @@ namespace UpdaterWPF
                 //Resize the recieve buffer
                 numBytesToRecieveUsed = 4;
                 byte[] abBytesToRecieve = new byte[numBytesToRecieveUsed];
-                _ReadExact(abBytesToRecieve);
+                xNetworkStream.ReadExactly(abBytesToRecieve);
                 numBytesToRecieveUsed = BitConverter.ToInt32(abBytesToRecieve, 0);
 
                 Log.Invoke(string.Format("{0} files to update.", numBytesToRecieveUsed));
@@ -287,7 +287,7 @@ namespace UpdaterWPF
 
                     int numBytesFileSize = 8;
                     byte[] abFileSizeRecieved = new byte[numBytesFileSize];
-                    _ReadExact(abFileSizeRecieved);
+                    xNetworkStream.ReadExactly(abFileSizeRecieved);
                     long lFileSizeRecieved = BitConverter.ToInt64(abFileSizeRecieved, 0);
                     _LogToFile(string.Format("FileSize:{0}", lFileSizeRecieved));
 
@@ -378,19 +378,6 @@ namespace UpdaterWPF
                 throw new IOException("The file name points outside of the program folder: " + sRelative);
             }
             return sFull;
-        }
-        private void _ReadExact(byte[] abBuffer)
-        {
-            int iOffset = 0;
-            while (iOffset < abBuffer.Length)
-            {
-                int iRead = xNetworkStream.Read(abBuffer, iOffset, abBuffer.Length - iOffset);
-                if (iRead == 0)
-                {
-                    throw new IOException("Connection closed before all data was received.");
-                }
-                iOffset += iRead;
-            }
         }
         private void _CopyIntoArray(ref byte[] abCopyInto, byte[] abCopyFrom)
         {

@@ -125,7 +125,7 @@ namespace SyriNex.Network.Protocols
 							while (xFileData.TransmissionProgress < xFileData.Size)
 							{
 								fileBytes = new byte[iBuffer];
-								ReadExact(bin.BaseStream, fileBytes, fileBytes.Length);
+								bin.BaseStream.ReadExactly(fileBytes, 0, fileBytes.Length);
 
 								//1MB chunks
 								if (Encrypt)
@@ -194,7 +194,7 @@ namespace SyriNex.Network.Protocols
 						while (xFileData.TransmissionProgress < xFileData.Size)
 						{
 							acBytes = new byte[iBuffer];
-							ReadExact(xReader.BaseStream, acBytes, acBytes.Length);
+							xReader.BaseStream.ReadExactly(acBytes, 0, acBytes.Length);
 
 							//1MB chunks
 							if (Encrypt)
@@ -249,12 +249,12 @@ namespace SyriNex.Network.Protocols
 
 				lock (inStream)
 				{
-					ReadExact(inStream, acLength, 4);
+					inStream.ReadExactly(acLength, 0, 4);
 					iLength = BitConverter.ToInt32(acLength, 0);
 
 					acRaw = new byte[iLength];
 
-					ReadExact(inStream, acRaw, iLength);
+					inStream.ReadExactly(acRaw, 0, iLength);
 
 				}
 
@@ -280,7 +280,7 @@ namespace SyriNex.Network.Protocols
 
 					xNetworkReader.ReadTimeout = iTimeout;
 
-					ReadExact(xNetworkReader, lenBytes, 4);
+					xNetworkReader.ReadExactly(lenBytes, 0, 4);
 
 					xNetworkReader.ReadTimeout = TimeOut;
 
@@ -319,11 +319,11 @@ namespace SyriNex.Network.Protocols
 
 				lock (inStream)
 				{
-					ReadExact(inStream, acLength, 4);
+					inStream.ReadExactly(acLength, 0, 4);
 					iLength = BitConverter.ToInt32(acLength, 0);
 					acRaw = new byte[iLength];
 
-					ReadExact(inStream, acRaw, iLength);
+					inStream.ReadExactly(acRaw, 0, iLength);
 
 					xInFile = JsonConvert.DeserializeObject<FileDataV2>(Encoding.Unicode.GetString(acRaw), m_xJsonSettings);
 
@@ -364,16 +364,7 @@ namespace SyriNex.Network.Protocols
 								{
 									bytes = new byte[ReceiveInt(inStream, iTransferTimeout)];
 
-									int iRead = 0;
-									while (iRead != bytes.Length)
-									{
-										int iChunk = inStream.Read(bytes, iRead, bytes.Length - iRead);
-										if (iChunk == 0)
-										{
-											throw new EndOfStreamException();
-										}
-										iRead += iChunk;
-									}
+									inStream.ReadExactly(bytes, 0, bytes.Length);
 
 									(int Length, byte[] Data) = Crypto.Decrypt_AES_ToByte(bytes, EncryptionKey);
 									int dLength = Length;
@@ -427,20 +418,6 @@ namespace SyriNex.Network.Protocols
 		private void FileData_ProgressStepChanged(FileDataV2 xFileData, long lBytesStep)
 		{
 			BytesTransmissioned(lBytesStep);
-		}
-
-		private static void ReadExact(Stream xStream, byte[] acBuffer, int iCount)
-		{
-			int iRead = 0;
-			while (iRead < iCount)
-			{
-				int iChunk = xStream.Read(acBuffer, iRead, iCount - iRead);
-				if (iChunk == 0)
-				{
-					throw new EndOfStreamException();
-				}
-				iRead += iChunk;
-			}
 		}
 
 		private static bool IsInsideFolder(string sBaseFolder, string sPath)
