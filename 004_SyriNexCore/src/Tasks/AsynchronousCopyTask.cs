@@ -694,7 +694,7 @@ namespace SyriNex.Core.Tasks
 									break;
 
 								// wait for being able to read again, until the run stops or the writer fails
-								if (!WaitForSignal(xReadLockEvent, 5000, () => writeException != null)) { break; }
+								if (!WaitForSignal(xReadLockEvent, 5000, () => !m_bRun || writeException != null)) { break; }
 
 								// readjust read buffer if the data is too little
 								if ((lSourceLength - lRead) >= this.WRSpeed)
@@ -736,7 +736,7 @@ namespace SyriNex.Core.Tasks
 						while (lWritePos != lSourceLength && m_bRun)
 						{
 							// wait for being able to write, until the run stops or the reader fails
-							if (!WaitForSignal(xWriteLockEvent, 15000, () => readException != null)) { break; }
+							if (!WaitForSignal(xWriteLockEvent, 15000, () => !m_bRun || readException != null)) { break; }
 
 							// set local buffer to read buffer, release read buffer so it can load new data
 							if (cBuffer.Length != acBuffer.Length)
@@ -886,19 +886,6 @@ namespace SyriNex.Core.Tasks
 			}
 
 			return resAttr;
-		}
-
-		/// <summary>
-		/// Waits until the event is signalled. Returns false if the run is stopped or the other
-		/// side has failed while waiting.
-		/// </summary>
-		private bool WaitForSignal(WaitHandle xEvent, int iTimeout, Func<bool> fnFailed)
-		{
-			while (!xEvent.WaitOne(iTimeout))
-			{
-				if (!m_bRun || fnFailed()) { return false; }
-			}
-			return true;
 		}
 
 		private void UpdateProgress()

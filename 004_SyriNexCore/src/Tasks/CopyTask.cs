@@ -31,6 +31,19 @@ namespace SyriNex.Core.Tasks
 		[DllImport("kernel32.dll", EntryPoint = "GetDiskFreeSpace", CharSet = CharSet.Auto, SetLastError = true)]
 		private protected static extern bool GetDiskFreeSpace(string lpRootPathName, out ulong lpSectorsPerCluster, out ulong lpBytesPerSector, out ulong lpNumberOfFreeClusters, out ulong lpTotalNumberOfClusters);
 
+		/// <summary>
+		/// Waits until the event is signalled, asking fnStop after every timeout whether to give up.
+		/// Returns false if fnStop answered true, i.e. the run was stopped or the other side failed.
+		/// </summary>
+		private protected static bool WaitForSignal(WaitHandle xEvent, int iTimeout, Func<bool> fnStop)
+		{
+			while (!xEvent.WaitOne(iTimeout))
+			{
+				if (fnStop()) { return false; }
+			}
+			return true;
+		}
+
 		public ETaskState State
 		{
 			get => _State;

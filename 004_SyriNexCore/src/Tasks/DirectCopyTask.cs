@@ -725,7 +725,7 @@ namespace SyriNex.Core.Tasks
                                 }
                                 // The wait is checked every 5 seconds, so the reader does not block
                                 // forever if the run is stopped or the writer has failed.
-                                if (!WaitForSignal(readLockEvent, 5000, () => writeException != null)) { break; }
+                                if (!WaitForSignal(readLockEvent, 5000, () => !m_bRun || writeException != null)) { break; }
 
                                 // Later chunks are min(WRSpeed, remaining). With a 1,048,576-byte
                                 // chunk and a 2,621,440-byte file, the reads are 1,048,576,
@@ -760,7 +760,7 @@ namespace SyriNex.Core.Tasks
                                 // the run was stopped or the reader failed. Its copy buffer
                                 // is resized to match the reader's buffer, which only changes size
                                 // for the last, shorter chunk.
-                                if (!WaitForSignal(writeLockEvent, 15000, () => readException != null)) { break; }
+                                if (!WaitForSignal(writeLockEvent, 15000, () => !m_bRun || readException != null)) { break; }
                                 if (acCopyBuffer.Length != acBuffer.Length)
                                 {
                                     acCopyBuffer = new byte[acBuffer.Length];
@@ -890,19 +890,6 @@ namespace SyriNex.Core.Tasks
         private void _CopyLog(string info)
         {
             CopyLog(this, $"[{DateTime.Now.ToValidFilenameTime()}] {info}");
-        }
-
-        /// <summary>
-        /// Waits until the event is signalled. Returns false if the run is stopped or the other
-        /// side has failed while waiting.
-        /// </summary>
-        private bool WaitForSignal(WaitHandle xEvent, int iTimeout, Func<bool> fnFailed)
-        {
-            while (!xEvent.WaitOne(iTimeout))
-            {
-                if (!m_bRun || fnFailed()) { return false; }
-            }
-            return true;
         }
         #endregion
         #endregion
