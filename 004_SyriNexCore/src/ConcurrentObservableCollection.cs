@@ -153,13 +153,7 @@ namespace SyriNex.Core
         /// _count is set before the events, so a handler reading Count sees the new size; after
         /// adding to a two-item collection it reads 3.
         /// </summary>
-        private void _NotifyCollectionChanged(NotifyCollectionChangedAction action, T item)
-        {
-            _count = _items.Count;
-            PropertyChanged?.Invoke(this, new(nameof(Count)));
-            CollectionChanged?.Invoke(this, new(action, item));
-        }
-        private void _NotifyCollectionChanged(NotifyCollectionChangedAction action, T item, int index)
+        private void _NotifyCollectionChanged(NotifyCollectionChangedAction action, T item, int index = -1)
         {
             _count = _items.Count;
             PropertyChanged?.Invoke(this, new(nameof(Count)));
