@@ -51,7 +51,7 @@ namespace MileDor.Osu
                                 _GetMapInfo($"{dictionary["artist"]} - {dictionary["title"]}", dictionary["diff"], ref xOsuMap);
                                 if (Globals.m_xConfigHandler.m_xConfig.m_bNpAutoPost)
                                 {
-                                    string sLink = !string.IsNullOrWhiteSpace(xOsuMap.sBeatmapID) ? $"{dictionary["artist"]} - {dictionary["title"]} [{dictionary["diff"]}] Link: https://osu.ppy.sh/b/{xOsuMap.sBeatmapID}" : $"{dictionary["artist"]} - {dictionary["title"]} [{dictionary["diff"]}] Link: https://osu.ppy.sh/s/{xOsuMap.sBeatmapSetID}";
+                                    string sLink = $"{dictionary["artist"]} - {dictionary["title"]} [{dictionary["diff"]}] Link: https://osu.ppy.sh/" + (!string.IsNullOrWhiteSpace(xOsuMap.sBeatmapID) ? $"b/{xOsuMap.sBeatmapID}" : $"s/{xOsuMap.sBeatmapSetID}");
                                     if (m_sOldMapLink != sLink)
                                     {
                                         if (!string.IsNullOrWhiteSpace(xOsuMap.sBeatmapID))
