@@ -374,7 +374,7 @@ namespace MileDor.Bot.Utils.Config
                 var lsFiles = Directory.GetFiles(Globals.m_sBotPath);
                 foreach (var sFile in lsFiles)
                 {
-                    if(sFile.Contains("backup_"))
+                    if(System.IO.Path.GetFileName(sFile).Contains("backup_"))
                     {
                         File.Delete(lsFiles[iIter]);
                     }
