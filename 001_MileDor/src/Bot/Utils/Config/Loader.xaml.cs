@@ -112,10 +112,9 @@ namespace MileDor.Bot.Utils.Config
                     var downloadDots = new[] { "Downloading.", "Downloading..", "Downloading..." };
 
 
-                    Thread runDownload = new Thread(RunUpdaterUpdate);
-                    runDownload.Start();
+                    Task runDownload = Task.Run(RunUpdaterUpdate);
 
-                    while (!this.bDownloadFinished)
+                    while (!this.bDownloadFinished && !runDownload.IsFaulted)
                     {
                         if (performanceCounterRecieved != null)
                         {
@@ -129,6 +128,7 @@ namespace MileDor.Bot.Utils.Config
                         iInfo++;
                         await Task.Delay(1000);
                     }
+                    await runDownload;
                     this._ChangeInfo("Applying update...");
                 }
             }
@@ -187,7 +187,7 @@ namespace MileDor.Bot.Utils.Config
             }
         }
 
-        private async void OpenZIPFile()
+        private void OpenZIPFile()
         {
             try
             {
@@ -204,7 +204,7 @@ namespace MileDor.Bot.Utils.Config
                         }
                     }
                 }
-                await Task.Delay(500);
+                Task.Delay(500).Wait();
                 // Clean up
                 File.Delete(absPath);
                 if (File.Exists(Globals.m_sBotPath + "oldUpdate.cfg")) { File.Delete(Globals.m_sBotPath + "oldUpdate.cfg"); }
