@@ -36,5 +36,21 @@ namespace SyriNex.Core.Tests
             Assert.IsType<InvalidOperationException>(xCaught);
             xPool.Stop();
         }
+
+        [Fact]
+        public void StopWithAQueuedActionEndsOnceTheRunningOneIs()
+        {
+            TaskPool xPool = new TaskPool(1);
+            ManualResetEventSlim xRelease = new ManualResetEventSlim();
+            bool bQueuedRan = false;
+            xPool.Start();
+            xPool.Add(() => xRelease.Wait());
+            xPool.Add(() => bQueuedRan = true);
+            Task tStop = Task.Run(xPool.Stop);
+            Thread.Sleep(200);
+            xRelease.Set();
+            Assert.True(tStop.Wait(5000));
+            Assert.False(bQueuedRan);
+        }
     }
 }

@@ -94,10 +94,11 @@ namespace SyriNex.Core.Tasks
                 _addingAllowed = false;
                 _taskLock.Exit();
                 // The order matters: adding is shut off first so no new actions arrive, then the
-                // loop is cancelled and joined, then running actions are waited for before the
-                // state is reset.
+                // loop is cancelled and joined, the actions it did not start are dropped, then
+                // running actions are waited for before the state is reset.
                 _cancelTokenSource.Cancel();
                 _executionThread?.Join();
+                _actions.Clear();
                 SpinWaitForAllTasksToFinish();
                 _executionThread = null;
                 _cancelTokenSource.Dispose();
