@@ -174,9 +174,9 @@ namespace SyriNex.Network
                                 Task<TcpClient> t2 = xReceiveListener.AcceptTcpClientAsync();
 
                                 IsListening = true;
-                                // Polls every 5 ms until at least one accept finishes; reading
-                                // Result below then blocks until the other accept finishes too.
-                                while (!t1.IsCompleted && !t2.IsCompleted)
+                                // Polls every 5 ms until both accepts finish, so Stop still
+                                // ends a listen where only one port was reached.
+                                while (!t1.IsCompleted || !t2.IsCompleted)
                                 {
                                     Task.Delay(5).Wait();
                                     if (!bRunning || !IsListening)
@@ -416,14 +416,20 @@ namespace SyriNex.Network
 
                                 lock (lxRequests)
                                 {
-                                    // Only the lookup is locked; the found entry is changed
-                                    // outside the lock, and its change to Successful is what frees
-                                    // the matching Request call.
+                                    // The found entry is taken out of the list before it is
+                                    // changed, so SendServer cannot send it again and set it back to
+                                    // Requested; its change to Successful frees the matching Request
+                                    // call.
                                     xFind = lxRequests.Find(x => x.ID == xRequest.ID);
                                 }
 
                                 if (xFind != null)
                                 {
+                                    lock (lxRequests)
+                                    {
+                                        lxRequests.Remove(xFind);
+                                    }
+
                                     // Only Response, ResponseType, IsRequest and State are copied;
                                     // the caller keeps its own object with its original ID and
                                     // content.
@@ -431,11 +437,6 @@ namespace SyriNex.Network
                                     xFind.ResponseType = xRequest.ResponseType;
                                     xFind.IsRequest = false;
                                     xFind.State = RequestState.Successful;
-
-                                    lock (lxRequests)
-                                    {
-                                        lxRequests.Remove(xFind);
-                                    }
 
                                     // The handler receives the deserialized message, not the
                                     // caller's queued object.

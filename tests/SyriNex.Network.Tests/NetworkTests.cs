@@ -96,9 +96,19 @@ namespace SyriNex.Network.Tests
 		[Fact(Timeout = 10000)]
 		public async Task ServerStopDropsEveryQueuedRequest()
 		{
-			using Server xServer = new Server(IPAddress.Loopback, FreePort(), FreePort());
+			int iPort1 = FreePort();
+			using Server xServer = new Server(IPAddress.Loopback, iPort1, FreePort());
+			// Stop also ends a listen where only the first port was reached.
+			Task xListening = xServer.Listen();
+			using TcpClient xHalf = new TcpClient();
+			for (int i = 0; i < 50 && !xHalf.Connected; i++)
+			{
+				try { xHalf.Connect(IPAddress.Loopback, iPort1); } catch (SocketException) { Thread.Sleep(100); }
+			}
+			Thread.Sleep(200);
 			Task<Request> xPending = xServer.Request("never sent");
 			xServer.Stop();
+			await xListening.WaitAsync(TimeSpan.FromSeconds(5));
 			Assert.Null((await xPending).Response);
 			Assert.Empty((List<Request>)typeof(Server).GetField("lxRequests", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(xServer));
 		}
