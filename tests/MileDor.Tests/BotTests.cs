@@ -311,10 +311,12 @@ namespace MileDor.Tests
         {
             string[] asV1 =
             {
-                "commands", "{", "!!hi;hello there", "![/Timer\\][60]!ad;follow the stream", "}",
+                "commands", "{", "!broken", "!!hi;hello there", "![/Timer\\][60]!ad;follow the stream", "}",
                 "WhiteList", "{", "!Mod", "}",
                 "cco", "{", "!np:Checked", "!timeoutTime:7", "!linkPermissionCustomText:no links, {user}", "!showHPCheckBox:Unchecked", "!showCSCheckBox:Unchecked", "!showODCheckBox:Unchecked", "!showARCheckBox:Unchecked", "}",
+                "clset", "{", "!playingTextColor|10.20.30.255", "}",
             };
+            Globals.m_xExceptionManager = new ExceptionManager();
             ConfigV1 xV1 = (ConfigV1)typeof(ConfigHandler).GetMethod("CheckConfigV1", eHidden).Invoke(Globals.m_xConfigHandler, new object[] { asV1 });
             ConfigV2 xV2 = (ConfigV2)RuntimeHelpers.GetUninitializedObject(typeof(ConfigV2));
             Assert.True(xV1.ConvertConfig(xV1, ref xV2));
@@ -324,6 +326,7 @@ namespace MileDor.Tests
             Assert.Equal(new[] { "mod" }, xV2.m_lsWhiteList);
             Assert.False(xV2.m_bShowHP || xV2.m_bShowCS || xV2.m_bShowOD || xV2.m_bShowAR);
             Assert.Equal(new[] { "!hi/Respond/hello there/0", "!ad/Timer/follow the stream/60" }, xV2.m_lxCommands.Select(x => x.sName + "/" + x.eFeature + "/" + x.sDescription + "/" + x.iTimerInterval));
+            Assert.Equal(System.Drawing.Color.FromArgb(255, 10, 20, 30), Globals.m_xConfigHandler.GetAddonConfig().m_xPlayingTextColor);
         }
     }
 }

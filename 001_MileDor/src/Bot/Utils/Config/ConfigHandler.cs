@@ -156,9 +156,9 @@ namespace MileDor.Bot.Utils.Config
 
         internal void CheckCommands(List<string> configsContent, ref ConfigV1 xConfig)
         {
-            try
+            foreach(string sLine in new List<string>(configsContent))
             {
-                foreach(string sLine in new List<string>(configsContent))
+                try
                 {
                     string sCommand = sLine.Substring(1, sLine.Length - 1);
                     MileDor.Bot.Command.EFeatureType eFeatureType;
@@ -197,11 +197,11 @@ namespace MileDor.Bot.Utils.Config
                         xConfig.m_lxCommands.Add(xCommand);
                     }
                 }
-            }
-            catch(Exception ex)
-            {
-                Globals.m_xLogHandler.LogError(ex.ToString());
-                Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                catch(Exception ex)
+                {
+                    Globals.m_xLogHandler.LogError(ex.ToString());
+                    Globals.m_xExceptionManager.AddException(MethodBase.GetCurrentMethod(), ex);
+                }
             }
         }
 
@@ -945,39 +945,39 @@ namespace MileDor.Bot.Utils.Config
 
                     if(asIdentifies[i].StartsWith("!playingTextColor"))
                     {
-                        m_xAddonConfigV1.m_xPlayingTextColor = System.Drawing.Color.FromArgb(iR, iG, iB, iA);
+                        m_xAddonConfigV1.m_xPlayingTextColor = System.Drawing.Color.FromArgb(iA, iR, iG, iB);
                     }
                     else if(asIdentifies[i].StartsWith("!lblKpsBackColor"))
                     {
-                        m_xAddonConfigV1.m_xLblKpsBackColor = System.Drawing.Color.FromArgb(iR, iG, iB, iA);
+                        m_xAddonConfigV1.m_xLblKpsBackColor = System.Drawing.Color.FromArgb(iA, iR, iG, iB);
                     }
                     else if(asIdentifies[i].StartsWith("!lblTotalBackColor"))
                     {
-                        m_xAddonConfigV1.m_xLblTotalBackColor = System.Drawing.Color.FromArgb(iR, iG, iB, iA);
+                        m_xAddonConfigV1.m_xLblTotalBackColor = System.Drawing.Color.FromArgb(iA, iR, iG, iB);
                     }
                     else if(asIdentifies[i].StartsWith("!keyCounterButtonBackColor"))
                     {
-                        m_xAddonConfigV1.m_xKeyCounterButtonBackColor = System.Drawing.Color.FromArgb(iR, iG, iB, iA);
+                        m_xAddonConfigV1.m_xKeyCounterButtonBackColor = System.Drawing.Color.FromArgb(iA, iR, iG, iB);
                     }
                     else if(asIdentifies[i].StartsWith("!keyCounterSettingsPreviewPanelBackColor"))
                     {
-                        m_xAddonConfigV1.m_xKeyCounterSettingsPreviewPanelBackColor = System.Drawing.Color.FromArgb(iR, iG, iB, iA);
+                        m_xAddonConfigV1.m_xKeyCounterSettingsPreviewPanelBackColor = System.Drawing.Color.FromArgb(iA, iR, iG, iB);
                     }
                     else if(asIdentifies[i].StartsWith("!pnlInfoBackColor"))
                     {
-                        m_xAddonConfigV1.m_xPnlInfoBackColor = System.Drawing.Color.FromArgb(iR, iG, iB, iA);
+                        m_xAddonConfigV1.m_xPnlInfoBackColor = System.Drawing.Color.FromArgb(iA, iR, iG, iB);
                     }
                     else if(asIdentifies[i].StartsWith("!lblKpsForeColor"))
                     {
-                        m_xAddonConfigV1.m_xLblKpsForeColor = System.Drawing.Color.FromArgb(iR, iG, iB, iA);
+                        m_xAddonConfigV1.m_xLblKpsForeColor = System.Drawing.Color.FromArgb(iA, iR, iG, iB);
                     }
                     else if(asIdentifies[i].StartsWith("!lblTotalForeColor"))
                     {
-                        m_xAddonConfigV1.m_LblTotalForeColor = System.Drawing.Color.FromArgb(iR, iG, iB, iA);
+                        m_xAddonConfigV1.m_LblTotalForeColor = System.Drawing.Color.FromArgb(iA, iR, iG, iB);
                     }
                     else if(asIdentifies[i].StartsWith("!keyCounterButtonForeColor"))
                     {
-                        m_xAddonConfigV1.m_xKeyCounterButtonForeColor = System.Drawing.Color.FromArgb(iR, iG, iB, iA);
+                        m_xAddonConfigV1.m_xKeyCounterButtonForeColor = System.Drawing.Color.FromArgb(iA, iR, iG, iB);
                     }
                 }
             }
