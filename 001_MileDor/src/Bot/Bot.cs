@@ -236,6 +236,7 @@ namespace MileDor.Bot
                                 if (asMessageParts[3] != "true")
                                 {
                                     Globals.m_xIrcBot.SendChatMessage("/w " + sChatID + " '" + asMessageParts[3] + "' is not a valid argument.");
+                                    return;
                                 }
 
                                 _listViewItem = new PermanentUserInfo(asMessageParts[1].ToLower(), iTime, uriProfilePicture);
