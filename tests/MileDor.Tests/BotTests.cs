@@ -185,6 +185,9 @@ namespace MileDor.Tests
 
             new Command(EFeatureType.Whisper, "!secret", "psst {user}").Respond("viewer");
             Assert.Equal("/w viewer psst viewer", _Chat());
+            m_xBot.RegisterCommand(new WhisperCommand("!psst", "just for you"));
+            _Say("Viewer", "!psst");
+            Assert.Equal("/w viewer just for you", _Chat());
 
             m_xBot.UpdateCommandCooldown("!quote", 1);
             m_xBot.UpdateCommandCooldown("!help", 60);

@@ -10,7 +10,7 @@ namespace MileDor.Bot.Command
 
 		internal override bool Execute()
 		{
-			Globals.m_xIrcBot.SendChatMessage(answer);
+			Globals.m_xIrcBot.SendChatMessage("/w " + m_sUserId + " " + answer);
 			Globals.m_xBotLiveStatistics.m_iUsedCustomCommands++;
 			return true;
 		}
