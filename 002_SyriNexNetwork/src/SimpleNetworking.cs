@@ -231,7 +231,7 @@ namespace SyriNex.Network
         /// <param name="xNetworkReader"></param>
         /// <param name="iLength"></param>
         /// <returns></returns>
-        private static byte[] _ReceiveBytes(NetworkStream xNetworkReader, int iLength)
+        internal static byte[] _ReceiveBytes(NetworkStream xNetworkReader, int iLength)
         {
             try
             {

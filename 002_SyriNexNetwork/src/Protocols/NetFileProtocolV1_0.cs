@@ -197,8 +197,7 @@ namespace SyriNex.Network.Protocols
                 {
                     xNetworkReader.ReadExactly(acReader_NumberByte, 0, 4);
                     iDataLength = BitConverter.ToInt32(acReader_NumberByte, 0);
-                    acData = new byte[iDataLength];
-                    xNetworkReader.ReadExactly(acData, 0, iDataLength);
+                    acData = SimpleNetworking._ReceiveBytes(xNetworkReader, iDataLength);
                 }
 
                 xNetworkReader.ReadTimeout = iReadTimeout;
@@ -271,8 +270,7 @@ namespace SyriNex.Network.Protocols
                     //Getting the file header
                     xNetworkStream.ReadExactly(acFileHeaderLengthData, 0, 4);
                     int iFileHeaderLength = BitConverter.ToInt32(acFileHeaderLengthData, 0);
-                    var acFileHeaderBytes = new byte[iFileHeaderLength];
-                    xNetworkStream.ReadExactly(acFileHeaderBytes, 0, iFileHeaderLength);
+                    var acFileHeaderBytes = SimpleNetworking._ReceiveBytes(xNetworkStream, iFileHeaderLength);
 
                     //Parse the file header and get information abo the file and folders that should be send
                     xFileData = JsonConvert.DeserializeObject<FileDataV1>(System.Text.Encoding.Unicode.GetString(acFileHeaderBytes), m_xJsonSettings);
@@ -301,8 +299,7 @@ namespace SyriNex.Network.Protocols
                             if (Encrypt)
                             {
 
-                                acData = new byte[ReceiveInt(xNetworkStream, iTimeout)];
-                                xNetworkStream.ReadExactly(acData, 0, acData.Length);
+                                acData = SimpleNetworking._ReceiveBytes(xNetworkStream, ReceiveInt(xNetworkStream, iTimeout));
 
                                 iCurrentRead = iBufferSize;
 

@@ -252,9 +252,7 @@ namespace SyriNex.Network.Protocols
 					inStream.ReadExactly(acLength, 0, 4);
 					iLength = BitConverter.ToInt32(acLength, 0);
 
-					acRaw = new byte[iLength];
-
-					inStream.ReadExactly(acRaw, 0, iLength);
+					acRaw = SimpleNetworking._ReceiveBytes(inStream, iLength);
 
 				}
 
@@ -321,9 +319,7 @@ namespace SyriNex.Network.Protocols
 				{
 					inStream.ReadExactly(acLength, 0, 4);
 					iLength = BitConverter.ToInt32(acLength, 0);
-					acRaw = new byte[iLength];
-
-					inStream.ReadExactly(acRaw, 0, iLength);
+					acRaw = SimpleNetworking._ReceiveBytes(inStream, iLength);
 
 					xInFile = JsonConvert.DeserializeObject<FileDataV2>(Encoding.Unicode.GetString(acRaw), m_xJsonSettings);
 
@@ -362,9 +358,7 @@ namespace SyriNex.Network.Protocols
 
 								if (Encrypt)
 								{
-									bytes = new byte[ReceiveInt(inStream, iTransferTimeout)];
-
-									inStream.ReadExactly(bytes, 0, bytes.Length);
+									bytes = SimpleNetworking._ReceiveBytes(inStream, ReceiveInt(inStream, iTransferTimeout));
 
 									(int Length, byte[] Data) = Crypto.Decrypt_AES_ToByte(bytes, EncryptionKey);
 									int dLength = Length;

@@ -579,17 +579,9 @@ namespace SyriNex.Network.Protocols
 
 							iLength = BitConverter.ToInt32(acLength, 0);
 
-							acLength = new byte[iLength];
-
-							int iRecured;
-							do
-							{
-								int iPart = xStream.Read(acLength, iRead, iLength - iRead);
-								if (iPart == 0 && iLength > 0) { return; }
-								iRecured = iRead + iPart;
-								iRead = iRecured;
-							}
-							while (iRecured != iLength);
+							// A negative length is refused, and memory grows only with the bytes that arrive.
+							acLength = SimpleNetworking._ReceiveBytes(xStream, iLength);
+							iRead = iLength;
 							bPending = false;
 
 							if (ProtocolSettings.CallDataTransfer)
