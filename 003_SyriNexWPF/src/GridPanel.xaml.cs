@@ -4,7 +4,7 @@
  * fit. Setting GridSize rebuilds the row and column definitions through ReconfigureGrid, which
  * ends in RecalcGrid. AddEntry also ends in RecalcGrid, so every change re-places all entries from
  * scratch. RecalcGrid tracks occupied cells in an array sized from GridSize, and when it grows the
- * grid it assigns GridSize again, which re-enters the rebuild.
+ * grid it adds a row and raises GridSize's row count to match, without re-entering the rebuild.
  */
 using System;
 using System.Linq;
@@ -67,11 +67,11 @@ namespace SyriNex.WPF
         {
             try
             {
-                if (this.GridSize.Item1 < MainGrid.RowDefinitions.Count)
+                if (this.GridSize.Item2 < MainGrid.RowDefinitions.Count)
                 {
-                    for (int i = 0; i < GridSize.Item1 - MainGrid.RowDefinitions.Count - 1; i++)
+                    for (int i = 0; i < GridSize.Item2 - MainGrid.RowDefinitions.Count - 1; i++)
                     {
-                        MainGrid.RowDefinitions.RemoveAt(GridSize.Item1 + i);
+                        MainGrid.RowDefinitions.RemoveAt(GridSize.Item2 + i);
                     }
                 }
                 else
@@ -83,11 +83,11 @@ namespace SyriNex.WPF
                         MainGrid.RowDefinitions.RemoveAt(i);
                     }
                 }
-                if (this.GridSize.Item2 < MainGrid.ColumnDefinitions.Count)
+                if (this.GridSize.Item1 < MainGrid.ColumnDefinitions.Count)
                 {
-                    for (int i = 0; i < GridSize.Item2 - MainGrid.ColumnDefinitions.Count - 1; i++)
+                    for (int i = 0; i < GridSize.Item1 - MainGrid.ColumnDefinitions.Count - 1; i++)
                     {
-                        MainGrid.ColumnDefinitions.RemoveAt(GridSize.Item2 + i);
+                        MainGrid.ColumnDefinitions.RemoveAt(GridSize.Item1 + i);
                     }
                 }
                 else
@@ -99,11 +99,11 @@ namespace SyriNex.WPF
                 }
                 // Fresh definitions are appended after any that remain; RecalcGrid's final
                 // RemoveRange calls trim rows beyond Item2 and columns beyond Item1.
-                for (int i = 0; i < GridSize.Item1; i++)
+                for (int i = 0; i < GridSize.Item2; i++)
                 {
                     MainGrid.RowDefinitions.Add(new System.Windows.Controls.RowDefinition());
                 }
-                for (int i = 0; i < GridSize.Item2; i++)
+                for (int i = 0; i < GridSize.Item1; i++)
                 {
                     MainGrid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition());
                 }
@@ -176,8 +176,9 @@ namespace SyriNex.WPF
                 // column 0.
                 foreach (GridPanelEntry entry in MainGrid.Children)
                 {
-                    // Each failed attempt adds one row and retries the same entry until it fits.
-                    while (!SetGrid(entry))
+                    // Each failed attempt adds one row and retries the same entry until it fits;
+                    // an entry wider than the grid never fits, so it is left unplaced.
+                    while (!SetGrid(entry) && GridSize.Item1 > 0 && entry.PanelSize.Item1 <= GridSize.Item1)
                     {
                         MainGrid.RowDefinitions.Add(new System.Windows.Controls.RowDefinition());
 
@@ -193,9 +194,9 @@ namespace SyriNex.WPF
                         }
                         arrBrick = newArrBrick;
 
-                        // Assigning the property re-enters ReconfigureGrid and RecalcGrid before
-                        // this loop resumes.
-                        this.GridSize = (this.GridSize.Item1, this.GridSize.Item2 + 1);
+                        // The backing field is set, not the property, so the rebuild is not
+                        // re-entered and the array stays as tall as GridSize.
+                        this._GridSize = (this.GridSize.Item1, this.GridSize.Item2 + 1);
                     }
                 }
                 if (MainGrid.RowDefinitions.Count > this.GridSize.Item2)
