@@ -115,7 +115,9 @@ namespace SyriNex.WPF
                 return;
 
             Path = filePaths[index];
-            Image = new BitmapImage(new Uri(filePaths[index], UriKind.Absolute));
+            // A file that is no image, such as a text document, shows its path and no image.
+            try { Image = new BitmapImage(new Uri(filePaths[index], UriKind.Absolute)); }
+            catch (NotSupportedException) { Image = null; }
         }
     }
 }
