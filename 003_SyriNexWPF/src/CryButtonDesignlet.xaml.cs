@@ -188,7 +188,6 @@ namespace SyriNex.WPF
                     Source = new Uri("/SyriNex.WPF;component/Button/ButtonStyles.xaml", UriKind.RelativeOrAbsolute),
                 };
                 this.Style = (Style)res["CryButtonDesignLetStyle"];
-                this.DataContext = this;
 
                 // Mouse Events
                 this.MouseLeave += CryButtonDesignlet_MouseLeave;
