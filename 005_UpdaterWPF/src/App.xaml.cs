@@ -193,7 +193,7 @@ namespace UpdaterWPF
             {
                 // The handler does not set Handled, so the exception still proceeds as unhandled
                 // after being logged.
-                File.AppendAllText(UpdaterProperties.m_sUpdaterPath + @"UpdaterLog.txt", e.ToString());
+                File.AppendAllText(UpdaterProperties.m_sUpdaterPath + @"UpdaterLog.txt", e.Exception.ToString());
             }
             catch (Exception ex)
             {
