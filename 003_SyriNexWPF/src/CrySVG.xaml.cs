@@ -101,9 +101,9 @@ public partial class CrySVG : UserControl
             DrawPath.StrokeThickness = double.Parse(xAttribute.Value, CultureInfo.InvariantCulture);
 
         GeometryGroup xGeoGroup = new GeometryGroup();
-        // White is the fallback. This value is assigned to DrawPath.Stroke after the walk, so it
-        // always replaces the root stroke read above.
-        Brush stroke = Brushes.White;
+        // The root's stroke, else white, is the fallback. This value is assigned to DrawPath.Stroke
+        // after the walk, so a group fill found there replaces it.
+        Brush stroke = element.Attributes["stroke"] is { Value: not "currentColor" } ? DrawPath.Stroke : Brushes.White;
 
         // The local function captures xAttribute, stroke and xGeoGroup, so every recursion level
         // writes into the same variables.
