@@ -416,20 +416,16 @@ namespace SyriNex.Network
 
                                 lock (lxRequests)
                                 {
-                                    // The found entry is taken out of the list before it is
-                                    // changed, so SendServer cannot send it again and set it back to
-                                    // Requested; its change to Successful frees the matching Request
-                                    // call.
+                                    // The found entry is taken out of the list under the same
+                                    // lock, before it is changed, so SendServer cannot send it again
+                                    // and set it back to Requested; its change to Successful frees
+                                    // the matching Request call.
                                     xFind = lxRequests.Find(x => x.ID == xRequest.ID);
+                                    lxRequests.Remove(xFind);
                                 }
 
                                 if (xFind != null)
                                 {
-                                    lock (lxRequests)
-                                    {
-                                        lxRequests.Remove(xFind);
-                                    }
-
                                     // Only Response, ResponseType, IsRequest and State are copied;
                                     // the caller keeps its own object with its original ID and
                                     // content.
