@@ -39,7 +39,6 @@ namespace MileDor.Bot.Utils.Config
             Visibility = Visibility.Hidden
         };
         private WebClient wc = new WebClient();
-        private bool bDownloadFinished = false;
         private bool disposedValue;
 
         public Loader()
@@ -114,7 +113,7 @@ namespace MileDor.Bot.Utils.Config
 
                     Task runDownload = Task.Run(RunUpdaterUpdate);
 
-                    while (!this.bDownloadFinished && !runDownload.IsFaulted)
+                    while (!runDownload.IsCompleted)
                     {
                         if (performanceCounterRecieved != null)
                         {
@@ -179,7 +178,6 @@ namespace MileDor.Bot.Utils.Config
                     Task.Delay(100).Wait();
                 }
                 this.OpenZIPFile();
-                this.bDownloadFinished = true;
             }
             catch (Exception e)
             {
