@@ -46,10 +46,12 @@ namespace SyriNex.Core.Tests
             xPool.Start();
             xPool.Add(() => xRelease.Wait());
             xPool.Add(() => bQueuedRan = true);
-            Task tStop = Task.Run(xPool.Stop);
-            Thread.Sleep(200);
+            // Stop runs on its own thread; it waits, cancelled, until the running action ends
+            Thread tStop = new Thread(xPool.Stop);
+            tStop.Start();
+            SpinWait.SpinUntil(() => tStop.ThreadState == ThreadState.WaitSleepJoin);
             xRelease.Set();
-            Assert.True(tStop.Wait(5000));
+            Assert.True(tStop.Join(5000));
             Assert.False(bQueuedRan);
         }
     }
