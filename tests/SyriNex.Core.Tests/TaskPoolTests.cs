@@ -46,12 +46,22 @@ namespace SyriNex.Core.Tests
             xPool.Start();
             xPool.Add(() => xRelease.Wait());
             xPool.Add(() => bQueuedRan = true);
+            // more callers block in Add on the full queue (one may pass on a leftover signal); Stop
+            // must release every one
+            Thread[] atAdd = new Thread[3];
+            for (int i = 0; i < atAdd.Length; i++)
+            {
+                atAdd[i] = new Thread(() => xPool.Add(() => bQueuedRan = true)) { IsBackground = true };
+                atAdd[i].Start();
+            }
+            SpinWait.SpinUntil(() => atAdd.All(t => (t.ThreadState & (ThreadState.WaitSleepJoin | ThreadState.Stopped)) != 0), 5000);
             // Stop runs on its own thread; it waits, cancelled, until the running action ends
             Thread tStop = new Thread(xPool.Stop);
             tStop.Start();
             SpinWait.SpinUntil(() => tStop.ThreadState == ThreadState.WaitSleepJoin);
             xRelease.Set();
             Assert.True(tStop.Join(5000));
+            Assert.All(atAdd, t => Assert.True(t.Join(5000)));
             Assert.False(bQueuedRan);
         }
     }

@@ -108,8 +108,8 @@ namespace SyriNex.Core.Tasks
                     _runningTasks.Clear();
                     _actions.Clear();
                     _runningTasksEvent.Reset();
-                    // Releases an Add that was blocked on a full queue; that caller sees adding
-                    // disallowed and returns without enqueuing.
+                    // Releases the Adds that were blocked on a full queue, one after another; each
+                    // sees adding disallowed and returns without enqueuing.
                     _taskLockEvent.Set();
                 }
             }
@@ -173,9 +173,12 @@ namespace SyriNex.Core.Tasks
                 _taskLock.Exit(); //Exit because we wait for task to excecute and therefore be removed from queue
                 _taskLockEvent.WaitOne();
                 // Stop also sets this event, so a caller that wakes up checks again whether adding
-                // is still allowed.
+                // is still allowed, and if not passes the signal on to the next blocked caller.
                 if (!_addingAllowed)
+                {
+                    _taskLockEvent.Set();
                     return;
+                }
                 _taskLock.Enter(); //Reenter at a later point in time because this has to happen
             }
             _actions.Enqueue(action);
