@@ -152,9 +152,11 @@ namespace UpdaterWPF
             }
             catch (Exception xSetupException)
             {
-                // Setup errors are both logged and shown; no window is opened in that case.
+                // Setup errors are both logged and shown; no window is opened, so the process ends
+                // with exit code 1 as it does when the libraries cannot be written.
                 File.AppendAllText(UpdaterProperties.m_sUpdaterPath + @"UpdaterLog.txt", xSetupException.ToString() + Environment.NewLine);
                 System.Windows.MessageBox.Show(xSetupException.ToString());
+                Environment.Exit(1);
             }
         }
         /// <summary>
