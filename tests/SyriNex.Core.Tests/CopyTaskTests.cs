@@ -50,6 +50,11 @@ namespace SyriNex.Core.Tests
             Assert.True(xTask.Start(Path.Combine(sSource, "a.bin"), Path.Combine(sSource, "missing") + "/").Item1);
             Assert.True(xDone.Wait(5000));
             Assert.NotEqual(ETaskState.Running, xTask.State);
+            // A folder that cannot be read (here, as its copy builds Windows paths) ends Idle, not Finished
+            xDone.Reset();
+            Assert.True(xTask.Start(sSource, Path.Combine(sSource, "out") + "/", true).Item1);
+            Assert.True(xDone.Wait(5000));
+            Assert.Equal(ETaskState.Idle, xTask.State);
             Directory.Delete(sSource, true);
         }
     }

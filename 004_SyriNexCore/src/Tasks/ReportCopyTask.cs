@@ -348,7 +348,8 @@ public class ReportCopyTask : ITask
     /// <summary>
     /// Recreates the source folder as a subfolder of the destination that carries the source
     /// folder's name. Each immediate subfolder is walked on its own task while the top-level files
-    /// are copied on the calling thread, and then all the subfolder tasks are awaited.
+    /// are copied on the calling thread, and then all the subfolder tasks are awaited. A failure is
+    /// logged and rethrown, so the task ends Idle like a failed loose file, not Finished.
     /// </summary>
     private void CopyRecursivly(string sSourcePath, string sDestinationPath)
     {
@@ -456,6 +457,7 @@ public class ReportCopyTask : ITask
                     {
                         Console.Write(x.ToString());
                         ExceptionManager.AddException(x);
+                        throw;
                     }
                 });
             }
@@ -502,6 +504,7 @@ public class ReportCopyTask : ITask
         {
             Console.Write(x.ToString());
             ExceptionManager.AddException(x);
+            throw;
         }
     }
 
