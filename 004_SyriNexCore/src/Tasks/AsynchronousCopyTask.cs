@@ -517,9 +517,8 @@ namespace SyriNex.Core.Tasks
 							{
 								LibTools.ExceptionManager.AddException(exception);
 								_CopyLog($"Failed to copy directory '{sDirectoryPath}'");
-								// Rethrowing sends the failure up through each parent level, so
-								// every folder above it is logged as failed too.
-								throw;
+								// Not rethrown: the parent goes on with the sibling folders and
+								// its own files.
 							}
 						}
 
