@@ -597,8 +597,8 @@ namespace SyriNex.Core.Tasks
             // Walks a subtree depth-first on the calling Task: subfolders first, then this
             // folder's files, then its timestamps. The destination is sDestinationPath plus the
             // part of the path after sSourcePath, e.g. "\\?\C:\data\a\b\" minus "\\?\C:\data\"
-            // gives "a\b\". An error is logged and rethrown, so it unwinds the rest of this
-            // subtree, logging each level, until the Task in CopyRecursivly catches it.
+            // gives "a\b\". An error is logged and not rethrown, so the parent goes on with the
+            // sibling folders and its own files.
             void CopyDirectory(string sDirectoryPath)
             {
                 try
@@ -656,7 +656,6 @@ namespace SyriNex.Core.Tasks
                 {
                     ExceptionManager.AddException(exc);
                     _CopyLog($"Failed to copy directory '{sDirectoryPath}'");
-                    throw;
                 }
             }
         }

@@ -317,8 +317,8 @@ public class SimpleCopyTask : CopyTask
                     {
                         if (!asDirectories[index].StartsWith(@"\\"))
                             asDirectories[index] = @"\\?\" + asDirectories[index];
-                        // Errors from a whole subfolder tree end up in this catch and are logged
-                        // there; sibling subfolders keep copying.
+                        // A folder that fails inside the tree is logged by CopyDirectory itself;
+                        // sibling subfolders keep copying.
                         CopyDirectory(asDirectories[index]);
                     }
                     catch (Exception e)
@@ -365,7 +365,13 @@ public class SimpleCopyTask : CopyTask
                     }
 
                 }
-                catch { throw; }
+                catch (Exception e)
+                {
+                    // Logged and not rethrown, so the parent goes on with the sibling folders
+                    // and its own files.
+                    Console.Write(e.ToString());
+                    ExceptionManager.AddException(e);
+                }
             }
 
             // Replacing the root with itself gives an empty string, so root-level files go

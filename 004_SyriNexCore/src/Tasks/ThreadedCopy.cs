@@ -578,9 +578,7 @@ namespace SyriNex.Core.Tasks
             {
                 ExceptionManager.AddException(xE);
                 _CopyLog($"Failed to copy directory '{sDirectoryPath}'");
-                // Rethrown so that the failure ends the parent's remaining work on this chain and
-                // reaches CopyDirChild's handler.
-                throw;
+                // Not rethrown: the parent goes on with the sibling folders and its own files.
             }
         }
 
