@@ -349,7 +349,8 @@ public class ReportCopyTask : ITask
     /// Recreates the source folder as a subfolder of the destination that carries the source
     /// folder's name. Each immediate subfolder is walked on its own task while the top-level files
     /// are copied on the calling thread, and then all the subfolder tasks are awaited. A failure is
-    /// logged and rethrown, so the task ends Idle like a failed loose file, not Finished.
+    /// rethrown and logged once by Start's task, which ends Idle like a failed loose file, not
+    /// Finished.
     /// </summary>
     private void CopyRecursivly(string sSourcePath, string sDestinationPath)
     {
@@ -453,10 +454,8 @@ public class ReportCopyTask : ITask
 
                         fSearchFolder(asDirectories[iIndex]);
                     }
-                    catch (Exception x)
+                    catch
                     {
-                        Console.Write(x.ToString());
-                        ExceptionManager.AddException(x);
                         throw;
                     }
                 });
@@ -500,10 +499,8 @@ public class ReportCopyTask : ITask
             Directory.SetLastAccessTime(sNewPath, xDir.LastAccessTime);
             Directory.SetLastWriteTime(sNewPath, xDir.LastWriteTime);
         }
-        catch (Exception x)
+        catch
         {
-            Console.Write(x.ToString());
-            ExceptionManager.AddException(x);
             throw;
         }
     }
